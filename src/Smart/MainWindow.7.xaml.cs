@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Lanravio.Controls.Windows;
 using Lanravio.Extensibility.Lanravio.Helpers;
 using Lanravio.Properties;
+using Properties = Lanravio.Properties;
 using Ribbon_BIM_explorer;
 using Schema_AECO;
 using Smart.Administracion;
