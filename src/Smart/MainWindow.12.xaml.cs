@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Syncfusion.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using RibbonControls = Microsoft.Windows.Controls.Ribbon;
 using DockingManager = Syncfusion.Windows.Tools.Controls.DockingManager;

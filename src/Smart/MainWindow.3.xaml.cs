@@ -9,10 +9,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Syncfusion.Windows.Controls.Grid;
-using Syncfusion.Windows.Controls.Input;
-using Syncfusion.Windows.Tools.Controls;
 using Smart.Dialogos;
-using Syncfusion.Windows.Shared;
 
 namespace Smart
 {

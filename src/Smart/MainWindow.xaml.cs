@@ -5,8 +5,6 @@ using Smart.Dialogos;
 using Smart.Objetos;
 using Smart.Paneles;
 using Syncfusion.Windows.Controls.Scroll;
-using Syncfusion.Windows.Shared;
-using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;

@@ -1,4 +1,3 @@
-using Syncfusion.Collections;
 using System;
 using System.Windows;
 using System.Windows.Controls;

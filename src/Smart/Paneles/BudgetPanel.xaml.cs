@@ -3,7 +3,6 @@ using Lanravio.Properties;
 using Smart.Dialogos;
 using Smart.Objetos;
 using Smart.Reports;
-using Syncfusion.Windows.PropertyGrid;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -16,7 +16,6 @@ using System.Windows.Xps.Packaging;
 using Microsoft.Win32;
 using Smart.Objetos;
 using Smart.UI;
-using Syncfusion.Windows.Shared;
 using ToolTip = System.Windows.Controls.ToolTip;
 namespace Smart.Paneles
 {

@@ -12,7 +12,6 @@ using Smart.Objetos.ReferenceTables;
 using Smart.Paneles.ContextMenu;
 using Smart.Paneles.MPXJ;
 using Smart.Paneles.Processes;
-using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;
 using System.Data;
