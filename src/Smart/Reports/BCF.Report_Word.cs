@@ -1,5 +1,5 @@
-using ClosedXML.Excel;
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -9,9 +9,7 @@ using System.Xml.Serialization;
 using Word = Microsoft.Office.Interop.Word;
 using Xbim.BCF;
 using Xbim.BCF.XMLNodes;
-using Xbim.Presentation;
 using System.Runtime.InteropServices;
-using Xbim.Ifc4.Kernel;
 using Smart.Dialogos;
 using System.Windows.Forms;
 
@@ -151,6 +149,85 @@ namespace Smart.Reports
             }
         }
 
-        
+        /// <summary>
+        /// Writes the BCF file as a Word document saved as filename: the project, then for each topic
+        /// its title, fields, documents and snapshots, and its comments with their replies indented
+        /// below them. Word is closed at the end, also when writing fails.
+        /// </summary>
+        public static void CreateBCFReport(BCF bcf, string filename)
+        {
+            Cursor.Current = Cursors.WaitCursor;
+            Word.Application wordApp = new Word.Application();
+            Word.Document document = wordApp.Documents.Add(ref missing, ref missing, ref missing, ref missing);
+            dp = new DialogoProgreso("MS Word BCF Report", "Creating Report", false) { ReportaProgreso = false };
+            dp.SetOwner();
+            dp.Show();
+            void Line(string text, bool bold, float indent) => Parag_01(document, text, 0, 0, true, 10, bold, false, false, false, false, indent);
+            string Day(DateTime? date) => date?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) ?? "";
+            try
+            {
+                string project = bcf.Project?.Project != null ? $"{bcf.Project.Project.ProjectId} - {bcf.Project.Project.Name}" : Path.GetFileNameWithoutExtension(filename);
+                Parag_01(document, "BCF Report: " + project, 0, 12, true, 16, true, false, false, false, true, 0);
+                int done = 0;
+                foreach (var topic in bcf.Topics)
+                {
+                    BCFTopic t = topic.Markup.Topic;
+                    dp.agragar_linea("Adding topic: " + t.Title);
+                    dp.ReportarProgreso(100 * done++ / bcf.Topics.Count);
+
+                    Parag_01(document, t.Title, 12, 3, true, 14, true, true, true, true, true, 0);
+                    if (!string.IsNullOrEmpty(t.Description))
+                        Line(t.Description, false, 0);
+                    foreach (var file in topic.Markup.Header?.Files ?? Enumerable.Empty<BCFFile>())
+                        Line("File: " + file.Filename, false, 0);
+                    Line("Assigned To: " + t.AssignedTo, false, 0);
+                    Line("Priority: " + t.Priority, false, 0);
+                    Line("Topic Type: " + t.TopicType, false, 0);
+                    Line("Topic Status: " + t.TopicStatus, false, 0);
+                    Line($"Created: {Day(t.CreationDate)} {t.CreationAuthor}", false, 0);
+                    Line($"Modified: {Day(t.ModifiedDate)} {t.ModifiedAuthor}", false, 0);
+                    if (!string.IsNullOrEmpty(t.ReferenceLink))
+                        Line("Reference Link: " + t.ReferenceLink, false, 0);
+                    int pos = 1;
+                    foreach (var reference in t.DocumentReferences)
+                        Line($"Document {pos++}: {reference.Description} ({reference.ReferencedDocument})", false, 0);
+
+                    foreach (var snapshot in topic.Snapshots)
+                    {
+                        // Word inserts pictures from a file only.
+                        string image = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Path.GetExtension(snapshot.Key));
+                        File.WriteAllBytes(image, snapshot.Value);
+                        Word.Paragraph para = document.Content.Paragraphs.Add(ref missing);
+                        object range = para.Range;
+                        document.InlineShapes.AddPicture(image, ref missing, ref missing, ref range);
+                        para.Range.InsertParagraphAfter();
+                        File.Delete(image);
+                    }
+
+                    foreach (BCFComment comment in topic.Markup.Comments.Where(x => x.ReplyToComment == null))
+                    {
+                        Parag_01(document, $"{Day(comment.Date)} {comment.Author} ({comment.Status})", 6, 0, true, 10, true, false, true, false, false, 0);
+                        Line(comment.Comment, false, 0);
+                        foreach (BCFComment reply in topic.Markup.Comments.Where(x => x.ReplyToComment != null && x.ReplyToComment.ID == comment.Guid))
+                        {
+                            Line($"{Day(reply.Date)} {reply.Author} ({reply.Status})", true, 20);
+                            Line(reply.Comment, false, 20);
+                        }
+                    }
+                }
+                object fileName = filename;
+                document.SaveAs2(ref fileName);
+            }
+            finally
+            {
+                dp.Close();
+                object save = Word.WdSaveOptions.wdDoNotSaveChanges;
+                document.Close(ref save, ref missing, ref missing);
+                wordApp.Quit(ref missing, ref missing, ref missing);
+                ReleaseObject(document);
+                ReleaseObject(wordApp);
+                Cursor.Current = Cursors.Default;
+            }
+        }
     }
 }

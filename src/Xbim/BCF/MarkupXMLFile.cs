@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Xbim.BCF.XMLNodes;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using Newtonsoft.Json;
 using System.Xml;
 using System.IO.Compression;
 

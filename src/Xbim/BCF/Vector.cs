@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using System.Xml.Serialization;
 using Xbim.BCF.XMLNodes;
 
