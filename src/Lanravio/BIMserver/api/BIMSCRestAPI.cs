@@ -476,4 +476,26 @@ namespace Lanravio.BIMserver.api
         public string url { get; set; }
         public string local_path { get; set; }
     }
+
+    public class BIMSC_DocumentResponse
+    {
+        public string status { get; set; }
+        public BIMSC_Document record { get; set; }
+        public BIMSC_Error error { get; set; }
+    }
+
+    /// <summary>
+    /// A contribution as GetContributionDetail returns it, with its documents expanded.
+    /// </summary>
+    public class BIMSC_ContributionDetail : BIMSC_Contribution
+    {
+        public List<BIMSC_Document> documents { get; set; }
+    }
+
+    public class BIMSC_ContributionDetailResponse
+    {
+        public string status { get; set; }
+        public BIMSC_ContributionDetail record { get; set; }
+        public BIMSC_Error error { get; set; }
+    }
 }
