@@ -4,7 +4,6 @@ using Xbim.Ifc4.MeasureResource;
 using Microsoft.Extensions.Logging;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Shell;
-using mpxj;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lanravio.Controls.Windows;
