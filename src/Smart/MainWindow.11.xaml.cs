@@ -56,7 +56,6 @@ using Lanravio;
 using Xbim.Ifc2x3.QuantityResource;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using Syncfusion.UI.Xaml.TreeGrid.Filter;
-using Xceed.Wpf.Toolkit;
 using File = System.IO.File;
 using SelectionMode = System.Windows.Controls.SelectionMode;
 using CheckBox = System.Windows.Controls.CheckBox;

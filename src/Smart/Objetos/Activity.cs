@@ -23,7 +23,6 @@ using Xbim.ModelGeometry.Scene;
 using Xbim.IO;
 using Xbim.Ifc4.ExternalReferenceResource;
 using Xbim.Common.XbimExtensions;
-using Xceed.Wpf.Toolkit;
 using Xbim.Ifc;
 using Xbim.Ifc4.SharedBldgElements;
 using PaleoAgenda;

@@ -35,7 +35,6 @@ using Properties = Lanravio.Properties;
 using RadioButton = System.Windows.Controls.RadioButton;
 using SystemSounds = System.Media.SystemSounds;
 using TextBox = System.Windows.Controls.TextBox;
-using Xceed = Xceed.Wpf.Toolkit;
 
 namespace Smart.Paneles
 {
