@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Microsoft.Windows.Controls.Ribbon;
 using Lanravio;
 using Lanravio.Comun;
 using Lanravio.Dialogos;
