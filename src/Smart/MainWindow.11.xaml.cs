@@ -54,7 +54,6 @@ using Smart.Ventanas;
 using System.Drawing;
 using Lanravio;
 using Xbim.Ifc2x3.QuantityResource;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using Syncfusion.UI.Xaml.TreeGrid.Filter;
 using File = System.IO.File;
 using SelectionMode = System.Windows.Controls.SelectionMode;

@@ -2,8 +2,6 @@ using CalendarControls;
 using HorizontalTakt;
 using Xbim.Ifc4.MeasureResource;
 using Microsoft.Extensions.Logging;
-using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
 using mpxj;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

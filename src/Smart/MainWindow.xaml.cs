@@ -1,5 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.Windows.Controls.Ribbon;
 using Newtonsoft.Json;
 using Smart.Dialogos;
 using Smart.Objetos;
