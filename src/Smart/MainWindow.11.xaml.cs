@@ -52,8 +52,6 @@ using Smart.Ventanas;
 using System.Drawing;
 using Lanravio;
 using Xbim.Ifc2x3.QuantityResource;
-using Microsoft.WindowsAPICodePack.Taskbar;
-using Xceed.Wpf.Toolkit;
 using File = System.IO.File;
 using SelectionMode = System.Windows.Controls.SelectionMode;
 using CheckBox = System.Windows.Controls.CheckBox;
