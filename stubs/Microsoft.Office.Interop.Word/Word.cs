@@ -1,8 +1,34 @@
-// Stand-in for Microsoft.Office.Interop.Word. Only the paragraph and bullet helpers of
-// BCF.Report_Word.cs use it, on a Document handed to them. Word is not here, so these are bare
-// interfaces, as in the interop assembly, with nothing behind them: no document can be made.
+// Stand-in for Microsoft.Office.Interop.Word, used by BCF.Report_Word.cs. Word is not here:
+// starting it fails with a COMException that says so, and the other types are bare interfaces,
+// as in the interop assembly, with nothing behind them: no document can be made.
+using System.Runtime.InteropServices;
+
 namespace Microsoft.Office.Interop.Word
 {
+    public enum WdSaveOptions { wdDoNotSaveChanges }
+
+    public class Application
+    {
+        public Application()
+        {
+            throw new COMException("Microsoft Word is not available, so no document was made.");
+        }
+
+        public Documents Documents { get; }
+
+        public void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) { }
+    }
+
+    public interface Documents
+    {
+        Document Add(ref object Template, ref object NewTemplate, ref object DocumentType, ref object Visible);
+    }
+
+    public interface InlineShapes
+    {
+        object AddPicture(string FileName, ref object LinkToFile, ref object SaveWithDocument, ref object Range);
+    }
+
     public enum WdParagraphAlignment { wdAlignParagraphLeft }
 
     public enum WdBorderType { wdBorderTop, wdBorderLeft, wdBorderBottom, wdBorderRight }
@@ -12,6 +38,9 @@ namespace Microsoft.Office.Interop.Word
     public interface Document
     {
         Range Content { get; }
+        InlineShapes InlineShapes { get; }
+        void SaveAs2(ref object FileName);
+        void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument);
     }
 
     public interface Range
