@@ -20,13 +20,7 @@ namespace Smart
     /// </summary>
     public partial class MainWindow : Window
     {
-        public static Proyect Proyect
-        {
-            get; set;
-        }
         #region IFC/4D
-        private readonly List<Task> ListtasksLink = new List<Task>();
-        private string VideoFileName;
                
            
         private void IFCPlay_4D(object sender, RoutedEventArgs e)

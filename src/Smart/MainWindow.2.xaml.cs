@@ -132,7 +132,7 @@ namespace Smart
             pn_properties.SelectedActivity = Activity;
             Tr_activities2.SelectActivity(Activity);
 
-            pn_gantt.Show_Selection_Background(Activity, action: true);
+            pn_gantt.Show_Selection_Background(Activity, show: true);
 
             pn_budget.SelectActivity(Activity);
 
@@ -328,7 +328,7 @@ namespace Smart
                     la.UpdateControls();
 
                     //Si no tiene licencia válida la muestra por defecto
-                    if (Variables.Status != Variables.ValidationStatus.OK && Variables.Status != Variables.ValidationStatus.OKTrialPeriod && System.Windows.Application.Current.MainWindow.IsLoaded)
+                    if (Variables.Status != Variables.ValidationStatus.OKProductActivated && Variables.Status != Variables.ValidationStatus.OKTrialPeriod && System.Windows.Application.Current.MainWindow.IsLoaded)
                     {
                         la.ShowDialog();
                     }
@@ -504,7 +504,7 @@ namespace Smart
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     // New is called with "Nuevo Forzado".
-                    New("Nuevo Forzado");
+                    New("Nuevo Forzado", null);
                     e.Handled = true;
                     return;
                 }

@@ -584,9 +584,9 @@ namespace Smart
 
         private void ResourceDelete(List<Objetos.Resource> Resources,Paneles.ProjectResourcesPanel.ResourceDeleteStatus ResourceDeleteStatus)
         {
-            // Deletion comes in two calls. Init takes the update lock and Finish releases it, so
-            // Finish must follow every Init or the views stay locked.
-            if(ResourceDeleteStatus== Paneles.ProjectResourcesPanel.ResourceDeleteStatus.Init)
+            // Deletion comes in two calls. Start takes the update lock and Finish releases it, so
+            // Finish must follow every Start or the views stay locked.
+            if(ResourceDeleteStatus== Paneles.ProjectResourcesPanel.ResourceDeleteStatus.Start)
             {
                 LockUpdate();
             }

@@ -302,7 +302,7 @@ namespace Smart
             #region Id, Name, Description
 
             // Text search. An empty search text returns at once, before any activity is visited.
-            if (FindActivity.SearchType == FindActivity.SearchTypes.Activities)
+            if (FindActivity.SearchType == FindActivity.SearchTypes.NameAndId)
             {
                 if (searchText == "")
                 {

@@ -568,7 +568,7 @@ namespace Smart
                             // The callback runs after the activities are added; it refreshes the
                             // LOB panel and the dependent quantities, and warns when the current
                             // model is federated.
-                            this.Tr_activities2.AddDDActivity(lAux_an, res, updateSchedule: loadResult =>
+                            this.Tr_activities2.AddDDActivity(lAux_an, res, loadComplete: loadResult =>
                             {
                                 pn_lob.UpdatePanel();
                                 if (Proyect.IFCModel != null)

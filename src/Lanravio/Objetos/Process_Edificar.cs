@@ -146,7 +146,7 @@ namespace Lanravio.Objetos
             if(bridgeIntegration==null)
                 Etapas = ExecuteSp(project.connectionString, rootPath + "Edificar_Get_Etapas.sql", p, v);
             else
-                Etapas = bridgeIntegration.GetDataTable(File.ReadAllText(rootPath + "Edificar_Get_Etapas.sql"), p, v);
+                Etapas = ImportBridge.GetDataTable(bridgeIntegration, File.ReadAllText(rootPath + "Edificar_Get_Etapas.sql"), p, v);
 
             for (int i = 0; i < Etapas.Rows.Count; i++)
             {
@@ -166,7 +166,7 @@ namespace Lanravio.Objetos
                 if (bridgeIntegration == null)
                     levels = ExecuteSp(project.connectionString, rootPath + "Edificar_Get_Levels.sql", p, v);
                 else
-                    levels = bridgeIntegration.GetDataTable(File.ReadAllText(rootPath + "Edificar_Get_Levels.sql"), p, v);
+                    levels = ImportBridge.GetDataTable(bridgeIntegration, File.ReadAllText(rootPath + "Edificar_Get_Levels.sql"), p, v);
 
                 for (int j = 0; j < levels.Rows.Count; j++)
                 {
@@ -189,7 +189,7 @@ namespace Lanravio.Objetos
                     if (bridgeIntegration == null)
                         activities = ExecuteSp(project.connectionString, rootPath + "Edificar_Get_Activities.sql", p, v);
                     else
-                        activities = bridgeIntegration.GetDataTable(File.ReadAllText(rootPath + "Edificar_Get_Activities.sql"), p, v);
+                        activities = ImportBridge.GetDataTable(bridgeIntegration, File.ReadAllText(rootPath + "Edificar_Get_Activities.sql"), p, v);
 
                     plevel.EdificarActivities = new List<EdificarActivity>();
 
@@ -222,7 +222,7 @@ namespace Lanravio.Objetos
                         if (bridgeIntegration == null)
                             resources = ExecuteSp(project.connectionString, rootPath + "Edificar_Get_Resources.sql", p, v);
                         else
-                            resources = bridgeIntegration.GetDataTable(File.ReadAllText(rootPath + "Edificar_Get_Resources.sql"), p, v);
+                            resources = ImportBridge.GetDataTable(bridgeIntegration, File.ReadAllText(rootPath + "Edificar_Get_Resources.sql"), p, v);
 
                         pact.EdificarResources = new Dictionary<string, double>();
 

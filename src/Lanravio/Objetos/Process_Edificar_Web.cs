@@ -264,7 +264,7 @@ namespace Lanravio.Objetos
                                         Wide = 0,
                                         IsEnabled = true
                                     };
-                                    Act_node.AddQuantity(cantidad_total);
+                                    Act_node.AddQuantity(cantidad_total, false, false);
 
                                     // The quantity must be added before this line because
                                     // TotalQuantity is derived from the quantities on the node.

@@ -996,9 +996,10 @@ namespace Lanravio.Objetos
                                     }
 
                                     unit.AddResource(
-                                        resource: recurso,
-                                        quantity: pri,
-                                        comprobation: false
+                                        Resource: recurso,
+                                        Consuption: pri,
+                                        TwoWay: false
+
                                         );
                                 }
                             }

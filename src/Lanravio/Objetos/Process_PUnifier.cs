@@ -326,7 +326,7 @@ namespace Lanravio.Objetos
                                         Wide = 0,
                                         IsEnabled = true,
                                     };
-                                    act.AddQuantity(measurement);
+                                    act.AddQuantity(measurement, false, false);
 
 
                                     Activities.Add(act);

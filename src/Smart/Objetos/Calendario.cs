@@ -206,7 +206,7 @@ namespace Smart.Objetos
 		}
 
 		/// <summary>
-		/// Each section keeps only marks of its own type: year-month keeps Punctual, month keeps
+		/// Each section keeps only marks of its own type: year-month keeps Regular, month keeps
 		/// Anual, and the general list keeps Monthly. Marks of other types are dropped.
 		/// </summary>
 		public static Calendario FromXML(XmlNode Node)
@@ -237,7 +237,7 @@ namespace Smart.Objetos
 				foreach (XmlNode MarkNode in YearMonthMarkNode.ChildNodes)
 				{
 					CalendarMark ReadMark = CalendarMark.FromXML(MarkNode);
-					if (ReadMark.Type == CalendarMark.MarkType.Punctual)
+					if (ReadMark.Type == CalendarMark.MarkType.Regular)
 						TempList.Add(ReadMark);
 				}
 

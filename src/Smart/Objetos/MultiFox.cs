@@ -150,9 +150,9 @@ namespace Smart.Objetos
             // The SQL text comes from a subfolder named after the integration and is reread for
             // every request.
             string query = File.ReadAllText(sqlFolder + integration + "\\Get_Levels.sql");
-            XmlDocument request = Lanravio.Dialogos.BridgeImport.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
+            XmlDocument request = Lanravio.Dialogos.ImportBridge.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
             // Throws if the response has no Response/Data node.
-            XmlNodeList chapters = Lanravio.Dialogos.BridgeImport.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
+            XmlNodeList chapters = Lanravio.Dialogos.ImportBridge.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
 
             foreach (XmlNode chapterNode in chapters)
             {
@@ -167,8 +167,8 @@ namespace Smart.Objetos
                 parameters.Clear();
                 parameters.Add("capitulo", Chapter.TempId);
                 query = File.ReadAllText(sqlFolder + integration + "\\Get_Activities.sql");
-                request = Lanravio.Dialogos.BridgeImport.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
-                XmlNodeList activities = Lanravio.Dialogos.BridgeImport.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
+                request = Lanravio.Dialogos.ImportBridge.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
+                XmlNodeList activities = Lanravio.Dialogos.ImportBridge.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
 
                 foreach (XmlNode activityNode in activities)
                 {
@@ -187,8 +187,8 @@ namespace Smart.Objetos
                     parameters.Clear();
                     parameters.Add("actividad", activity.TempId);
                     query = File.ReadAllText(sqlFolder + integration + "\\Get_Quantities.sql");
-                    request = Lanravio.Dialogos.BridgeImport.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
-                    XmlNodeList quantities = Lanravio.Dialogos.BridgeImport.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
+                    request = Lanravio.Dialogos.ImportBridge.CreateBasicXML(username, password, integration, "Explicit", query, parameters);
+                    XmlNodeList quantities = Lanravio.Dialogos.ImportBridge.PostXMLSync(url, request).SelectSingleNode("//Response/Data").ChildNodes;
 
                     foreach (XmlNode resourceNode in quantities)
                     {

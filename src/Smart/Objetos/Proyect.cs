@@ -15,7 +15,6 @@ using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using Smart.Dialogos;
 using Xbim.Ifc4.Interfaces;
-using static Smart.Objetos.Constants;
 
 namespace Smart.Objetos
 {
@@ -160,7 +159,7 @@ namespace Smart.Objetos
         {
             get => Calendars != null && Calendars.Count > 1 ? Calendars[1] : null;
         }
-        public ObservableCollection<Constants.Polynomial_Monomial> Polynomial_Formula { get; set; }
+        public ObservableCollection<Polynomial_Monomial> Polynomial_Formula { get; set; }
         public ObservableCollection<TestClass> Errors { get; set; }
         public double SimulationSpeep = Variables.Medium;
 
@@ -276,16 +275,16 @@ namespace Smart.Objetos
             Index();
 
             // Polynomial Formula
-            Polynomial_Formula = new ObservableCollection<Constants.Polynomial_Monomial>
+            Polynomial_Formula = new ObservableCollection<Polynomial_Monomial>
             {
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_WF_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_WF_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_MC_Acronym,
                     Initial = 100,
@@ -293,21 +292,21 @@ namespace Smart.Objetos
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_MC_Name,
                 },
 
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_MT_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_MT_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_ST_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_ST_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_SI_Acronym,
                     Initial = 100,
@@ -571,7 +570,7 @@ namespace Smart.Objetos
                         }
                         activity.ClearGaps();
                         activity.Duration = NewDur;                    
-                        activity.UpdateGaps(noRegret: false, forceUpdate: true); 
+                        activity.UpdateGaps(recursive: false, forward: true); 
                     } 
                 } 
                 activity.ComputeExcutedDays(true);                
@@ -698,7 +697,7 @@ namespace Smart.Objetos
                             }
                         }
                         b2 = r.CalculateOffsetBack(a.FinishDate, WIPTo);     
-                        b2 = Activity.AddDelay(b2, r.Delay, backwards: true);
+                        b2 = Activity.AddDelayBackward(b2, r.Delay);
                         a1 = Activity.PreviewStartDate(b2, false);
                     }
                     else if (r.Type == Relation.RType.SF)
@@ -1489,7 +1488,7 @@ namespace Smart.Objetos
             // Polynomial_Formula
             node = doc.CreateElement("Polynomial_Formula");
             root.AppendChild(node);
-            foreach (Constants.Polynomial_Monomial item in Polynomial_Formula)
+            foreach (Polynomial_Monomial item in Polynomial_Formula)
             {
                 item.Save(doc, node);
             }
@@ -2678,7 +2677,7 @@ namespace Smart.Objetos
             {
                 foreach (XmlNode xmlNode in models.ChildNodes)
                 {
-                    proyect.Polynomial_Formula.Add(Constants.Polynomial_Monomial.FromXml(xmlNode));
+                    proyect.Polynomial_Formula.Add(Polynomial_Monomial.FromXml(xmlNode));
                 }
             }
             // Calendars

@@ -52,7 +52,7 @@ namespace Smart.Objetos
                 {
                     var xx= new BimObject() { ID = Child.EntityLabel.ToString() ?? "", Level = Child.Name, xBimModelView = Child };
                     List.Add(xx);
-                    Obj.AddChildren(xx, null);
+                    Obj.AddChildren(xx);
                 }
                 args.ChildList = List;
             }

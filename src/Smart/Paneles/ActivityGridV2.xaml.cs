@@ -1019,9 +1019,9 @@ namespace Smart.Paneles
             parent.ChildNodes.Insert(
                 0, new GridTreeNode(
                     tn_selected == null ? 0 : tn_selected.Level + 1,
-                    (ActivityNode)newparent.Childrens[0], true, parent));
+                    (ActivityNode)newparent.Childrens.First.Value, true, parent));
             NewActivity(newparent, true, false);
-            NewActivity((ActivityNode)newparent.Childrens[0], true, false);
+            NewActivity((ActivityNode)newparent.Childrens.First.Value, true, false);
             // When it comes from TransformIntoLevel, the level takes over the activity's Id. The
             // old index entry is dropped first, so the caller can add it again without a duplicate
             // key.
@@ -1035,7 +1035,7 @@ namespace Smart.Paneles
             }
             proyect.Index();
             pn_gantt.Dibujar_actividad(newparent, true, true);
-            RefreshGrid(tn_selected, FindNode((ActivityNode)newparent.Childrens[0]));
+            RefreshGrid(tn_selected, FindNode((ActivityNode)newparent.Childrens.First.Value));
             IsProcessinfEdition = false;
             if (Istono)
             {

@@ -810,7 +810,7 @@ namespace Smart.Paneles
                                             PruebaBim.SubactBudgetReport = -1;
                                             SelectedActivityEvent.Invoke(act);
 
-                                            _ = dp.agragar_linea("Processing Image: " + FrameName + "\t\t" + ((double)cont / TotalImagenes).ToString("P1"));
+                                            dp.agragar_linea("Processing Image: " + FrameName + "\t\t" + ((double)cont / TotalImagenes).ToString("P1"));
                                             dp.ReportarProgreso((100 * cont) / TotalImagenes);
                                         }, DispatcherPriority.Send);
 
@@ -831,7 +831,7 @@ namespace Smart.Paneles
                                                 // Renders the current model view to recordDir as
                                                 // "<Id>.png". The report matches the images to
                                                 // activities by that name.
-                                                PruebaBim.SaveVideoFrame(Variables.recordDir, FrameName + ".png", HR);
+                                                PruebaBim.SaveVideoFrame(Variables.recordDir, FrameName + ".png", HR, true);
 
                                             }, DispatcherPriority.Send);
                                         }

@@ -530,7 +530,7 @@ namespace Smart.Paneles
             {
                 if (Activity.HasResource(SelectedResources))
                 {
-                    rec.ColorRectangle();
+                    rec.ColorRectangle(false);
                 }
                 else
                 {
@@ -539,7 +539,7 @@ namespace Smart.Paneles
             }
             else if (Activity.IsFinal && !Activity.IsProcess)
             {
-                rec.ColorRectangle();
+                rec.ColorRectangle(false);
             }
 
             // Actualizar rectangulo de la línea base

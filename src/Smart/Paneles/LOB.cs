@@ -460,7 +460,8 @@ namespace Smart.Paneles
         public void PrintEventPrepare()
         {
             if (SelectedActivity != null && Lines.ContainsKey(SelectedActivity))
-                Lines[SelectedActivity].SelectLine();
+                Lines[SelectedActivity].SelectLine(false);
+
 
             // The expander visibility is saved here and put back by PrintEventComplete.
             prevExpanderVisibility = LOBExpander.Visibility;

@@ -251,8 +251,9 @@ namespace Smart.Paneles
                 if (p.Category != null || p.Phase != null || p.PLevel != null || p.Material != null || p.AssemblyCode != null
                     || p.OmniclassCode != null || p.Keynote != null || p.Family != null || p.TypeMark != null || p.ElementMark != null)
                 {
-                    // (SearchType == "AND")
-                    if (p.SearchType == SearchType.AND)
+                    // (SearchType == Exact)
+                    if (p.SearchType == QuantitySelectBy.SearchTypes.Exact)
+
                     {
                         // A null filter field matches anything: "p.X ?? bo.X" collapses to bo.X,
                         // so the comparison is true.

@@ -214,9 +214,9 @@ namespace Smart.UI
             var start = new Point(StartPoint.X, StartPoint.Y - 4.5);
             var start2 = new Point(EndPoint.X, EndPoint.Y - 4.5);
             for (int i = 0; i < OutConnectors.Count ;i++)
-                OutConnectors[i].StartPoint = OutConnectors[i].Relation.Type == Relation.RType.FF || OutConnectors[i].Relation.Type == Relation.RType.None ? end2 : end;
+                OutConnectors[i].StartPoint = OutConnectors[i].Relation.Type == Relation.RType.FF || OutConnectors[i].Relation.Type == Relation.RType.SF ? end2 : end;
             for (int i = 0; i < InConnectors.Count;i++)
-                InConnectors[i].EndPoint = InConnectors[i].Relation.Type == Relation.RType.SS || InConnectors[i].Relation.Type == Relation.RType.None ? start : start2;
+                InConnectors[i].EndPoint = InConnectors[i].Relation.Type == Relation.RType.SS || InConnectors[i].Relation.Type == Relation.RType.SF ? start : start2;
         }
         public void UpgradeToLevel()
         {

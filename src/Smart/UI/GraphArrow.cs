@@ -156,7 +156,7 @@ namespace Smart.UI
             {
                 return;
             }
-            if (Variables.GraphMode == Variables.GraphModes.Simplied)
+            if (Variables.GraphMode == Variables.GraphModes.Linear)
             {
                 FS_DrawRelationship();
             }
