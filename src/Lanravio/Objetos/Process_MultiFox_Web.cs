@@ -999,7 +999,6 @@ namespace Lanravio.Objetos
                                         Resource: recurso,
                                         Consuption: pri,
                                         TwoWay: false
-
                                         );
                                 }
                             }

@@ -462,7 +462,6 @@ namespace Smart.Paneles
             if (SelectedActivity != null && Lines.ContainsKey(SelectedActivity))
                 Lines[SelectedActivity].SelectLine(false);
 
-
             // The expander visibility is saved here and put back by PrintEventComplete.
             prevExpanderVisibility = LOBExpander.Visibility;
 

@@ -253,7 +253,6 @@ namespace Smart.Paneles
                 {
                     // (SearchType == Exact)
                     if (p.SearchType == QuantitySelectBy.SearchTypes.Exact)
-
                     {
                         // A null filter field matches anything: "p.X ?? bo.X" collapses to bo.X,
                         // so the comparison is true.
