@@ -96,7 +96,7 @@ namespace Smart
                                     Id = Variables.IFC_ACodeMarcaBloque + Variables.IFC_ACodeSeparator + item.Key;
                                 }
                             }
-                            Activity activity2 = Proyect.AllActivites.FirstOrDefault(x => x.Id == Id);
+                            ActivityNode activity2 = (ActivityNode)Proyect.AllActivites.FirstOrDefault(x => x.Id == Id);
                             // Activities named by a code that received no quantities are
                             // candidates for removal.
                             if (activity2 != null && activity2.Quantities.Count == 0)

@@ -1469,7 +1469,7 @@ namespace Lanravio.Objetos
                 // Top-level nodes (no parent, or the project root as parent) get a nil
                 // ParentObjectId. Any other parent must already be in ObjIds, which requires
                 // parents to be written before their children.
-                if (wbs.Parent == null || wbs.Parent == prj.Activities.First())
+                if (((ActivityNode)wbs).Parent == null || ((ActivityNode)wbs).Parent == prj.Activities.First())
                 {
                     wbs_Item = doc.CreateElement("ParentObjectId");
                     WBS.AppendChild(wbs_Item);
@@ -1481,7 +1481,7 @@ namespace Lanravio.Objetos
                 {
                     wbs_Item = doc.CreateElement("ParentObjectId");
                     WBS.AppendChild(wbs_Item);
-                    wbs_Item.InnerText = ObjIds[wbs.Parent.Id].ToString();
+                    wbs_Item.InnerText = ObjIds[((ActivityNode)wbs).Parent.Id].ToString();
                 }
                 wbs_Item = doc.CreateElement("ProjectObjectId");
                 WBS.AppendChild(wbs_Item);
@@ -1790,7 +1790,7 @@ namespace Lanravio.Objetos
                     {
                         // Direct children of the project root have no WBS node of their own,
                         // because the root becomes the Project itself.
-                        if (act.Parent == prj.Activities.First())
+                        if (((ActivityNode)act).Parent == prj.Activities.First())
                         {
                             attr = doc.CreateAttribute("nil", XSI);
                             attr.Value = "true";
@@ -1798,7 +1798,7 @@ namespace Lanravio.Objetos
                         }
                         else
                         {
-                            Activity_Item.InnerText = ObjIds[act.Parent.Id].ToString();
+                            Activity_Item.InnerText = ObjIds[((ActivityNode)act).Parent.Id].ToString();
                         }
                     }
                     else

@@ -1388,9 +1388,9 @@ namespace Smart.Paneles
                 NuevaCaja.RelationEvent += GraphBox_RelationEvent;
 
                 //  Si no está en modo Takt y el padre de la actividad está en el grafo, se elimina del mismo, sólo queda el padre
-                if (Variables.GraphMode != Variables.GraphModes.Takt && act.Parent != null && this.GraphBoxes.ContainsKey((Activity)act.Parent))
+                if (Variables.GraphMode != Variables.GraphModes.Takt && ((ActivityNode)act).Parent != null && this.GraphBoxes.ContainsKey((Activity)((ActivityNode)act).Parent))
                 {
-                    RemoveActivity(act.Parent);
+                    RemoveActivity(((ActivityNode)act).Parent);
                 }
             }
         }

@@ -146,7 +146,7 @@ namespace Smart.Reports
             oSheet.Cell(j, c++).Value = Properties.Resources.Production_evolution;
 
 
-            Activity act;
+            ActivityNode act;
             int subc;
             int subr;
 
@@ -162,14 +162,14 @@ namespace Smart.Reports
                 Application.Current.Dispatcher.Invoke(delegate {
                     // Progress lines are only added for direct children of the first activity, so
                     // the dialog lists main nodes instead of every activity.
-                    if (project.AllActivites[i].Parent == project.AllActivites[0])
+                    if (((ActivityNode)project.AllActivites[i]).Parent == project.AllActivites[0])
                         dp.agragar_linea("Adding Node: " + project.AllActivites[i].Id);
                     // Integer division: with 250 activities, i = 125 reports 100 * 125 / 250 = 50;
                     // the value stays below 100 until the loop ends.
                     dp.ReportarProgreso(100 * i / project.AllActivites.Count); }, System.Windows.Threading.DispatcherPriority.Render);
                 
                 c = a;
-                act = project.AllActivites[i];
+                act = (ActivityNode)project.AllActivites[i];
                 if (i > 0)
                     j++;
                 // Top-level activities (no parent, or parent named like the root activity) get one
