@@ -7,7 +7,7 @@ using System.Xml;
 using Smart.Objetos;
 using Lanravio.Objetos;
 using Lanravio.Dialogos;
-using Lanravio.Objetos.Process_Edificar_Web;
+using static Lanravio.Objetos.Process_Edificar_Web;
 
 namespace Smart.Dialogos
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Windows;
-using Lanravio.Objetos.Process_PUnifier;
+using static Lanravio.Objetos.Process_PUnifier;
 using System.Windows.Controls;
 using Smart.Objetos;
 

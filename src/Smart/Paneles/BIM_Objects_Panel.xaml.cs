@@ -35,6 +35,7 @@ using Xbim.Ifc2x3.MeasureResource;
 using Xbim.Ifc2x3.ProductExtension;
 using Xbim.Ifc4.Interfaces;
 using Xbim.ModelGeometry.Scene;
+using Control = System.Windows.Controls.Control;
 
 
 namespace Smart.Paneles

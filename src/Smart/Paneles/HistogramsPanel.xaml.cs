@@ -1,6 +1,7 @@
 // HistogramsPanel.cs
 // Esta clase representa el panel que contiene todos los histogramas del proyecto actual.
 
+using Smart.Logica;
 using Smart.Objetos;
 using Smart.UI;
 using Syncfusion.Windows.Tools.Controls;

@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
 using Microsoft.Win32;
 using Smart.Objetos;

@@ -2,7 +2,7 @@ using ClosedXML.Excel;
 using Properties = Lanravio.Properties;
 using Smart.Dialogos;
 using Smart.Objetos;
-using Smart.Paneles.ControlPanel;
+using static Smart.Paneles.ControlPanel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
