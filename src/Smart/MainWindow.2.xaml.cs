@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Lanravio.Properties;
 using Smart.Dialogos;
-using Smart.Importar;
 using Smart.Objetos;
 using Smart.UI;
 using Syncfusion.Windows.Controls.Cells;

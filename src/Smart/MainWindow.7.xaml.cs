@@ -1,5 +1,3 @@
-using CalendarControls;
-using HorizontalTakt;
 using Xbim.Ifc4.MeasureResource;
 using Microsoft.Extensions.Logging;
 using Microsoft.WindowsAPICodePack.Dialogs;
@@ -7,18 +5,9 @@ using Microsoft.WindowsAPICodePack.Shell;
 using mpxj;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Lanravio.Controls.Windows;
-using Lanravio.Extensibility.Lanravio.Helpers;
 using Lanravio.Properties;
-using Ribbon_BIM_explorer;
-using Schema_AECO;
-using Smart.Administracion;
-using Smart.Integrations;
 using Smart.Objetos;
-using Smart.Objetos.QR_Model;
 using Smart.Paneles;
-using Smart.Paneles.BIM_API;
-using Smart.Paneles.Workflow;
 using Syncfusion.Windows.Controls.Grid;
 using Syncfusion.Windows.Controls.Notification;
 using Syncfusion.Windows.Tools.Controls;
@@ -42,9 +31,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using TSQL_Diagram_WPF_Library;
 using Visibility = System.Windows.Visibility;
-using VisualExtension = Smart.Objetos.Schedule.VisualExtension;
 
 namespace Smart
 {

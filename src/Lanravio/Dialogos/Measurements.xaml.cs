@@ -1,5 +1,4 @@
 using HelixToolkit.Wpf;
-using Smart.Extensions;
 using Smart.Objetos;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 
 using Smart.Objetos;
 using Lanravio;
-using Lanravio.Model;
 
 namespace Smart.Dialogos
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lanravio.Dialogos;
-using Sgc.Objetos;
 using Smart.Objetos;
 using System;
 using System.Collections.Generic;

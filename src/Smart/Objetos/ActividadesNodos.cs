@@ -1,4 +1,3 @@
-using Smart.Ventanas;
 using Syncfusion.Windows.Controls.Grid;
 using System;
 using System.Collections.Generic;

@@ -11,9 +11,7 @@ using System.Windows.Media;
 using System.Xml;
 using Syncfusion.Windows.Shared;
 using Xbim.Presentation;
-using Smart.DAO;
 using Smart.Dialogos;
-using Smart.IFC;
 
 namespace Smart.Objetos
 {

@@ -3,7 +3,6 @@ using Smart.Dialogos;
 using Smart.Objetos;
 using Smart.Reports;
 using Smart.UI;
-using Smart.Utilidades;
 using Syncfusion.Windows.Controls.Grid;
 using System;
 using System.Collections.Generic;

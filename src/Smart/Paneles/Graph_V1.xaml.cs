@@ -14,7 +14,6 @@ namespace Smart.Paneles
     using System.Windows.Threading;
     using System.Windows.Xps;
     using System.Windows.Xps.Packaging;
-    using Smart.Controles;
     using Smart.Objetos;
     using Smart.UI;
     using System.Linq;

@@ -1,8 +1,5 @@
 using Microsoft.Win32;
-using Lanravio_FAS4D;
-using Lanravio_FAS4D.Herramientas.Complementary_functions;
 using Smart.Dialogos;
-using Smart.Herramientas;
 using Smart.Objetos;
 using Syncfusion.Linq;
 using System;

@@ -1,17 +1,7 @@
-using Common_Smart;
 using HelixToolkit.Wpf;
 using Lanravio;
 using Smart.Dialogos;
-using Smart.Help.Pages;
-using Smart.Items;
-using Smart.Items.Finishing;
-using Smart.Items.Geometric;
 using Smart.Objetos;
-using Smart.Objetos.MODEL;
-using Smart.Objetos.ReferenceTables;
-using Smart.Paneles.ContextMenu;
-using Smart.Paneles.MPXJ;
-using Smart.Paneles.Processes;
 using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;

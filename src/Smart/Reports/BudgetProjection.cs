@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media;
 using ClosedXML.Excel;
 using Smart.Objetos;
-using Smart.Views.Programming;
 using System.Globalization;
 
 namespace Smart.Reports

@@ -1,5 +1,4 @@
 using Smart.Dialogos;
-using Smart.Misc_Forms;
 using Smart.Objetos;
 using System;
 using System.Collections.Generic;
