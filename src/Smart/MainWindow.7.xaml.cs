@@ -85,10 +85,10 @@ namespace Smart
           if (quantity.FromModel != null)
           {
 
-            // The match is by file name, so two loaded models with the same FileName resolve to
+            // The match is by model name, so two loaded models with the same Name resolve to
             // the first one.
-            if (Proyect.IFCModels.Any(x => x.FileName == quantity.FromModel))
-              ModelId = Proyect.IFCModels.FirstOrDefault(x => x.FileName == quantity.FromModel).Id;
+            if (Proyect.IFCModels.Any(x => x.Name == quantity.FromModel))
+              ModelId = Proyect.IFCModels.FirstOrDefault(x => x.Name == quantity.FromModel).Id;
           }
           quantity.DisplayActivity = Proyect.AllActivites[i];
           // Flags are reset before validation so that results left from an earlier run do not
@@ -231,13 +231,13 @@ namespace Smart
             {
               BimObject obj = GlobalIdBimObject[kvp.Key];
               // Unlike the two lookups below, this one does not require an empty AssemblyCode.
-              if (Proyect.Output.Any(x => x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Boundary elements" && x.PropertyItem.ModelId == iFCModel.Id))
-              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Boundary elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.Value = (IfcMonetaryMeasure)pia.PropertyItem.Value + (IfcMonetaryMeasure)obj.Area; }
+              if (Proyect.Output.Any(x => x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Boundary elements" && x.PropertyItem.ModelId == iFCModel.Id))
+              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Boundary elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.DoubleValue = (IfcMonetaryMeasure)pia.PropertyItem.DoubleValue + (IfcMonetaryMeasure)obj.Area; }
 
-              if (Proyect.Output.Any(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Structural elements" && x.PropertyItem.ModelId == iFCModel.Id))
-              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Structural elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.Value = (IfcMonetaryMeasure)pia.PropertyItem.Value + (IfcMonetaryMeasure)obj.Area; }
-              if (Proyect.Output.Any(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id))
-              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PsetName == "Info" && x.PropertyItem.PropertyName == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.Value = (IfcMonetaryMeasure)pia.PropertyItem.Value + (IfcMonetaryMeasure)obj.Area; }
+              if (Proyect.Output.Any(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Structural elements" && x.PropertyItem.ModelId == iFCModel.Id))
+              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Structural elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.DoubleValue = (IfcMonetaryMeasure)pia.PropertyItem.DoubleValue + (IfcMonetaryMeasure)obj.Area; }
+              if (Proyect.Output.Any(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id))
+              { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.DoubleValue = (IfcMonetaryMeasure)pia.PropertyItem.DoubleValue + (IfcMonetaryMeasure)obj.Area; }
 
             });
             ListtasksLink.Add(task);
@@ -261,6 +261,27 @@ namespace Smart
         , DispatcherPriority.Render);
 
       return errorList;
+    }
+
+    /// <summary>
+    /// Runs on its own task: once the element-area tasks of UpdateIFCLinks have ended, the
+    /// project is marked as changed so the relinked quantities and model dates are saved with it.
+    /// </summary>
+    private void SaveOutput()
+    {
+      Task.WaitAll(ListtasksLink.ToArray());
+      Variables.IsNeededToSaveProject = true;
+    }
+
+    /// <summary>
+    /// Raised when a linked model's file changed: quantities taken from an existing model may have
+    /// changed, so the baseline no longer matches them.
+    /// </summary>
+    private void WarningHandling(bool isNew)
+    {
+      if (!isNew && Proyect.BaseLines.Count > 0)
+        MessageBox.Show(Lanravio.Properties.Resources.The_visual_control_results_may_not_be_reliable_ + "\n" + Lanravio.Properties.Resources.Go_to_the_Control_panel_and_update_the_baseline_,
+          Lanravio.Properties.Resources.Not_Updated_Baseline_, MessageBoxButton.OK, MessageBoxImage.Exclamation);
     }
 
     /// <summary>

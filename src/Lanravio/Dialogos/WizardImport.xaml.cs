@@ -49,7 +49,7 @@ namespace Lanravio.Dialogos
                 Smart.Objetos.Variables.WizardFromIFC = false;
                 Smart.Objetos.Variables.CreateProyectFromACodes = true;
                 Smart.Objetos.Proyect p = new Smart.Objetos.Proyect();
-                p.DemoData(true);
+                p.DemoData();
                 ProjectResult = p;
                 Close();
                 return;

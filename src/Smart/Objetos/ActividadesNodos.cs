@@ -105,6 +105,7 @@ namespace Smart.Objetos
         public ActivityNode Previus;
         public ActivityNode MostRight;
         public ActivityNode MostLeft;
+        public bool UseModelQuantity;   // The quantity comes from the activity's quantity items (MultiFox import)
 
         public string ParentId
         {

@@ -51,6 +51,7 @@ namespace Smart.Objetos
         /// </summary>
         public BimClassificationReference BimClassificationReference { get; set; }
 
+        public double Area { get; set; }
         public string Keynote { get; set; }
         public string OmniclassCode { get; set; }
 

@@ -54,7 +54,7 @@ namespace Smart.Objetos
                     };
 
                     // GetDouble throws when column AS holds text or is empty.
-                    activity.Quantities.Add(new PropertyItemAssignment() { DoubleValue = Archivo_excel.Worksheet(1).Cell(Fila, 45).GetDouble(), IsQuantity = true, Units = "Quantity" });
+                    activity.Quantities.Add(new PropertyItemAssignment() { DoubleValue = Archivo_excel.Worksheet(1).Cell(Fila, 45).GetDouble(), IsImportedQuantity = true, Units = "Quantity" });
 
 
                     string oldID = activity.TempId;
@@ -180,7 +180,7 @@ namespace Smart.Objetos
                         Unit = activityNode.Attributes["unitunid"].Value.Trim(),
                         Quantity = double.Parse(activityNode.Attributes["cantcant"].Value.Trim())
                     };
-                    activity.Quantities.Add(new PropertyItemAssignment() { DoubleValue = activity.Quantity.GetValueOrDefault(), IsQuantity = true, Units = "Quantity" });
+                    activity.Quantities.Add(new PropertyItemAssignment() { DoubleValue = activity.Quantity.GetValueOrDefault(), IsImportedQuantity = true, Units = "Quantity" });
                     Chapter.AddChildren(activity);
                     Result.Add(activity);
 

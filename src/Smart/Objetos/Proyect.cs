@@ -164,6 +164,7 @@ namespace Smart.Objetos
         public double SimulationSpeep = Variables.Medium;
 
         public List<Resource> HistogramResources = new List<Resource>();
+        public List<PropertyItemAssignment> Output = new List<PropertyItemAssignment>();  // Output totals per model (pset "Info", property "EndUse"), summed from element areas
         public ObservableCollection<BaseLineRep> BaseLines = new ObservableCollection<BaseLineRep>();
         public ObservableCollection<ControlRep> Controls = new ObservableCollection<ControlRep>();
         public Dictionary<DateTime, double> RBudget = new Dictionary<DateTime, double>();     // Coste pendiente por día
@@ -1100,6 +1101,13 @@ namespace Smart.Objetos
                     resource.UpdateConsumption();
                 }
             }
+        }
+
+        /// <summary> True when an Excel window shows a workbook of that file name (its title may omit the extension) </summary>
+        public static bool CheckExcelFileIsOpen(string fileName)
+        {
+            string name = Path.GetFileNameWithoutExtension(fileName);
+            return Process.GetProcessesByName("EXCEL").Any(p => p.MainWindowTitle.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary> Abre un fichero en Excel </summary>
@@ -3098,6 +3106,24 @@ namespace Smart.Objetos
             {
                 ReadClassificationNodes(node.ChildNodes[i], tmpNode, projectCalendar);
             }
+        }
+
+        /// <summary> New project whose WBS is the classification tree of the file: the second child of its root, as the wizard reads Edition from the first and Language from the third </summary>
+        public static Proyect LoadFromClassification(string path)
+        {
+            Proyect proyect = new Proyect();
+            proyect.DemoData();
+            ActivityNode root = proyect.Activities.First.Value;
+            root.RemoveChildren(root.Childrens.First.Value);
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlNode nodes = doc.ChildNodes[0].ChildNodes[1];
+            for (int i = nodes.ChildNodes.Count - 1; i >= 0; i--)
+            {
+                ReadClassificationNodes(nodes.ChildNodes[i], root, proyect.DefaultCalendar);
+            }
+            proyect.Index();
+            return proyect;
         }
         #region Settings
         public void LoadProjectSettings()

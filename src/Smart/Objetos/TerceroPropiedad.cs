@@ -240,6 +240,7 @@ namespace Smart.Objetos
 		public String Name { get; set; }
 		public double? Qtty { get; set; }
 		public String Description { get; set; }
+		public String Color { get; set; }
 
 		override
 		public String ToString()

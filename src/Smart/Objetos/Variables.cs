@@ -308,6 +308,18 @@ namespace Smart.Objetos
         public static bool AddMarkToACode = true; // Defalut if not check
         public static bool IsWizard = false;
         public static bool NewWizard;
+        // Origin chosen in WizardImport, and the classification files it lists
+        public static bool WizardFromIFC;
+        public static bool CreateProyectFromACodes;
+        public static List<Classification> ListaDeClasificacionesDisponibles;
+        public class Classification
+        {
+            public string Name { get; set; }
+            public string Path { get; set; }
+            public string System { get; set; }
+            public string Version { get; set; }
+            public string Language { get; set; }
+        }
         public static bool WizardFromLocal;
         public static bool WithoutQuantities;
         public static bool DurationIsOne;

@@ -355,12 +355,13 @@ namespace Smart.Paneles
                                         }
                                     }
 
-                                    // A storey is matched to the project by GlobalId. It is "New"
+                                    // A storey is matched to the project level at its elevation,
+                                    // as ImportLevels does. It is "New"
                                     // if absent, "Modify Name" if the name differs, and otherwise
                                     // "Nothing", which is also excluded from import.
                                     if (level != null) // Buscar si el nivel existe en el proyecto
                                     {
-                                        var oldLevel = project.Levels.FirstOrDefault(q => q.GlobalId == level.GlobalId);
+                                        var oldLevel = project.FindLevelByPosition(level.Elevation);
                                         if (oldLevel == null)
                                         {
                                             level.Action = "New";
