@@ -248,7 +248,7 @@ namespace Smart.Reports
                 var quantity = new Dictionary<int, string>();
                 var tpcexec = new Dictionary<int, string>();
                 var ChapterToAgregate = new List<ActivityNode>();
-                foreach (Activity Act in project.AllActivites)
+                foreach (ActivityNode Act in project.AllActivites)
                 {
                     // Final activities directly under the root have no chapter of their own. They
                     // are gathered on a single MainChapter sheet.
