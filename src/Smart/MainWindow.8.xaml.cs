@@ -1,17 +1,7 @@
 using Microsoft.Win32;
 using Lanravio;
-using Lanravio.Comun;
 using Lanravio.Dialogos;
-using Lanravio.Paneles;
-using Lanravio.PortableJson;
 using Lanravio.Properties;
-using Smart.Comun;
-using Smart.Data.Excel;
-using Smart.Data.Json;
-using Smart.Data.MSP;
-using Smart.Data.MPD;
-using Smart.Data.PPX;
-using Smart.Data.XML;
 using Smart.Dialogos;
 using Smart.Objetos;
 using Smart.Paneles;
@@ -301,7 +291,7 @@ namespace Smart
             #region Id, Name, Description
 
             // Text search. An empty search text returns at once, before any activity is visited.
-            if (FindActivity.SearchType == FindActivity.SearchTypes.Activities)
+            if (FindActivity.SearchType == FindActivity.SearchTypes.NameAndId)
             {
                 if (searchText == "")
                 {

@@ -15,7 +15,6 @@ using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using Smart.Dialogos;
 using Xbim.Ifc4.Interfaces;
-using static Smart.Objetos.Constants;
 
 namespace Smart.Objetos
 {
@@ -160,11 +159,12 @@ namespace Smart.Objetos
         {
             get => Calendars != null && Calendars.Count > 1 ? Calendars[1] : null;
         }
-        public ObservableCollection<Constants.Polynomial_Monomial> Polynomial_Formula { get; set; }
+        public ObservableCollection<Polynomial_Monomial> Polynomial_Formula { get; set; }
         public ObservableCollection<TestClass> Errors { get; set; }
         public double SimulationSpeep = Variables.Medium;
 
         public List<Resource> HistogramResources = new List<Resource>();
+        public List<PropertyItemAssignment> Output = new List<PropertyItemAssignment>();  // Output totals per model (pset "Info", property "EndUse"), summed from element areas
         public ObservableCollection<BaseLineRep> BaseLines = new ObservableCollection<BaseLineRep>();
         public ObservableCollection<ControlRep> Controls = new ObservableCollection<ControlRep>();
         public Dictionary<DateTime, double> RBudget = new Dictionary<DateTime, double>();     // Coste pendiente por día
@@ -276,16 +276,16 @@ namespace Smart.Objetos
             Index();
 
             // Polynomial Formula
-            Polynomial_Formula = new ObservableCollection<Constants.Polynomial_Monomial>
+            Polynomial_Formula = new ObservableCollection<Polynomial_Monomial>
             {
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_WF_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_WF_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_MC_Acronym,
                     Initial = 100,
@@ -293,21 +293,21 @@ namespace Smart.Objetos
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_MC_Name,
                 },
 
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_MT_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_MT_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_ST_Acronym,
                     Initial = 100,
                     Coef = 0,
                     Name = Lanravio.Properties.Resources.BoQ_Monomio_ST_Name,
                 },
-                new Constants.Polynomial_Monomial
+                new Polynomial_Monomial
                 {
                     Id = Lanravio.Properties.Resources.BoQ_Monomio_SI_Acronym,
                     Initial = 100,
@@ -571,7 +571,7 @@ namespace Smart.Objetos
                         }
                         activity.ClearGaps();
                         activity.Duration = NewDur;                    
-                        activity.UpdateGaps(noRegret: false, forceUpdate: true); 
+                        activity.UpdateGaps(recursive: false, forward: true); 
                     } 
                 } 
                 activity.ComputeExcutedDays(true);                
@@ -698,7 +698,7 @@ namespace Smart.Objetos
                             }
                         }
                         b2 = r.CalculateOffsetBack(a.FinishDate, WIPTo);     
-                        b2 = Activity.AddDelay(b2, r.Delay, backwards: true);
+                        b2 = Activity.AddDelayBackward(b2, r.Delay);
                         a1 = Activity.PreviewStartDate(b2, false);
                     }
                     else if (r.Type == Relation.RType.SF)
@@ -1103,6 +1103,13 @@ namespace Smart.Objetos
             }
         }
 
+        /// <summary> True when an Excel window shows a workbook of that file name (its title may omit the extension) </summary>
+        public static bool CheckExcelFileIsOpen(string fileName)
+        {
+            string name = Path.GetFileNameWithoutExtension(fileName);
+            return Process.GetProcessesByName("EXCEL").Any(p => p.MainWindowTitle.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
         /// <summary> Abre un fichero en Excel </summary>
         public static void ShowExcelFile(string filename)
         {
@@ -1489,7 +1496,7 @@ namespace Smart.Objetos
             // Polynomial_Formula
             node = doc.CreateElement("Polynomial_Formula");
             root.AppendChild(node);
-            foreach (Constants.Polynomial_Monomial item in Polynomial_Formula)
+            foreach (Polynomial_Monomial item in Polynomial_Formula)
             {
                 item.Save(doc, node);
             }
@@ -2678,7 +2685,7 @@ namespace Smart.Objetos
             {
                 foreach (XmlNode xmlNode in models.ChildNodes)
                 {
-                    proyect.Polynomial_Formula.Add(Constants.Polynomial_Monomial.FromXml(xmlNode));
+                    proyect.Polynomial_Formula.Add(Polynomial_Monomial.FromXml(xmlNode));
                 }
             }
             // Calendars
@@ -3099,6 +3106,24 @@ namespace Smart.Objetos
             {
                 ReadClassificationNodes(node.ChildNodes[i], tmpNode, projectCalendar);
             }
+        }
+
+        /// <summary> New project whose WBS is the classification tree of the file: the second child of its root, as the wizard reads Edition from the first and Language from the third </summary>
+        public static Proyect LoadFromClassification(string path)
+        {
+            Proyect proyect = new Proyect();
+            proyect.DemoData();
+            ActivityNode root = proyect.Activities.First.Value;
+            root.RemoveChildren(root.Childrens.First.Value);
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlNode nodes = doc.ChildNodes[0].ChildNodes[1];
+            for (int i = nodes.ChildNodes.Count - 1; i >= 0; i--)
+            {
+                ReadClassificationNodes(nodes.ChildNodes[i], root, proyect.DefaultCalendar);
+            }
+            proyect.Index();
+            return proyect;
         }
         #region Settings
         public void LoadProjectSettings()
