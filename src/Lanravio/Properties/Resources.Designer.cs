@@ -404,6 +404,9 @@ namespace Lanravio.Properties
         public static string Horizontal => Get();
         public static string Hr_Day => Get();
         public static string IFC_4D_Error_Cap => Get();
+        public static string IFC_Assembly_Import_Text => Get();
+        public static string IFC_Assembly_Import_Assembly => Get();
+        public static string IFC_Assembly_Import_Elements => Get();
         public static string IFC_4D_FastRender_Alert_Cap => Get();
         public static string IFC_4D_FastRender_Alert_Text => Get();
         public static string IFC_4D_Hidden_Panel_Cap => Get();
