@@ -659,6 +659,17 @@ namespace Smart
 
                 Variables.DDBB_Currency = "COP";
                 Variables.Processing = true;
+                var AssemblyCodesData = Process_Otro_Hospital_NorvaVan.Procesar_HNorvaVan(FilePath);
+                var D = new BC3LoadResult()
+                {
+                    Activities = AssemblyCodesData.Activities,
+                    Resources = AssemblyCodesData.Resources
+                };
+
+                var F = new ActivitySelect_From_DataBase(D, "Excel", FilePath);
+                F.Assign_From_DataBase += Assign_From_DataBase;
+                F.tb_Currency.Text = Variables.DDBB_Currency;
+                F.Show();
             }
             catch (Exception ex)
             {

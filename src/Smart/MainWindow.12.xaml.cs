@@ -1,10 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Media;
 using Microsoft.Win32;
 using ICSharpCode.SharpZipLib.Zip;
 using RibbonControls = Microsoft.Windows.Controls.Ribbon;
+using Properties = Lanravio.Properties;
 using DockingManager = Syncfusion.Windows.Tools.Controls.DockingManager;
 
 namespace Smart
@@ -190,10 +192,8 @@ namespace Smart
         }
 
         /// <summary>
-        /// Ribbon controls are created with no header, label or name. Each one's position within
-        /// its group, and the order of the groups within a tab, is its only identity. Inserting or
-        /// reordering a line shifts every later item, so the handler stays attached to a different
-        /// visual slot.
+        /// Each ribbon control gets its text from the resources and, where its handler tells items
+        /// apart by it, the command value that handler compares.
         /// </summary>
         private void BuildRibbon()
         {
@@ -202,126 +202,164 @@ namespace Smart
             LayoutRoot.Children.Add(Ribbon);
 
             var applicationMenu = new RibbonControls.RibbonApplicationMenu();
-            // The application menu gets 46 items with no text of their own. Several consecutive
-            // items share one handler, such as the five ChangeLanguage entries. Such a handler can
-            // tell the items apart only by the sender, so the count and order of each run must
-            // stay as they are.
-            for (int i = 0; i < 5; i++)
-                AddMenuItem(applicationMenu, ChangeLanguage);
-            AddMenuItem(applicationMenu, ShowUserVariables);
-            for (int i = 0; i < 3; i++)
-                AddMenuItem(applicationMenu, ImportExternalFile);
-            for (int i = 0; i < 2; i++)
-                AddMenuItem(applicationMenu, ImportClassification);
+            // The application menu gets 46 items. Several consecutive items share one handler,
+            // such as the five ChangeLanguage entries; such a handler tells them apart by the
+            // command value each item carries. ChangeLanguage takes any value it does not list
+            // as English.
+            AddMenuItem(applicationMenu, ChangeLanguage, Properties.Resources.Language_English, "EN");
+            AddMenuItem(applicationMenu, ChangeLanguage, Properties.Resources.Language_Spanish, "SP");
+            AddMenuItem(applicationMenu, ChangeLanguage, Properties.Resources.Language_Portuguese, "PT");
+            AddMenuItem(applicationMenu, ChangeLanguage, Properties.Resources.Language_Chinese, "CH");
+            AddMenuItem(applicationMenu, ChangeLanguage, Properties.Resources.Language_German, "DE");
+            AddMenuItem(applicationMenu, ShowUserVariables, Properties.Resources.Currency, "CURRENCY");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_MS_Project, "PROJECT");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Primavera, "PRIMAVERA");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Lanravio_Project, "LANRAVIO_TODO");
+            AddMenuItem(applicationMenu, ImportClassification, Properties.Resources.Import_ArchiCad_Classification, "ArchiCad");
+            AddMenuItem(applicationMenu, ImportClassification, Properties.Resources.Import_Revit_Assembly_Codes, "Revit");
             // This is a second run of ImportExternalFile items, separated from the first by the
-            // two ImportClassification items. Merging the two runs would change which slot each
-            // import item occupies.
-            for (int i = 0; i < 9; i++)
-                AddMenuItem(applicationMenu, ImportExternalFile);
-            for (int i = 0; i < 2; i++)
-                AddMenuItem(applicationMenu, ExportClassification);
-            for (int i = 0; i < 9; i++)
-                AddMenuItem(applicationMenu, WhitePaper_Click);
-            for (int i = 0; i < 13; i++)
-                AddMenuItem(applicationMenu, YouTubePlayer_Click);
-            AddMenuItem(applicationMenu, OpenLicenseManager);
-            AddMenuItem(applicationMenu, CloseAplication);
+            // two ImportClassification items: the cost databases, then the two schedule exports
+            // next to the classification exports. ImportExternalFile knows 15 values and has 14
+            // places (these 12 and two ribbon buttons), so PUNIFIER has none.
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_MultiFox, "MultiFox_Excel");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_S10, "S10");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_S10_APU, "S10apu");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Sinapi, "Sinapi");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Edificar, "EDIFICAR");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Edificar_Web, "EDIFICAR WEB");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Import_Bridge, "BRIDGE");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Export_MS_Project, "EXPORTPROJECT");
+            AddMenuItem(applicationMenu, ImportExternalFile, Properties.Resources.Export_Primavera, "EXPORTPRIMAVERA");
+            AddMenuItem(applicationMenu, ExportClassification, Properties.Resources.Dialog_Assembly_Codes_ArchiCad_Cap, "ArchiCad");
+            AddMenuItem(applicationMenu, ExportClassification, Properties.Resources.Dialog_Assembly_Codes_Revit_Cap, "Revit");
+            var whitePapers = new[]
+            {
+                ("BIM_Basics", Properties.Resources.WhitePaper_BIM_Basics),
+                ("Information_Structure", Properties.Resources.WhitePaper_Information_Structure),
+                ("Visual_Modes", Properties.Resources.WhitePaper_Visual_Modes),
+                ("Quantity_Take-Off", Properties.Resources.WhitePaper_Quantity_Takeoff),
+                ("PDM Graphs", Properties.Resources.WhitePaper_PDM_Graphs),
+                ("Criticallity", Properties.Resources.WhitePaper_Criticality),
+                ("QualityControl", Properties.Resources.WhitePaper_Quality_Control),
+                ("PoweBITemplates", Properties.Resources.WhitePaper_PowerBI_Templates),
+                ("PrintCharts", Properties.Resources.WhitePaper_Print_Charts),
+            };
+            foreach (var (value, text) in whitePapers)
+                AddMenuItem(applicationMenu, WhitePaper_Click, text, value);
+            foreach (var video in new[] { "1.1", "1.2", "2.1", "2.2", "2.3", "2.4", "3.1", "3.2", "3.3", "4.1", "4.2", "5.1", "5.2" })
+                AddMenuItem(applicationMenu, YouTubePlayer_Click, Properties.Resources.Video_Tutorial + " " + video, "Video " + video);
+            AddMenuItem(applicationMenu, OpenLicenseManager, Properties.Resources.License_Manager);
+            AddMenuItem(applicationMenu, CloseAplication, Properties.Resources.Exit);
             Ribbon.ApplicationMenu = applicationMenu;
 
             // Main tab
-            tab_main = AddTab();
-            g_project = AddGroup(tab_main);
-            AddButton(g_project, New);
-            AddButton(g_project, Wizard);
-            AddButton(g_project, ImportExternalFile);
-            AddButton(g_project, RemoveEmptyActivities);
-            g_files = AddGroup(tab_main);
-            AddButton(g_files, Open);
-            AddButton(g_files, Save);
-            AddButton(g_files, SaveAs);
-            g_import = AddGroup(tab_main);
-            AddButton(g_import, ImportExternalFile);
-            // The two RibbonButton_Click buttons share one handler and are distinguished only by
-            // sender.
-            AddButton(g_import, RibbonButton_Click);
-            AddButton(g_import, RibbonButton_Click);
-            g_Add = AddGroup(tab_main);
-            AddButton(g_Add, MenuItem_Add_Click);
-            AddButton(g_Add, MenuItem_Insert_Click);
-            AddButton(g_Add, MenuItem_Insert_Level_Click);
-            g_Control = AddGroup(tab_main);
-            AddButton(g_Control, AddBaseLine);
-            AddButton(g_Control, AddControl);
-            g_go = AddGroup(tab_main);
-            AddButton(g_go, GoToProjectStart);
-            AddButton(g_go, GoToProjectFinish);
-            AddButton(g_go, GoToSelectedActivity);
-            g_Color = AddGroup(tab_main);
-            SbAColor = AddButton(g_Color, Change_SbA_Color);
-            g_print = AddGroup(tab_main);
-            AddButton(g_print, Print_Click);
-            g_quality = AddGroup(tab_main);
-            AddButton(g_quality, Quality_Test);
-            g_portfolio = AddGroup(tab_main);
-            AddButton(g_portfolio, ExportoToPortfolio);
-            g_info = AddGroup(tab_main);
-            AddButton(g_info, ShowLanravioInfo);
-            bt_new_version = AddGroup(tab_main);
-            AddButton(bt_new_version, NewVersion);
+            tab_main = AddTab(Properties.Resources.Home);
+            g_project = AddGroup(tab_main, Properties.Resources.Project);
+            AddButton(g_project, New, Properties.Resources.New);
+            AddButton(g_project, Wizard, Properties.Resources.Wizard_0);
+            AddButton(g_project, ImportExternalFile, Properties.Resources.Import_Other_Excel, "Other");
+            AddButton(g_project, RemoveEmptyActivities, Properties.Resources.Remove_Empty_Activities);
+            g_files = AddGroup(tab_main, Properties.Resources.Files);
+            AddButton(g_files, Open, Properties.Resources.Open);
+            AddButton(g_files, Save, Properties.Resources.Save);
+            AddButton(g_files, SaveAs, Properties.Resources.Save_As);
+            g_import = AddGroup(tab_main, Properties.Resources.Import);
+            AddButton(g_import, ImportExternalFile, Properties.Resources.Import_Lanravio_Selection, "LANRAVIO_SELECTION");
+            // The two RibbonButton_Click buttons share one handler, which tells them apart by
+            // comparing their labels with these same two resources.
+            AddButton(g_import, RibbonButton_Click, Properties.Resources.BC3_File);
+            AddButton(g_import, RibbonButton_Click, Properties.Resources.Price_Generator);
+            g_Add = AddGroup(tab_main, Properties.Resources.Add);
+            AddButton(g_Add, MenuItem_Add_Click, Properties.Resources.Dialog_Add_New_Activity_Cap);
+            AddButton(g_Add, MenuItem_Insert_Click, Properties.Resources.Dialog_Insert_Activity_Cap);
+            AddButton(g_Add, MenuItem_Insert_Level_Click, Properties.Resources.Dialog_Add_New_Level_Cap);
+            g_Control = AddGroup(tab_main, Properties.Resources.Control);
+            AddButton(g_Control, AddBaseLine, Properties.Resources.Add_Baseline);
+            AddButton(g_Control, AddControl, Properties.Resources.Add_Control);
+            g_go = AddGroup(tab_main, Properties.Resources.Go_To);
+            AddButton(g_go, GoToProjectStart, Properties.Resources.Start_Project);
+            AddButton(g_go, GoToProjectFinish, Properties.Resources.Project_Finish);
+            AddButton(g_go, GoToSelectedActivity, Properties.Resources.Selected_Activity);
+            g_Color = AddGroup(tab_main, Properties.Resources.Color);
+            // The label starts as Change_SbA_Color sets it for the current colouring.
+            SbAColor = AddButton(g_Color, Change_SbA_Color, Objetos.Variables.Show_SubAc_Color ? Properties.Resources.By_Takt : Properties.Resources.By_Activity);
+            g_print = AddGroup(tab_main, Properties.Resources.Print);
+            AddButton(g_print, Print_Click, Properties.Resources.Print);
+            g_quality = AddGroup(tab_main, Properties.Resources.Quality);
+            AddButton(g_quality, Quality_Test, Properties.Resources.Quality_Test);
+            g_portfolio = AddGroup(tab_main, Properties.Resources.Portfolio);
+            AddButton(g_portfolio, ExportoToPortfolio, Properties.Resources.Export_to_Portfolio);
+            g_info = AddGroup(tab_main, Properties.Resources.Information);
+            AddButton(g_info, ShowLanravioInfo, Properties.Resources.About_Lanravio);
+            bt_new_version = AddGroup(tab_main, Properties.Resources.Update);
+            AddButton(bt_new_version, NewVersion, Properties.Resources.New_Lanravio_project_version);
 
             // BIM tab
-            tab_BIM = AddTab();
-            g_Merge = AddGroup(tab_BIM);
-            AddButton(g_Merge, OpenBCF);
-            AddButton(g_Merge, LoadIFC_Local);
-            // LoadIFC_BIMServer is attached to two adjacent buttons. The status TextBlock is added
-            // directly after them, so it is the group's last item.
-            AddButton(g_Merge, LoadIFC_BIMServer);
-            AddButton(g_Merge, LoadIFC_BIMServer);
+            tab_BIM = AddTab(Properties.Resources.BIM);
+            g_Merge = AddGroup(tab_BIM, Properties.Resources.Merge_Models);
+            AddButton(g_Merge, OpenBCF, Properties.Resources.Open_BCF);
+            AddButton(g_Merge, LoadIFC_Local, Properties.Resources.Local_IFC_File);
+            // LoadIFC_BIMServer is attached to two adjacent buttons: one connects, the other links
+            // a model of a server project. The status TextBlock is added directly after them, so
+            // it is the group's last item.
+            AddButton(g_Merge, LoadIFC_BIMServer, Properties.Resources.BIMserver_Connection, "Connection");
+            AddButton(g_Merge, LoadIFC_BIMServer, Properties.Resources.BIMserver_Link_Model, "LinkModel");
             tb_bimserver_status = new TextBlock();
             g_Merge.Items.Add(tb_bimserver_status);
-            g_4Dpanel = AddGroup(tab_BIM);
+            g_4Dpanel = AddGroup(tab_BIM, Properties.Resources.View_Mode);
             // These radio buttons and the ones in the 4D simulation group react through Click
             // rather than Checked. Click is raised by user interaction, so setting IsChecked from
-            // code does not run IFCManagerOptions_Changed.
-            rb_highlight_selected_activity = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed);
-            rb_hidde_no_realated_objects = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed);
-            rb_show_unassigned_objects = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed);
+            // code does not run IFCManagerOptions_Changed. The seven display modes here and in the
+            // 4D group are one choice: IFCManagerOptions_Changed keeps only the one named by its
+            // command value, so they share one group name.
+            rb_highlight_selected_activity = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed, Properties.Resources.Highlight_Selected_Activity, "IFC_DisplayMode", "Highlight");
+            rb_hidde_no_realated_objects = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed, Properties.Resources.Hide_Unrelated_Elements, "IFC_DisplayMode", "NoRelated");
+            rb_show_unassigned_objects = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed, Properties.Resources.Show_Unassigned_Elements, "IFC_DisplayMode", "Unnasigned");
             cb_phase = new ComboBox();
             cb_phase.SelectionChanged += Cb_PhaseChanged;
             g_4Dpanel.Items.Add(cb_phase);
-            rb_show_phase = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed);
-            g_4DCapture = AddGroup(tab_BIM);
-            AddButton(g_4DCapture, IFCCapture_Image);
-            cb_ViewOrthographic = AddButton(g_4DCapture, View_Orthographic);
-            cb_View_3DGrid = AddButton(g_4DCapture, View_3DGrid);
-            cb_ZoomSelected = AddButton(g_4DCapture, ZoomSelected);
-            cb_RenderSpeed = AddButton(g_4DCapture, Render_Speed);
-            rb_rotate = AddButton(g_4DCapture, IFC_Rotate);
-            AddButton(g_4DCapture, IFC_Enhanced_lighting);
+            rb_show_phase = AddRadioButton(g_4Dpanel, IFCManagerOptions_Changed, Properties.Resources.Phase, "IFC_DisplayMode", "Phase");
+            g_4DCapture = AddGroup(tab_BIM, Properties.Resources.View_3D);
+            AddButton(g_4DCapture, IFCCapture_Image, Properties.Resources.Capture_Image);
+            // The view and grid labels start as their handlers set them for a perspective view
+            // with hidden grid lines; the render label as Render_Speed sets it.
+            cb_ViewOrthographic = AddButton(g_4DCapture, View_Orthographic, Properties.Resources.Perspective);
+            cb_View_3DGrid = AddButton(g_4DCapture, View_3DGrid, Properties.Resources.Grid_Hidden);
+            cb_ZoomSelected = AddButton(g_4DCapture, ZoomSelected, Properties.Resources.Zoom_Selected);
+            cb_RenderSpeed = AddButton(g_4DCapture, Render_Speed, Objetos.Variables.FastRender ? Properties.Resources.Fast_Render : Properties.Resources.Detailed_Render);
+            rb_rotate = AddButton(g_4DCapture, IFC_Rotate, Properties.Resources.Rotate);
+            AddButton(g_4DCapture, IFC_Enhanced_lighting, Properties.Resources.Lighting);
             tb_enhancedLight = new RibbonControls.RibbonTextBox();
             g_4DCapture.Items.Add(tb_enhancedLight);
-            AddButton(g_4DCapture, IFC_Show_Background);
-            AddButton(g_4DCapture, IFC_CuttingPlane);
-            // Both display-mode radio buttons share Show3DPlusMode, so the handler must read which
+            AddButton(g_4DCapture, IFC_Show_Background, Properties.Resources.Background);
+            AddButton(g_4DCapture, IFC_CuttingPlane, Properties.Resources.Cutting_Plane);
+            // Both view-mode radio buttons share Show3DPlusMode, so the handler must read which
             // of the two is checked.
-            rb_show_single_mode = AddRadioButton(g_4DCapture, Show3DPlusMode);
-            rb_show_plus_mode = AddRadioButton(g_4DCapture, Show3DPlusMode);
+            rb_show_single_mode = AddRadioButton(g_4DCapture, Show3DPlusMode, Properties.Resources.Single_View, "IFC_ViewMode");
+            rb_show_plus_mode = AddRadioButton(g_4DCapture, Show3DPlusMode, Properties.Resources.Multiple_Views, "IFC_ViewMode");
 
             // 4D simulation tab
-            tab_BIM_4D = AddTab();
+            tab_BIM_4D = AddTab(Properties.Resources.Simulation_4D);
             // This group is kept only as a local because no field refers to it. Its items are
-            // reached through their own fields.
-            var g_simulation = AddGroup(tab_BIM_4D);
-            tg_show_BaseLine = AddRadioButton(g_simulation, IFCManagerOptions_Changed);
-            tg_show_Control = AddRadioButton(g_simulation, IFCManagerOptions_Changed);
-            tg_show_Actual = AddRadioButton(g_simulation, IFCManagerOptions_Changed);
-            IFC_Baseline = AddRadioButton(g_simulation, Source_4D);
-            IFC_Current = AddRadioButton(g_simulation, Source_4D);
-            cb_step4D = new RibbonControls.RibbonComboBox();
+            // reached through their own fields. Its radio buttons form separate choices (display
+            // mode, source, playback, speed, recording), each under its own group name.
+            var g_simulation = AddGroup(tab_BIM_4D, Properties.Resources.Simulation_4D);
+            tg_show_BaseLine = AddRadioButton(g_simulation, IFCManagerOptions_Changed, Properties.Resources.Show_Baseline, "IFC_DisplayMode", "BaseLine");
+            tg_show_Control = AddRadioButton(g_simulation, IFCManagerOptions_Changed, Properties.Resources.Show_Control, "IFC_DisplayMode", "Control");
+            tg_show_Actual = AddRadioButton(g_simulation, IFCManagerOptions_Changed, Properties.Resources.Show_Actual_Progress, "IFC_DisplayMode", "Actual");
+            IFC_Baseline = AddRadioButton(g_simulation, Source_4D, Properties.Resources.Source_Baseline, "IFC_4DSource");
+            IFC_Current = AddRadioButton(g_simulation, Source_4D, Properties.Resources.Source_Current, "IFC_4DSource");
+            IFC_Baseline.IsChecked = !Objetos.Variables.IFC_Source4D_Current;
+            IFC_Current.IsChecked = Objetos.Variables.IFC_Source4D_Current;
+            cb_step4D = new RibbonControls.RibbonComboBox { Label = Properties.Resources.Step };
             // The step list lives in a RibbonGallery inside the combo box. Selection changes are
-            // observed on the gallery, so the combo box itself has no handler.
+            // observed on the gallery, so the combo box itself has no handler. Step_4D compares
+            // the shown step with these resource texts. Days is chosen before the handler is
+            // attached, so the step it stands for is set here as Step_4D would set it.
             var stepGallery = new RibbonControls.RibbonGallery();
+            stepGallery.Items.Add(new RibbonControls.RibbonGalleryCategory { ItemsSource = new[] { Properties.Resources.Days, Properties.Resources.Weeks, Properties.Resources.Months } });
+            stepGallery.SelectedItem = Properties.Resources.Days;
+            Objetos.Variables.IFC_4D_Step = 1;
             stepGallery.SelectionChanged += Step_4D;
             cb_step4D.Items.Add(stepGallery);
             g_simulation.Items.Add(cb_step4D);
@@ -329,78 +367,85 @@ namespace Smart
             g_simulation.Items.Add(From4D);
             To4D = new DatePicker();
             g_simulation.Items.Add(To4D);
-            bt_IFCPrevious_4D = AddButton(g_simulation, IFCPrevious_4D);
-            // Play, Pause and Stop are radio buttons so that one of them appears selected at a
-            // time. Previous and Next are plain buttons because they are one-shot actions.
-            bt_IFCPlay_4D = AddRadioButton(g_simulation, IFCPlay_4D);
-            bt_IFCNext_4D = AddButton(g_simulation, IFCNext_4D);
-            bt_IFCPause_4D = AddRadioButton(g_simulation, IFCPause_4D);
-            bt_IFCStop_4D = AddRadioButton(g_simulation, IFCStop_4D);
-            IFC_4DSpeed_Slow = AddRadioButton(g_simulation, IFCSpeed_Changed);
-            IFC_4DSpeed_Mediun = AddRadioButton(g_simulation, IFCSpeed_Changed);
-            IFC_4DSpeed_Fast = AddRadioButton(g_simulation, IFCSpeed_Changed);
-            HighLightWIP = AddButton(g_simulation, IFCShowYellows_4D);
-            bt_IFCRecord_4D = AddRadioButton(g_simulation, IFCRecord_4D);
-            VideoPreferences = AddButton(g_simulation, VideoSetting);
+            bt_IFCPrevious_4D = AddButton(g_simulation, IFCPrevious_4D, Properties.Resources.Previous);
+            // Play, Pause and Stop are radio buttons of one group so that one of them appears
+            // selected at a time. Previous and Next are plain buttons because they are one-shot
+            // actions.
+            bt_IFCPlay_4D = AddRadioButton(g_simulation, IFCPlay_4D, Properties.Resources.Play, "IFC_4DPlayback");
+            bt_IFCNext_4D = AddButton(g_simulation, IFCNext_4D, Properties.Resources.Next);
+            bt_IFCPause_4D = AddRadioButton(g_simulation, IFCPause_4D, Properties.Resources.Pause, "IFC_4DPlayback");
+            bt_IFCStop_4D = AddRadioButton(g_simulation, IFCStop_4D, Properties.Resources.Stop, "IFC_4DPlayback");
+            // The medium speed is checked as a new project's speed, so IFCSpeed_Changed finds one
+            // checked when LoadProject calls it.
+            IFC_4DSpeed_Slow = AddRadioButton(g_simulation, IFCSpeed_Changed, Properties.Resources.Slow, "IFC_4DSpeed");
+            IFC_4DSpeed_Mediun = AddRadioButton(g_simulation, IFCSpeed_Changed, Properties.Resources.Medium, "IFC_4DSpeed");
+            IFC_4DSpeed_Fast = AddRadioButton(g_simulation, IFCSpeed_Changed, Properties.Resources.Fast, "IFC_4DSpeed");
+            IFC_4DSpeed_Mediun.IsChecked = true;
+            HighLightWIP = AddButton(g_simulation, IFCShowYellows_4D, Properties.Resources.Highlight_Work_in_Progress);
+            bt_IFCRecord_4D = AddRadioButton(g_simulation, IFCRecord_4D, Properties.Resources.Record, "IFC_4DRecord");
+            VideoPreferences = AddButton(g_simulation, VideoSetting, Properties.Resources.Video_Settings);
 
             // View tab
-            tab_show = AddTab();
+            tab_show = AddTab(Properties.Resources.View);
             // For the View tab, each group's header is a TextBlock kept in a field, so its text
             // can be set after construction. The group objects themselves are kept only in locals.
-            g_compute = new TextBlock();
+            // Each check box starts at the setting it stands for: LoadSettings calls
+            // UpdateProjectVisuals, which reads the boxes back into the settings.
+            g_compute = new TextBlock { Text = Properties.Resources.Compute };
             var computeGroup = AddGroup(tab_show, g_compute);
             // The critical-activity and total-float checkboxes feed the same UpdateProjectVisuals
             // handler as most of the Gantt view options. One redraw path serves all of them.
-            cb_Compute_Critical_activities = AddCheckBox(computeGroup, UpdateProjectVisuals);
-            cb_Compute_Overconsuption = AddCheckBox(computeGroup, Compute_ResourceOverconsuption);
-            cb_Compute_Total_float = AddCheckBox(computeGroup, UpdateProjectVisuals);
+            cb_Compute_Critical_activities = AddCheckBox(computeGroup, UpdateProjectVisuals, Properties.Resources.Critical_Activities, Objetos.Variables.ComputeCriticalActivities);
+            cb_Compute_Overconsuption = AddCheckBox(computeGroup, Compute_ResourceOverconsuption, Properties.Resources.Overconsumption, Objetos.Variables.ComputeOverConsumption);
+            cb_Compute_Total_float = AddCheckBox(computeGroup, UpdateProjectVisuals, Properties.Resources.Total_Float, Objetos.Variables.ComputeTotalFloat);
 
-            g_viewgantt = new TextBlock();
+            g_viewgantt = new TextBlock { Text = Properties.Resources.Gantt };
             var ganttGroup = AddGroup(tab_show, g_viewgantt);
-            cb_Show_Relationships = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            cb_Show_Noneworkingdays = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            cb_Highlight_CriticalActivities = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            cb_Show_Guidelines = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            cb_Show_Deadline = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            cb_Show_Overconsuption = AddCheckBox(ganttGroup, cb_Show_Overconsuption_Click);
-            cb_LookAhead = AddCheckBox(ganttGroup, UpdateProjectVisuals);
-            dp_lookAhead = new DatePicker();
+            cb_Show_Relationships = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Relationships, Objetos.Variables.Gantt_Show_ShowRelationShips);
+            cb_Show_Noneworkingdays = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Non_Working_Days, Objetos.Variables.Gantt_Show_NonWorkingdays);
+            cb_Highlight_CriticalActivities = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Critical_Path, Objetos.Variables.Gantt_Show_Highlight_Critical_Path);
+            cb_Show_Guidelines = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Guidelines, Objetos.Variables.Gantt_Show_ShowGuidLines);
+            cb_Show_Deadline = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Deadline, Objetos.Variables.Gantt_Show_DeadLine);
+            cb_Show_Overconsuption = AddCheckBox(ganttGroup, cb_Show_Overconsuption_Click, Properties.Resources.Overconsumption, Objetos.Variables.Gantt_Show_Overconsumption);
+            cb_LookAhead = AddCheckBox(ganttGroup, UpdateProjectVisuals, Properties.Resources.Look_Ahead, Objetos.Variables.Gantt_Show_LookAhead);
+            dp_lookAhead = new DatePicker { IsEnabled = Objetos.Variables.Gantt_Show_LookAhead };
             // The look-ahead date uses SelectedDateChanged, so it fires on every date change,
             // including one set from code. The look-ahead checkbox next to it fires only on click.
             dp_lookAhead.SelectedDateChanged += LookAheadDateChanged;
             ganttGroup.Items.Add(dp_lookAhead);
-            cb_Show_ActivityName = AddCheckBox(ganttGroup, cb_Show_ActivityName_Click);
+            cb_Show_ActivityName = AddCheckBox(ganttGroup, cb_Show_ActivityName_Click, Properties.Resources.Activity_Name, Objetos.Variables.Gantt_Show_ActivityName);
 
-            g_Progress = new TextBlock();
+            g_Progress = new TextBlock { Text = Properties.Resources.Progress };
             var progressGroup = AddGroup(tab_show, g_Progress);
-            cb_Show_BaseLine = AddCheckBox(progressGroup, ShowBaseLine_Checked);
-            cb_Show_Voidexecuted = AddCheckBox(progressGroup, ShowExecutedActivities);
+            cb_Show_BaseLine = AddCheckBox(progressGroup, ShowBaseLine_Checked, Properties.Resources.Baseline, Objetos.Variables.Gantt_Show_BaseLine);
+            cb_Show_Voidexecuted = AddCheckBox(progressGroup, ShowExecutedActivities, Properties.Resources.Activity_Progress, Objetos.Variables.Gantt_Show_ActivityProgres);
 
-            g_histograms = new TextBlock();
+            g_histograms = new TextBlock { Text = Properties.Resources.Histograms };
             var histogramsGroup = AddGroup(tab_show, g_histograms);
-            cb_EVM_HISTOGRAM_Mode = AddRadioButton(histogramsGroup, SelectedHistogram);
-            cb_Show_EVM_HISTOGRAM = AddRadioButton(histogramsGroup, SelectedHistogram);
+            cb_EVM_HISTOGRAM_Mode = AddRadioButton(histogramsGroup, SelectedHistogram, Properties.Resources.Resources_Histogram, "HistogramMode");
+            cb_Show_EVM_HISTOGRAM = AddRadioButton(histogramsGroup, SelectedHistogram, Properties.Resources.EVM_S_Curves, "HistogramMode");
 
-            g_viewGraph = new TextBlock();
+            g_viewGraph = new TextBlock { Text = Properties.Resources.Graph };
             var graphGroup = AddGroup(tab_show, g_viewGraph);
-            cb_graph_critical_path = AddCheckBox(graphGroup, ShowGraphCriticalPath);
+            cb_graph_critical_path = AddCheckBox(graphGroup, ShowGraphCriticalPath, Properties.Resources.Critical_Path, Objetos.Variables.Graph_ShowCriticalActivities);
             // The two graph radio buttons share CambioGraphAsPorject, which must read which of
             // them is checked.
-            cb_graph_as_porject_grid = AddRadioButton(graphGroup, CambioGraphAsPorject);
-            cb_graph_as_complete_project = AddRadioButton(graphGroup, CambioGraphAsPorject);
+            cb_graph_as_porject_grid = AddRadioButton(graphGroup, CambioGraphAsPorject, Properties.Resources.As_Grid, "GraphLayout");
+            cb_graph_as_complete_project = AddRadioButton(graphGroup, CambioGraphAsPorject, Properties.Resources.Complete_Project, "GraphLayout");
 
-            g_viewWBS = new TextBlock();
+            g_viewWBS = new TextBlock { Text = Properties.Resources.WBS };
             var wbsGroup = AddGroup(tab_show, g_viewWBS);
             // These two plain buttons share CambioVisualizacionNodosWBS and are told apart by
-            // sender.
-            cb_wbs_as_grid = AddButton(wbsGroup, CambioVisualizacionNodosWBS);
-            rb_only_nodes = AddButton(wbsGroup, CambioVisualizacionNodosWBS);
-            rb_orientacion_wbs = AddButton(wbsGroup, CambioOrientacion);
+            // their command values. All three labels start as the handlers set them.
+            cb_wbs_as_grid = AddButton(wbsGroup, CambioVisualizacionNodosWBS, Objetos.Variables.WBS_ShowAsProjecGrid ? Properties.Resources.As_Grid : Properties.Resources.Complete_Project, "GRID");
+            rb_only_nodes = AddButton(wbsGroup, CambioVisualizacionNodosWBS, Objetos.Variables.WBS_ShowOnlyNodes ? Properties.Resources.Only_Nodes : Properties.Resources.Nodes___Activities, "NODES");
+            rb_orientacion_wbs = AddButton(wbsGroup, CambioOrientacion, Objetos.Variables.WBS_OrientationHorizontal ? Properties.Resources.Horizontal : Properties.Resources.Vertical);
             // The three sliders are created in order: width, height, margin. All of them report
-            // through WBSBoxSizeChanged.
-            sl_WBSBoxWidth = AddSlider(wbsGroup);
-            sl_WBSBoxHeight = AddSlider(wbsGroup);
-            sl_WBSBoxMargin = AddSlider(wbsGroup);
+            // through WBSBoxSizeChanged. Their ranges hold the box sizes a project stores; the
+            // height starts at the fixed 44 of the box's inner border.
+            sl_WBSBoxWidth = AddSlider(wbsGroup, 50, 500);
+            sl_WBSBoxHeight = AddSlider(wbsGroup, 44, 300);
+            sl_WBSBoxMargin = AddSlider(wbsGroup, Objetos.Variables.WBS_BoxMinMarging, 200);
         }
 
         /// <summary>
@@ -416,7 +461,8 @@ namespace Smart
             LayoutRoot.Children.Add(dockingManager);
 
             // Schedule panel
-            GanttPanel = new Grid();
+            // Tc_Drop takes a dropped link to a BC3 file, so both panels that share it accept drops.
+            GanttPanel = new Grid { AllowDrop = true };
             GanttPanel.DragEnter += Tc_DragEnter;
             GanttPanel.DragLeave += Tc_DragLeave;
             GanttPanel.Drop += Tc_Drop;
@@ -457,33 +503,34 @@ namespace Smart
             // Tabs are added in this order: Gantt, line of balance, graph, WBS, calendars, budget,
             // earned value. TabControl_SelectionChanged sees them only through that order or
             // through these fields.
-            ti_panel_gantt = new TabItem { Content = sc_gantt };
+            ti_panel_gantt = new TabItem { Header = Properties.Resources.Gantt, Content = sc_gantt };
             tc_central.Items.Add(ti_panel_gantt);
 
             var lobMenu = new ContextMenu();
-            AddContextMenuItem(lobMenu, AbrirImagen);
-            AddContextMenuItem(lobMenu, ShowLOBBackground);
-            AddContextMenuItem(lobMenu, ShowLOBLeyends);
+            AddContextMenuItem(lobMenu, AbrirImagen, Properties.Resources.Open_Image);
+            AddContextMenuItem(lobMenu, ShowLOBBackground, Properties.Resources.Background);
+            AddContextMenuItem(lobMenu, ShowLOBLeyends, Properties.Resources.Legends);
             // ContextMenuZoom is attached to two adjacent menu items, which are distinguished by
-            // sender.
-            AddContextMenuItem(lobMenu, ContextMenuZoom);
-            AddContextMenuItem(lobMenu, ContextMenuZoom);
-            AddContextMenuItem(lobMenu, ImprimirLOB);
+            // their command values: "IN" zooms in, any other value zooms out.
+            AddContextMenuItem(lobMenu, ContextMenuZoom, Properties.Resources.Zoom_In, "IN");
+            AddContextMenuItem(lobMenu, ContextMenuZoom, Properties.Resources.Zoom_Out, "OUT");
+            AddContextMenuItem(lobMenu, ImprimirLOB, Properties.Resources.Print);
             pn_lob = new Paneles.LOB();
             sc_lob = new ScrollViewer { Content = pn_lob, ContextMenu = lobMenu };
             sc_lob.SizeChanged += Sc_lob_SizeChanged;
             sc_lob.ScrollChanged += Cood_ScrollChanged;
-            ti_panel_lob = new TabItem { Content = sc_lob };
+            ti_panel_lob = new TabItem { Header = Properties.Resources.Line_of_Balance, Content = sc_lob };
             tc_central.Items.Add(ti_panel_lob);
 
+            // Graph_Mode_Click parses each button's command value as a graph mode.
             var graphModes = new StackPanel { Orientation = Orientation.Horizontal };
-            bt_LinearMode = new Button();
+            bt_LinearMode = new Button { Content = Properties.Resources.Linear, CommandParameter = Objetos.Variables.GraphModes.Linear };
             bt_LinearMode.Click += Graph_Mode_Click;
             graphModes.Children.Add(bt_LinearMode);
-            bt_ExpandedMode = new Button();
+            bt_ExpandedMode = new Button { Content = Properties.Resources.Expanded, CommandParameter = Objetos.Variables.GraphModes.Expanded };
             bt_ExpandedMode.Click += Graph_Mode_Click;
             graphModes.Children.Add(bt_ExpandedMode);
-            bt_TaktMode = new Button();
+            bt_TaktMode = new Button { Content = Properties.Resources.Takt, CommandParameter = Objetos.Variables.GraphModes.Takt };
             bt_TaktMode.Click += Graph_Mode_Click;
             graphModes.Children.Add(bt_TaktMode);
             pn_graph = new Paneles.Graph();
@@ -494,23 +541,23 @@ namespace Smart
             DockPanel.SetDock(graphModes, Dock.Top);
             graphPanel.Children.Add(graphModes);
             graphPanel.Children.Add(sc_graph);
-            ti_panel_graph = new TabItem { Content = graphPanel };
+            ti_panel_graph = new TabItem { Header = Properties.Resources.Graph, Content = graphPanel };
             tc_central.Items.Add(ti_panel_graph);
 
             pn_WBS2 = new Paneles.WBS2();
-            ti_ws2 = new TabItem { Content = pn_WBS2 };
+            ti_ws2 = new TabItem { Header = Properties.Resources.WBS, Content = pn_WBS2 };
             tc_central.Items.Add(ti_ws2);
 
             pn_calendar = new Paneles.CalendarPanel();
-            ti_calendars = new TabItem { Content = pn_calendar };
+            ti_calendars = new TabItem { Header = Properties.Resources.Calendar, Content = pn_calendar };
             tc_central.Items.Add(ti_calendars);
 
             pn_budget = new Paneles.BudgetPanel();
-            ti_budget = new TabItem { Content = pn_budget };
+            ti_budget = new TabItem { Header = Properties.Resources.Budget, Content = pn_budget };
             tc_central.Items.Add(ti_budget);
 
             pn_control = new Paneles.ControlPanel();
-            ti_EMV = new TabItem { Content = pn_control };
+            ti_EMV = new TabItem { Header = Properties.Resources.Earned_Value_Management, Content = pn_control };
             tc_central.Items.Add(ti_EMV);
 
             // The splitter spans all three columns and lies in the Auto row, so dragging it trades
@@ -543,7 +590,7 @@ namespace Smart
             tb_Histogram = new TextBlock();
             g_histogram_legend.Children.Add(tb_Histogram);
 
-            mi_remove_resource_histogram = new MenuItem();
+            mi_remove_resource_histogram = new MenuItem { Header = Properties.Resources.Remove };
             var resourcesMenu = new ContextMenu();
             resourcesMenu.Items.Add(mi_remove_resource_histogram);
             dg_resources = new DataGrid { ContextMenu = resourcesMenu };
@@ -558,33 +605,38 @@ namespace Smart
             sp_schedule.Children.Add(scheduleOptions);
             // These six histogram-type radio buttons use Checked, unlike the ribbon's histogram
             // radio buttons, which use Click. Checked is also raised when IsChecked is set from
-            // code. Being in the same parent, the six form one implicit group.
+            // code. Being in the same parent, the six form one implicit group. They are the
+            // aggregation forms in enum order, each carrying its form for SelectedHistogram; the
+            // panel's current form starts checked.
+            var aggregationTexts = new[] { Properties.Resources.Day, Properties.Resources.Week, Properties.Resources.Month, Properties.Resources.Quarter, Properties.Resources.Semester, Properties.Resources.Annual };
             for (int i = 0; i < 6; i++)
             {
-                var histogramType = new RadioButton();
+                var form = (Paneles.HistogramsPanel.AgregationForms)i;
+                var histogramType = new RadioButton { Content = aggregationTexts[i], CommandParameter = form, IsChecked = form == pn_Histograms.AgregationForm };
                 histogramType.Checked += SelectedHistogram;
                 scheduleOptions.Children.Add(histogramType);
             }
-            showdaily = new CheckBox();
-            // Both Checked and Unchecked go to one handler, which must read IsChecked to learn the
-            // new state.
+            // Both Checked and Unchecked go to one handler, which flips the daily setting, so the
+            // box starts at that setting to keep the two in step.
+            showdaily = new CheckBox { Content = Properties.Resources.Daily, IsChecked = Objetos.Variables.Histogram_ShowDaily };
             showdaily.Checked += Showdaily_Checked;
             showdaily.Unchecked += Showdaily_Checked;
             scheduleOptions.Children.Add(showdaily);
-            // The baseline combo box has no selection handler attached here.
-            cb_base_line = new ComboBox();
+            // The baseline combo box has no selection handler attached here. It lists the
+            // baselines by name.
+            cb_base_line = new ComboBox { DisplayMemberPath = nameof(Objetos.BaseLineRep.Name) };
             scheduleOptions.Children.Add(cb_base_line);
             // The five earned-value toggles are created in this order: actual cost, remaining
             // budget, both, planned value, earned value. Each reports through UpdateEVMVisuals on
-            // click only.
-            tbt_actual_cost = AddToggleButton(scheduleOptions);
-            tbt_remainig_budget = AddToggleButton(scheduleOptions);
-            tbt_actual_cost_remainig_budget = AddToggleButton(scheduleOptions);
-            tbt_planned_value = AddToggleButton(scheduleOptions);
-            tbt_earn_value = AddToggleButton(scheduleOptions);
+            // click only, and starts showing whether the histogram panel draws its curve.
+            tbt_actual_cost = AddToggleButton(scheduleOptions, Properties.Resources.Actual_Cost, pn_Histograms.ShowActualCost);
+            tbt_remainig_budget = AddToggleButton(scheduleOptions, Properties.Resources.Remaining_Budget, pn_Histograms.ShowRemainigBudget);
+            tbt_actual_cost_remainig_budget = AddToggleButton(scheduleOptions, Properties.Resources.Actual_Cost_plus_Remaining_Budget, pn_Histograms.ShowActualCostRemainigBudget);
+            tbt_planned_value = AddToggleButton(scheduleOptions, Properties.Resources.Planned_Value_at__t_, pn_Histograms.ShowPlannedValue);
+            tbt_earn_value = AddToggleButton(scheduleOptions, Properties.Resources.Earned_Value_at__t_, pn_Histograms.ShowEarnedValue);
 
             // Resources panel
-            lg_resources = new Grid();
+            lg_resources = new Grid { AllowDrop = true };
             // The resources panel shares the drag-and-drop handlers of the schedule panel, so
             // those handlers see drops from both places.
             lg_resources.DragEnter += Tc_DragEnter;
@@ -601,15 +653,15 @@ namespace Smart
             newResourceFields.Children.Add(tb_nr_name);
             cb_nr_chapter = new ComboBox();
             newResourceFields.Children.Add(cb_nr_chapter);
-            // The close and add buttons have no content set here. They are told apart only by
-            // their handlers.
-            var closeNewResource = new Button();
+            var closeNewResource = new Button { Content = Properties.Resources.Close };
             closeNewResource.Click += Close_NewResource_Click;
             newResourceFields.Children.Add(closeNewResource);
-            var addNewResource = new Button();
+            var addNewResource = new Button { Content = Properties.Resources.Add };
             addNewResource.Click += NewResource_Click;
             newResourceFields.Children.Add(addNewResource);
-            gb_New_Resource = new GroupBox { Content = newResourceFields };
+            // The box starts hidden; Open_NewResource shows it and Close_NewResource_Click hides
+            // it again.
+            gb_New_Resource = new GroupBox { Header = Properties.Resources.New_Resource, Content = newResourceFields, Visibility = Visibility.Hidden };
             lg_resources.Children.Add(gb_New_Resource);
 
             pn_project_resources = new Paneles.ProjectResourcesPanel();
@@ -623,12 +675,12 @@ namespace Smart
             var locations = new StackPanel();
             // Each combo-box column is added before its grid is placed in the stack, so the grid
             // already has that column when it is shown. The columns' item sources are not set in
-            // this method.
-            cb_responsibles_department = new DataGridComboBoxColumn();
+            // this method. Each column edits the row's responsible or department, shown by name.
+            cb_responsibles_department = new DataGridComboBoxColumn { Header = Properties.Resources.Responsible, SelectedItemBinding = new Binding(nameof(Objetos.Department.Responsible)), DisplayMemberPath = nameof(Objetos.Responsible.Name) };
             dg_departments = new DataGrid();
             dg_departments.Columns.Add(cb_responsibles_department);
             locations.Children.Add(dg_departments);
-            cb_departmens_responsible = new DataGridComboBoxColumn();
+            cb_departmens_responsible = new DataGridComboBoxColumn { Header = Properties.Resources.Department, SelectedItemBinding = new Binding(nameof(Objetos.Responsible.Department)), DisplayMemberPath = nameof(Objetos.Department.Name) };
             dg_responsibles = new DataGrid();
             dg_responsibles.Columns.Add(cb_departmens_responsible);
             locations.Children.Add(dg_responsibles);
@@ -637,16 +689,16 @@ namespace Smart
             // handler attached here.
             dg_phases.CellEditEnding += Dg_phases_CellEditEnding;
             locations.Children.Add(dg_phases);
-            cb_responsibles_zones = new DataGridComboBoxColumn();
+            cb_responsibles_zones = new DataGridComboBoxColumn { Header = Properties.Resources.Responsible, SelectedItemBinding = new Binding(nameof(Objetos.Zone.Responsible)), DisplayMemberPath = nameof(Objetos.Responsible.Name) };
             dg_zones = new DataGrid();
             dg_zones.Columns.Add(cb_responsibles_zones);
             locations.Children.Add(dg_zones);
-            cb_responsibles_areas = new DataGridComboBoxColumn();
+            cb_responsibles_areas = new DataGridComboBoxColumn { Header = Properties.Resources.Responsible, SelectedItemBinding = new Binding(nameof(Objetos.Area.Responsible)), DisplayMemberPath = nameof(Objetos.Responsible.Name) };
             dg_areas = new DataGrid();
             dg_areas.Columns.Add(cb_responsibles_areas);
             locations.Children.Add(dg_areas);
             var levelsMenu = new ContextMenu();
-            AddContextMenuItem(levelsMenu, SortLevelsbyPosition);
+            AddContextMenuItem(levelsMenu, SortLevelsbyPosition, Properties.Resources.Sort_by_Position);
             dg_leves = new DataGrid { ContextMenu = levelsMenu };
             locations.Children.Add(dg_leves);
             // The location grids are stacked in this order: departments, responsibles, phases,
@@ -672,16 +724,16 @@ namespace Smart
         /// <summary>
         /// The tab is appended, so tabs appear in the order the calls are made.
         /// </summary>
-        private RibbonControls.RibbonTab AddTab()
+        private RibbonControls.RibbonTab AddTab(string header)
         {
-            var tab = new RibbonControls.RibbonTab();
+            var tab = new RibbonControls.RibbonTab { Header = header };
             Ribbon.Items.Add(tab);
             return tab;
         }
 
         /// <summary>
-        /// With the default null header, the group has no header. The View tab passes a TextBlock
-        /// so its header can be changed later.
+        /// The header is the group's text. The View tab passes a TextBlock so its header can be
+        /// changed later.
         /// </summary>
         private static RibbonControls.RibbonGroup AddGroup(RibbonControls.RibbonTab tab, object header = null)
         {
@@ -690,17 +742,20 @@ namespace Smart
             return group;
         }
 
-        private static RibbonControls.RibbonApplicationMenuItem AddMenuItem(ItemsControl menu, RoutedEventHandler click)
+        /// <summary>
+        /// The value, when given, is the command value the handler reads to tell the item apart.
+        /// </summary>
+        private static RibbonControls.RibbonApplicationMenuItem AddMenuItem(ItemsControl menu, RoutedEventHandler click, string header, object value = null)
         {
-            var item = new RibbonControls.RibbonApplicationMenuItem();
+            var item = new RibbonControls.RibbonApplicationMenuItem { Header = header, CommandParameter = value };
             item.Click += click;
             menu.Items.Add(item);
             return item;
         }
 
-        private static RibbonControls.RibbonButton AddButton(ItemsControl group, RoutedEventHandler click)
+        private static RibbonControls.RibbonButton AddButton(ItemsControl group, RoutedEventHandler click, string label, object value = null)
         {
-            var button = new RibbonControls.RibbonButton();
+            var button = new RibbonControls.RibbonButton { Label = label, CommandParameter = value };
             button.Click += click;
             group.Items.Add(button);
             return button;
@@ -708,19 +763,19 @@ namespace Smart
 
         /// <summary>
         /// Hooks Click, not Checked, so the handler runs on user clicks but not when IsChecked is
-        /// set from code.
+        /// set from code. Radio buttons with one group name are one choice.
         /// </summary>
-        private static RibbonControls.RibbonRadioButton AddRadioButton(ItemsControl group, RoutedEventHandler click)
+        private static RibbonControls.RibbonRadioButton AddRadioButton(ItemsControl group, RoutedEventHandler click, string label, string groupName, object value = null)
         {
-            var button = new RibbonControls.RibbonRadioButton();
+            var button = new RibbonControls.RibbonRadioButton { Label = label, GroupName = groupName, CommandParameter = value };
             button.Click += click;
             group.Items.Add(button);
             return button;
         }
 
-        private static RibbonControls.RibbonCheckBox AddCheckBox(ItemsControl group, RoutedEventHandler click)
+        private static RibbonControls.RibbonCheckBox AddCheckBox(ItemsControl group, RoutedEventHandler click, string label, bool isChecked)
         {
-            var checkBox = new RibbonControls.RibbonCheckBox();
+            var checkBox = new RibbonControls.RibbonCheckBox { Label = label, IsChecked = isChecked };
             checkBox.Click += click;
             group.Items.Add(checkBox);
             return checkBox;
@@ -730,9 +785,9 @@ namespace Smart
         /// Every slider made here shares WBSBoxSizeChanged. ValueChanged also fires when Value is
         /// set from code, including initial setup.
         /// </summary>
-        private Slider AddSlider(ItemsControl group)
+        private Slider AddSlider(ItemsControl group, double minimum, double maximum)
         {
-            var slider = new Slider();
+            var slider = new Slider { Minimum = minimum, Maximum = maximum };
             slider.ValueChanged += WBSBoxSizeChanged;
             group.Items.Add(slider);
             return slider;
@@ -742,17 +797,17 @@ namespace Smart
         /// Each toggle hooks only Click, so setting IsChecked from code does not refresh the
         /// earned-value view.
         /// </summary>
-        private ToggleButton AddToggleButton(Panel panel)
+        private ToggleButton AddToggleButton(Panel panel, string content, bool isChecked)
         {
-            var toggle = new ToggleButton();
+            var toggle = new ToggleButton { Content = content, IsChecked = isChecked };
             toggle.Click += UpdateEVMVisuals;
             panel.Children.Add(toggle);
             return toggle;
         }
 
-        private static void AddContextMenuItem(ContextMenu menu, RoutedEventHandler click)
+        private static void AddContextMenuItem(ContextMenu menu, RoutedEventHandler click, string header, object value = null)
         {
-            var item = new MenuItem();
+            var item = new MenuItem { Header = header, CommandParameter = value };
             item.Click += click;
             menu.Items.Add(item);
         }

@@ -21,6 +21,8 @@ namespace Microsoft.Windows.Controls.Ribbon
 
     public class RibbonGallery : global::System.Windows.Controls.Ribbon.RibbonGallery { }
 
+    public class RibbonGalleryCategory : global::System.Windows.Controls.Ribbon.RibbonGalleryCategory { }
+
     public class RibbonApplicationMenu : global::System.Windows.Controls.Ribbon.RibbonApplicationMenu { }
 
     public class RibbonApplicationMenuItem : global::System.Windows.Controls.Ribbon.RibbonApplicationMenuItem { }
