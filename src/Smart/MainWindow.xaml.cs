@@ -20,11 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Xbim.Common;
-using Xbim.Ifc;
-using Xbim.ModelGeometry.Scene;
-using Xbim.Presentation;
-using Xbim.Presentation.Extensions;
 
 namespace Smart
 {

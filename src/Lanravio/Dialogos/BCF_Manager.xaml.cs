@@ -1,4 +1,3 @@
-using HelixToolkit.Wpf;
 
 using Smart.Reports;
 

@@ -8,7 +8,6 @@ using Xbim.Common;
 using Xbim.Common.Geometry;
 using Xbim.Ifc;
 using Xbim.Presentation;
-using Xbim.Presentation.Extensions;
 using System.Windows.Media.Media3D;
 using System.Windows.Forms;
 
@@ -96,7 +95,7 @@ namespace Lanravio.UI
                 // The cursor is left alone during playback because the timer runs on another
                 // thread.
                 if (!Variables.IFC_Play4D)   //xk el cronometro corre en otro hilo
-                    Cursor.Current = Cursors.WaitCursor;
+                    System.Windows.Forms.Cursor.Current = Cursors.WaitCursor;
 
                 foreach (var modelGroup in selection.GroupBy(i => i.Model))
                 {
@@ -151,7 +150,7 @@ namespace Lanravio.UI
             {
                 if (!Variables.IFC_Play4D)  //xk el cronometro corre en otro hilo
                 //just in case something went wrong
-                    Cursor.Current = Cursors.Default;
+                    System.Windows.Forms.Cursor.Current = Cursors.Default;
                 // EndUpdate always runs, even when reading fails, so the mesh is never left
                 // half-open.
                 geometry.EndUpdate();

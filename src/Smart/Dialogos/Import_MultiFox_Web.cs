@@ -9,8 +9,6 @@ using System.Windows.Media;
 using Lanravio.Objetos;
 using static Lanravio.Objetos.Process_MultiFox_Web;
 
-using Xbim.Ifc4.Interfaces;
-using Xbim.Ifc4.PresentationAppearanceResource;
 using System.IO;
 
 namespace Smart.Dialogos

@@ -1,4 +1,3 @@
-using Xbim.Presentation.IfcMetaDataControl;
 
 namespace Smart.Objetos
 {

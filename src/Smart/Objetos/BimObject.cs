@@ -1,7 +1,5 @@
 using Xbim.Common;
-using Xbim.Ifc;
 using Xbim.Ifc.ViewModels;
-using Xbim.IO;
 
 namespace Smart.Objetos
 {

@@ -1,5 +1,4 @@
 using System.Linq;
-using Xbim.Presentation.IfcMetaDataControl;
 
 namespace Smart.Objetos
 {

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
-using Xbim.Presentation;
 using Smart.DAO;
 using Smart.Dialogos;
 using Smart.IFC;

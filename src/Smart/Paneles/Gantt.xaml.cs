@@ -12,7 +12,6 @@ using Smart.Objetos;
 using Smart.UI;
 using Smart.Dialogos;
 using Lanravio.Properties;
-using Xbim.Common;
 
 namespace Smart.Paneles
 {

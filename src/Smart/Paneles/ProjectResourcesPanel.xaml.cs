@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using HelixToolkit.Wpf;
 using Microsoft.Win32;
 using Lanravio.Dialogos;
 using Lanravio.Properties;

@@ -1,5 +1,4 @@
 using Common_Smart;
-using HelixToolkit.Wpf;
 using Lanravio;
 using Smart.Dialogos;
 using Smart.Help.Pages;
@@ -21,11 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Xbim.Common;
-using Xbim.Ifc;
-using Xbim.Ifc2x3.ActorResource;
-using Xbim.Ifc2x3.MaterialResource;
-using Xbim.IO;
-using Xbim.Presentation;
 using Xbim.Presentation.XplorerPluginSystem;
 
 namespace Smart.Paneles

@@ -17,14 +17,10 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using Xbim.Common;
 using Xbim.Common.Geometry;
-using Xbim.Ifc;
-using Xbim.Ifc2x3.Kernel;
-using Xbim.Ifc4.Interfaces;
 using Xbim.Presentation;
 using Xbim.Presentation.ModelGeomInfo;
 using Xbim.Presentation.XplorerPluginSystem;
 
-using static Xbim.Presentation.XbimExtensions.HandleMeasureEvents;    //CLASE PARA MEDIR
 
 
 namespace Smart.Paneles

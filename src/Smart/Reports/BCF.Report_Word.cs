@@ -9,9 +9,7 @@ using System.Xml.Serialization;
 using Word = Microsoft.Office.Interop.Word;
 using Xbim.BCF;
 using Xbim.BCF.XMLNodes;
-using Xbim.Presentation;
 using System.Runtime.InteropServices;
-using Xbim.Ifc4.Kernel;
 using Smart.Dialogos;
 using System.Windows.Forms;
 
