@@ -26,7 +26,7 @@ namespace HelixToolkit.Wpf
 
         public Model3DGroup Lights { get; }
 
-        public ProjectionCamera Camera => (ProjectionCamera)viewport.Camera;
+        private ProjectionCamera Camera => (ProjectionCamera)viewport.Camera;
 
         /// <summary>Switches the camera between orthographic and perspective, keeping its position and direction.</summary>
         public bool Orthographic
@@ -54,8 +54,8 @@ namespace HelixToolkit.Wpf
             Normal = normal;
         }
 
-        public Point3D Position { get; set; }
-        public Vector3D Normal { get; set; }
+        public Point3D Position { get; }
+        public Vector3D Normal { get; }
     }
 
     public class MeshVisual3D : ModelVisual3D { }
@@ -85,7 +85,7 @@ namespace HelixToolkit.Wpf
     /// <summary>A polygon in space.</summary>
     public class Polygon3D
     {
-        public IList<Point3D> Points { get; set; } = new List<Point3D>();
+        public IList<Point3D> Points { get; } = new List<Point3D>();
 
         /// <summary>
         /// True when every point lies in one plane, within a millionth of the polygon's size. The plane

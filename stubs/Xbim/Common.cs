@@ -70,15 +70,12 @@ namespace Xbim.Common.Geometry
 {
     public enum XbimGeometryRepresentationType
     {
-        OpeningsAndAdditionsIncluded,
         OpeningsAndAdditionsExcluded,
-        OpeningsAndAdditionsOnly,
     }
 
     public enum XbimGeometryType : byte
     {
-        Undefined = 0,
-        PolyhedronBinary = 0x24,
+        PolyhedronBinary,
     }
 
     public struct XbimPoint3D
@@ -88,8 +85,6 @@ namespace Xbim.Common.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public struct XbimVector3D
@@ -114,8 +109,6 @@ namespace Xbim.Common.Geometry
         public static XbimVector3D operator -(XbimVector3D a, XbimVector3D b) => new XbimVector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XbimVector3D operator *(XbimVector3D v, double f) => new XbimVector3D(v.X * f, v.Y * f, v.Z * f);
         public static XbimVector3D operator *(double f, XbimVector3D v) => v * f;
-
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     /// <summary>

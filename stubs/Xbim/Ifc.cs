@@ -15,14 +15,12 @@ namespace Xbim.IO
 {
     public enum XbimStoreType
     {
-        InMemoryModel,
         EsentDatabase,
     }
 
     public enum XbimDBAccess
     {
         Read,
-        ReadWrite,
     }
 }
 
@@ -170,7 +168,17 @@ namespace Xbim.Ifc.ViewModels
 
         public IPersistEntity Entity { get; }
         public int EntityLabel => Entity.EntityLabel;
-        public virtual string Name => Entity.ToString();
+
+        /// <summary>The IFC name of the entity shown.</summary>
+        public string Name
+        {
+            get
+            {
+                var name = (Entity as IIfcRoot)?.Name;
+                return name.HasValue ? (string)name.Value : null;
+            }
+        }
+
         public IModel Model => Entity.Model;
         public IXbimViewModel CreatingParent { get; }
 
@@ -184,8 +192,6 @@ namespace Xbim.Ifc.ViewModels
     public class XbimModelViewModel : EntityViewModel
     {
         public XbimModelViewModel(IIfcProject project, IXbimViewModel parent = null) : base(project, parent) { }
-
-        public override string Name => ((IIfcProject)Entity).Name;
     }
 
     /// <summary>A node showing a spatial structure element.</summary>

@@ -3,7 +3,6 @@
 // stand-in never makes an entity: these types only give the program's queries their shape.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using Xbim.Common;
 
 namespace Xbim.Ifc2x3.Interfaces
@@ -110,7 +109,6 @@ namespace Xbim.Ifc2x3.MeasureResource
     {
         public IfcLengthMeasure(double value) { Value = value; }
         public double Value { get; }
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
     public abstract class IfcUnitAssignment : PersistEntity

@@ -253,7 +253,6 @@ namespace Xbim.Ifc4.MeasureResource
     {
         public IfcLengthMeasure(double value) { Value = value; }
         public double Value { get; }
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>An amount of money; text converts in the current culture, as the program's values are kept.</summary>

@@ -157,8 +157,8 @@ namespace Xbim.Presentation
             get => selection;
             set
             {
-                selection = value ?? new EntitySelection();
-                HighlighSelected(selection.FirstOrDefault());
+                selection = value;
+                HighlighSelected(value?.FirstOrDefault());
             }
         }
 
