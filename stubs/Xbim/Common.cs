@@ -52,7 +52,7 @@ namespace Xbim.Common
         public double Precision { get; set; }
 
         /// <summary>Number of decimal places matching the precision, e.g. 5 for 1e-5.</summary>
-        public int Rounding => Math.Abs((int)Math.Log10(Precision));
+        public int Rounding => (int)Math.Round(-Math.Log10(Precision));
     }
 }
 
