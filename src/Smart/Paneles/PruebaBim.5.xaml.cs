@@ -1,4 +1,3 @@
-using HelixToolkit.Wpf;
 using Lanravio;
 using Smart.Dialogos;
 using Smart.Objetos;
@@ -11,11 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Xbim.Common;
-using Xbim.Ifc;
-using Xbim.Ifc2x3.ActorResource;
-using Xbim.Ifc2x3.MaterialResource;
-using Xbim.IO;
-using Xbim.Presentation;
 using Xbim.Presentation.XplorerPluginSystem;
 
 namespace Smart.Paneles
