@@ -263,6 +263,7 @@ namespace Xbim.Ifc4.MeasureResource
         public static implicit operator IfcMonetaryMeasure(double value) => new IfcMonetaryMeasure(value);
         public static explicit operator IfcMonetaryMeasure(string value) => new IfcMonetaryMeasure(double.Parse(value));
         public static implicit operator string(IfcMonetaryMeasure measure) => measure.ToString();
+        public static implicit operator double(IfcMonetaryMeasure measure) => measure.Value;
         public static IfcMonetaryMeasure operator +(IfcMonetaryMeasure a, IfcMonetaryMeasure b) => new IfcMonetaryMeasure(a.Value + b.Value);
         public override string ToString() => Value.ToString();
     }
