@@ -385,7 +385,7 @@ namespace Smart
         }
         private void IFC_CuttingPlane(object sender, RoutedEventArgs e)
         {
-           PruebaBim.ShowCuttingPlane();
+           pl_bim.ShowCuttingPlane();
         }
 
         //******************************************************************************************************************
