@@ -599,7 +599,7 @@ namespace Smart.Paneles
             cb_ToSUBActivity.Items.Clear();
 
             //Lista en menu contextual de Move_To (ACTIVIDAD)
-            foreach (var item in project.AllActivites.Where(x => x.Parent != null))
+            foreach (var item in project.AllActivites.Where(x => ((ActivityNode)x).Parent != null))
             {
                 var cbi = new ComboBoxItem
                 {
