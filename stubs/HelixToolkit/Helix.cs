@@ -26,7 +26,7 @@ namespace HelixToolkit.Wpf
 
         public Model3DGroup Lights { get; }
 
-        private ProjectionCamera Camera => (ProjectionCamera)viewport.Camera;
+        public ProjectionCamera Camera => (ProjectionCamera)viewport.Camera;
 
         /// <summary>Switches the camera between orthographic and perspective, keeping its position and direction.</summary>
         public bool Orthographic

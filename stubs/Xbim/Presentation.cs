@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
@@ -149,7 +150,30 @@ namespace Xbim.Presentation
 
         public bool ForceRenderBothSides { get; set; }
 
-        public IPersistEntity SelectedEntity { get; private set; }
+        public static readonly DependencyProperty ModelProperty =
+            DependencyProperty.Register(nameof(Model), typeof(IModel), typeof(DrawingControl3D));
+
+        /// <summary>The model shown; the stand-in holds it and builds no scene from it.</summary>
+        public IModel Model
+        {
+            get => (IModel)GetValue(ModelProperty);
+            set => SetValue(ModelProperty, value);
+        }
+
+        public static readonly DependencyProperty SelectedEntityProperty =
+            DependencyProperty.Register(nameof(SelectedEntity), typeof(IPersistEntity), typeof(DrawingControl3D),
+                new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
+        public IPersistEntity SelectedEntity
+        {
+            get => (IPersistEntity)GetValue(SelectedEntityProperty);
+            set => SetValue(SelectedEntityProperty, value);
+        }
+
+        public double ModelOpacity { get; set; } = 1;
+
+        /// <summary>The bounds of the model in view; with no scene built they are empty.</summary>
+        public XbimRect3D ViewBounds { get; }
 
         /// <summary>The selected entities; setting a selection highlights it.</summary>
         public EntitySelection Selection
