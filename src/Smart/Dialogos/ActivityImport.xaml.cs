@@ -69,7 +69,7 @@ namespace Smart.Dialogos
             // TryParse writes 0 on failure, so an empty or invalid rate is sent as 0, not 1.
             double.TryParse(tb_exchange.Text, out rate);
             string command = (string)((Button)sender).CommandParameter;
-            if (NewCurrency == null) NewCurrency = Variables.ProjectCurrency;
+            if (NewCurrency == null) NewCurrency = Variables.ActualCurrency;
             if (command == "CANCEL")
             {
                 // Throws if nothing subscribed to SelectedOption.
@@ -96,7 +96,7 @@ namespace Smart.Dialogos
             ActivityList = ActList;
 
             tb_currency.Text = Currency;
-            cb_currency.SelectedItem = Variables.ProjectCurrency;
+            cb_currency.SelectedItem = Variables.ActualCurrency;
             // Requests a rate at once because setting SelectedItem may not raise SelectionChanged
             // when the value is unchanged.
             cb_currency_SelectionChanged(null, null);

@@ -5,7 +5,18 @@ using System.Windows.Interactivity;
 
 using Syncfusion.Windows.Controls.Grid;
 
+using Xbim.Ifc;
+using Xbim.Ifc2x3.GeometricModelResource;
+using Xbim.Ifc2x3.ProductExtension;
+using Xbim.Ifc2x3.MeasureResource;
+using Xbim.Ifc2x3.ProfileResource;
+using Xbim.Ifc2x3.RepresentationResource;
+using Xbim.Ifc2x3.SharedBldgElements;
+using Xbim.Ifc2x3.TopologyResource;
+using Xbim.Ifc2x3.Kernel;
 
+using Xbim.ModelGeometry.Scene;
+using Xbim.Common.Geometry;
 
 namespace Smart.Objetos
 {

@@ -14,6 +14,7 @@ namespace Smart.Paneles
     using System.Windows.Threading;
     using System.Windows.Xps;
     using System.Windows.Xps.Packaging;
+    using Smart.Controles;
     using Smart.Objetos;
     using Smart.UI;
     using System.Linq;
@@ -1387,9 +1388,9 @@ namespace Smart.Paneles
                 NuevaCaja.RelationEvent += GraphBox_RelationEvent;
 
                 //  Si no está en modo Takt y el padre de la actividad está en el grafo, se elimina del mismo, sólo queda el padre
-                if (Variables.GraphMode != Variables.GraphModes.Takt && ((ActivityNode)act).Parent != null && this.GraphBoxes.ContainsKey((Activity)((ActivityNode)act).Parent))
+                if (Variables.GraphMode != Variables.GraphModes.Takt && act.Parent != null && this.GraphBoxes.ContainsKey((Activity)act.Parent))
                 {
-                    RemoveActivity(((ActivityNode)act).Parent);
+                    RemoveActivity(act.Parent);
                 }
             }
         }
