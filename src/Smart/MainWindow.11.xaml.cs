@@ -19,14 +19,19 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Drawing;
+using Xbim.Presentation;
 using Smart.Dialogos;
 using System.Windows.Threading;
 
 using System.Xml;
+using Xbim.Ifc;
+using Xbim.IO;
 using System.Security.Policy;
 using System.Runtime.CompilerServices;
+using Xbim.Common;
 
 using Microsoft.Win32;
+using Xbim.ModelGeometry.Scene;
 using Microsoft.Windows.Controls.Ribbon;
 using System.Windows.Forms;
 using System.ComponentModel;
@@ -36,6 +41,7 @@ using Newtonsoft.Json;
 using Smart.Paneles;
 using System.Drawing;
 using Lanravio;
+using Xceed.Wpf.Toolkit;
 using File = System.IO.File;
 using SelectionMode = System.Windows.Controls.SelectionMode;
 using CheckBox = System.Windows.Controls.CheckBox;

@@ -4,6 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 using Microsoft.Win32;
+using Syncfusion.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using RibbonControls = Microsoft.Windows.Controls.Ribbon;
 using Properties = Lanravio.Properties;

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Syncfusion.Windows.Controls.Grid;
+using Syncfusion.Windows.Tools.Controls;
 using Smart.Dialogos;
 
 namespace Smart

@@ -1,11 +1,14 @@
 using Xbim.Ifc4.MeasureResource;
 using Microsoft.Extensions.Logging;
+using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lanravio.Properties;
 using Properties = Lanravio.Properties;
 using Smart.Objetos;
 using Smart.Paneles;
+using Syncfusion.Windows.Controls.Grid;
+using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Microsoft.Windows.Controls.Ribbon;
 using Lanravio;
 using Lanravio.Dialogos;
 using Lanravio.Properties;

@@ -24,6 +24,7 @@ using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using ToolBar = System.Windows.Controls.ToolBar;
+using Syncfusion.Windows.Tools.Controls;
 
 namespace Smart {
     /// <summary>

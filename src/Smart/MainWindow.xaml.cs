@@ -1,8 +1,11 @@
+using Microsoft.WindowsAPICodePack.Dialogs;
+using Microsoft.Windows.Controls.Ribbon;
 using Newtonsoft.Json;
 using Smart.Dialogos;
 using Smart.Objetos;
 using Smart.Paneles;
 using Syncfusion.Windows.Controls.Scroll;
+using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
@@ -18,6 +21,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using Xbim.Common;
+using Xbim.Ifc;
+using Xbim.ModelGeometry.Scene;
+using Xbim.Presentation;
 
 namespace Smart
 {

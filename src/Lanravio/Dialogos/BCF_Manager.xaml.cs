@@ -1,3 +1,4 @@
+using HelixToolkit.Wpf;
 
 using Smart.Reports;
 

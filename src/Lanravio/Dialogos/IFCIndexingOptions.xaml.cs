@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using Xbim.Common;
 using Xbim.Ifc4.Interfaces;
 
 namespace Lanravio.Dialogos

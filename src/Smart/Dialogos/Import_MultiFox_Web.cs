@@ -9,6 +9,7 @@ using System.Windows.Media;
 using Lanravio.Objetos;
 using static Lanravio.Objetos.Process_MultiFox_Web;
 
+using Xbim.Ifc4.Interfaces;
 using System.IO;
 
 namespace Smart.Dialogos

@@ -1,3 +1,4 @@
+using Xbim.Presentation.IfcMetaDataControl;
 
 namespace Smart.Objetos
 {

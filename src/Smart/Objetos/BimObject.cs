@@ -1,5 +1,7 @@
 using Xbim.Common;
+using Xbim.Ifc;
 using Xbim.Ifc.ViewModels;
+using Xbim.IO;
 
 namespace Smart.Objetos
 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using Xbim.Presentation.IfcMetaDataControl;
 
 namespace Smart.Objetos
 {

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
+using Xbim.Presentation;
 using Smart.Dialogos;
 
 namespace Smart.Objetos

@@ -1,11 +1,14 @@
 using System.Collections.Generic;
 using Xbim.Ifc4.Interfaces;
+using Xbim.Presentation;
 using Syncfusion.Windows.Controls.Grid;
 using System.Linq;
 using System.Windows.Interactivity;
 using System.Windows;
+using Xbim.Common;
 using Xbim.Ifc;
 using Xbim.Ifc.ViewModels;
+using Xbim.ModelGeometry.Scene;
 
 
 namespace Smart.Objetos

@@ -25,6 +25,7 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using Xbim.Common;
+using Xbim.Common.Geometry;
 using Xbim.Common.Step21;
 using Xbim.Ifc.ViewModels;
 using Xbim.Ifc2x3.ExternalReferenceResource;

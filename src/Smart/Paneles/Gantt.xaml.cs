@@ -12,6 +12,7 @@ using Smart.Objetos;
 using Smart.UI;
 using Smart.Dialogos;
 using Lanravio.Properties;
+using Xbim.Common;
 
 namespace Smart.Paneles
 {

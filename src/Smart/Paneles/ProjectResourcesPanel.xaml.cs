@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using HelixToolkit.Wpf;
 using Microsoft.Win32;
 using Lanravio.Dialogos;
 using Lanravio.Properties;
@@ -18,6 +19,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Interactivity;
 using System.Windows.Media;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -33,6 +35,7 @@ using Properties = Lanravio.Properties;
 using RadioButton = System.Windows.Controls.RadioButton;
 using SystemSounds = System.Media.SystemSounds;
 using TextBox = System.Windows.Controls.TextBox;
+using Xceed = Xceed.Wpf.Toolkit;
 
 namespace Smart.Paneles
 {

@@ -15,6 +15,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using Xbim.Common;
 using Xbim.Presentation;
+using Xbim.Presentation.LayerStyling;
 using Xbim.Presentation.XplorerPluginSystem;
 using Properties = Lanravio.Properties;
 

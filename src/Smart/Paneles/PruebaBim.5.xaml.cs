@@ -1,6 +1,8 @@
+using HelixToolkit.Wpf;
 using Lanravio;
 using Smart.Dialogos;
 using Smart.Objetos;
+using Syncfusion.Windows.Tools.Controls;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,6 +12,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Xbim.Common;
+using Xbim.Ifc;
+using Xbim.Ifc2x3.MaterialResource;
+using Xbim.IO;
+using Xbim.Presentation;
 using Xbim.Presentation.XplorerPluginSystem;
 
 namespace Smart.Paneles

@@ -1,3 +1,4 @@
+using ClosedXML.Excel;
 using System;
 using System.Globalization;
 using System.IO;
@@ -9,7 +10,9 @@ using System.Xml.Serialization;
 using Word = Microsoft.Office.Interop.Word;
 using Xbim.BCF;
 using Xbim.BCF.XMLNodes;
+using Xbim.Presentation;
 using System.Runtime.InteropServices;
+using Xbim.Ifc4.Kernel;
 using Smart.Dialogos;
 using System.Windows.Forms;
 

@@ -7,12 +7,17 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
+using Xbim.Ifc2x3.MeasureResource;
+using Xbim.Ifc2x3.ProductExtension;
+using Xbim.Ifc4.MeasureResource;
 using Lanravio.Dialogos;
 using Lanravio.Properties;
 using ClosedXML.Excel;
 using ClosedXML.Excel.Drawings;
 using System.Windows.Media;
+using Xbim.Ifc4.ProductExtension;
 using System.Drawing;
+using Xbim.Common.Step21;
 
 namespace Smart.Reports
 {

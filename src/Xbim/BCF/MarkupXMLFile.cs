@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Xbim.BCF.XMLNodes;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Newtonsoft.Json;
 using System.Xml;
 using System.IO.Compression;
 

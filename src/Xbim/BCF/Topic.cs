@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Xml.Schema;
+using Newtonsoft.Json;
 using System.IO.Compression;
 
 namespace Xbim.BCF

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System.Xml.Serialization;
 using Xbim.BCF.XMLNodes;
 
