@@ -715,9 +715,9 @@ namespace Smart.Objetos
                         NodoHijo = new ActivityNode
                         {
                             TempId = codebase,
-                            Unit = (Conceptos.ContainsKey(codebase) ? Conceptos[codebase].Unidad : ""),
-                            Name = (Conceptos.ContainsKey(codebase) ? Conceptos[codebase].Resumen : ""),
-                            Description = Textos.ContainsKey(codebase) ? Textos[codebase].Texto_Descriptivo : ""
+                            Unit = (Conceptos.ContainsKey(x.Codigo_Hijo) ? Conceptos[x.Codigo_Hijo].Unidad : ""),
+                            Name = (Conceptos.ContainsKey(x.Codigo_Hijo) ? Conceptos[x.Codigo_Hijo].Resumen : ""),
+                            Description = Textos.ContainsKey(x.Codigo_Hijo) ? Textos[x.Codigo_Hijo].Texto_Descriptivo : ""
                         };
                         // The hash check prevents a concept shared by several parents, or a cyclic
                         // breakdown, from being added or recursed into twice; only the first
