@@ -125,7 +125,8 @@ namespace Smart.Objetos
                                     Codigo = cod[0],
                                     Unidad = registro[2],
                                     Resumen = registro[3],
-                                    Precio = aux[0]
+                                    Precio = aux[0],
+                                    Tipo = "0"  // A ~C without its type field is FIEBDC type 0 (not classified)
                                 };
 
                                 if (registro.Length > 6)
