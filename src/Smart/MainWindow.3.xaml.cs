@@ -307,7 +307,7 @@ namespace Smart
                 nr = AddResource(nw.Resources[i].Resource,true);
                 // AddResource returns null when the project has no chapters, and this line would
                 // then throw.
-                if (nw.Resources[i].Resource.ID != nr.ID)
+                if (nw.Resources[i].Resource != nr)
                     { nr.AddActivity(nw); nw.Resources[i].Resource = nr; }
                 
             }
