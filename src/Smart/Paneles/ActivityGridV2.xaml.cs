@@ -2552,6 +2552,7 @@ namespace Smart.Paneles
                                 // GlobalId, which needs parents to come before children in
                                 // DDActivity.
                                 item.Childrens.Clear();
+                                item.ChildCount = 0;    // Each child re-added below counts itself again
 
                                 //Volver a colocar soportes.
                                 if (ImportedProjectFromMergeProject != null)
