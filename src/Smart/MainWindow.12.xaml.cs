@@ -456,7 +456,6 @@ namespace Smart
         private void BuildDockingPanels()
         {
             dockingManager = new DockingManager();
-            dockingManager.ActiveWindowChanged += DockingManager_ActiveWindowChanged;
             Grid.SetRow(dockingManager, 1);
             LayoutRoot.Children.Add(dockingManager);
 
@@ -494,8 +493,9 @@ namespace Smart
             GanttPanel.Children.Add(tc_central);
 
             pn_gantt = new Paneles.Gantt();
-            sc_gantt = new ScrollViewer { Content = pn_gantt };
+            sc_gantt = new ScrollViewer { Content = pn_gantt, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
             sc_gantt.SizeChanged += Sc_gantt_SizeChanged;
+            sc_gantt.PreviewMouseWheel += ZoomMouseWheel;
             // The Gantt, line-of-balance and histogram scroll viewers all report to
             // Cood_ScrollChanged. That shared handler receives all three viewers' scroll events,
             // so it must identify which viewer raised each one.
@@ -516,8 +516,9 @@ namespace Smart
             AddContextMenuItem(lobMenu, ContextMenuZoom, Properties.Resources.Zoom_Out, "OUT");
             AddContextMenuItem(lobMenu, ImprimirLOB, Properties.Resources.Print);
             pn_lob = new Paneles.LOB();
-            sc_lob = new ScrollViewer { Content = pn_lob, ContextMenu = lobMenu };
+            sc_lob = new ScrollViewer { Content = pn_lob, ContextMenu = lobMenu, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
             sc_lob.SizeChanged += Sc_lob_SizeChanged;
+            sc_lob.PreviewMouseWheel += ZoomMouseWheel;
             sc_lob.ScrollChanged += Cood_ScrollChanged;
             ti_panel_lob = new TabItem { Header = Properties.Resources.Line_of_Balance, Content = sc_lob };
             tc_central.Items.Add(ti_panel_lob);
@@ -534,7 +535,7 @@ namespace Smart
             bt_TaktMode.Click += Graph_Mode_Click;
             graphModes.Children.Add(bt_TaktMode);
             pn_graph = new Paneles.Graph();
-            sc_graph = new ScrollViewer { Content = pn_graph };
+            sc_graph = new ScrollViewer { Content = pn_graph, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
             var graphPanel = new DockPanel();
             // Setting the mode buttons to Dock.Top lets the graph scroll viewer, added last, take
             // the remaining space, because DockPanel fills with its last child by default.
@@ -572,7 +573,8 @@ namespace Smart
             // The histogram sits in column 2 under the views, so it lines up horizontally with the
             // Gantt and line-of-balance charts.
             pn_Histograms = new Paneles.HistogramsPanel();
-            sc_histrogram = new ScrollViewer { Content = pn_Histograms };
+            sc_histrogram = new ScrollViewer { Content = pn_Histograms, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
+            sc_histrogram.PreviewMouseWheel += ZoomMouseWheel;
             sc_histrogram.ScrollChanged += Cood_ScrollChanged;
             Grid.SetRow(sc_histrogram, 2);
             Grid.SetColumn(sc_histrogram, 2);

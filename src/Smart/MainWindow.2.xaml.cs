@@ -732,6 +732,13 @@ namespace Smart
             {
                 return;
             }
+            // Returning from the calendar to the Gantt rebuilds the project and Gantt, since
+            // calendar edits can move dates.
+            if (e.AddedItems.Contains(ti_panel_gantt) && e.RemovedItems.Contains(ti_calendars))
+            {
+                Tr_activities2.UpdateProyect();
+                pn_gantt.Actualizar_panel(true);
+            }
 
             // All highlights are cleared first, so only the groups of the selected tab stay
             // highlighted; the EMV tab lights two groups.
@@ -744,17 +751,6 @@ namespace Smart
             if (ti_panel_graph.IsSelected) { g_viewGraph.Background = (System.Windows.Application.Current.Resources["br_grupo_seleccionado"] as SolidColorBrush); }
             if (ti_ws2.IsSelected) { g_viewWBS.Background = (System.Windows.Application.Current.Resources["br_grupo_seleccionado"] as SolidColorBrush); }
             if (ti_EMV.IsSelected) { g_Progress.Background = (System.Windows.Application.Current.Resources["br_grupo_seleccionado"] as SolidColorBrush); g_histograms.Background = (System.Windows.Application.Current.Resources["br_grupo_seleccionado"] as SolidColorBrush); }
-        }
-
-        private void DockingManager_ActiveWindowChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            // Returning from the calendar to the Gantt rebuilds the project and Gantt, since
-            // calendar edits can move dates.
-            if (e.NewValue == pn_gantt && e.OldValue == pn_calendar)
-            {
-                Tr_activities2.UpdateProyect();
-                pn_gantt.Actualizar_panel(true);
-            }
         }
     }
 }
