@@ -42,7 +42,7 @@ namespace Smart
                     Proyect.RemoveBaseLine(baseLineRep);
                     pn_Histograms.ComputeBaseLine(null, false);
                     pn_Histograms.ComputeEarnValue(false);
-                    pn_Histograms.DrawSCurve();
+                    if (!Variables.Histogram_ShowHistogram) pn_Histograms.DrawSCurve();
                     // The control panel and Gantt are cleared after the curves so every view drops
                     // the deleted baseline.
                     pn_control.SetBaseLine(null, null);

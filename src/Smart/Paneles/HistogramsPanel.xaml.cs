@@ -1567,7 +1567,7 @@ namespace Smart.Paneles
                 }
                 EarnValueMaxConsuption = Math.Max(Control_EarnValue, EarnValueMaxConsuption);
             }
-            if (update)
+            if (update && !Variables.Histogram_ShowHistogram)
                 DrawSCurve();
         }
         private readonly Polyline ActualRemainigSCurvePath = new Polyline()
@@ -1597,7 +1597,7 @@ namespace Smart.Paneles
             bg.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object sender, RunWorkerCompletedEventArgs e) => {
                 // RunWorkerCompleted is raised on the thread that started the worker, so the
                 // drawing happens there once all three data sets are ready.
-                DrawSCurve();
+                if (!Variables.Histogram_ShowHistogram) DrawSCurve();
             });
             // Lanzamos la operación asíncrona.
             bg.RunWorkerAsync();
