@@ -301,10 +301,11 @@ namespace Smart
             bw.RunWorkerCompleted += (sender3, e3) =>
             {
                 // A null or non-Proyect result means the file could not be read; the progress
-                // dialog is left open and Variables.Processing stays true on this path, since
-                // neither is reset before returning.
+                // dialog is closed and Variables.Processing reset before the message.
                 if (!(e3.Result is Proyect res))
                 {
+                    dp.Close();
+                    Variables.Processing = false;
                     System.Windows.MessageBox.Show(Lanravio.Properties.Resources.Incorrect_file_format, Lanravio.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }

@@ -268,6 +268,13 @@ namespace Smart
                         // import itself block the UI here, not on the worker.
                         bw_opt.RunWorkerCompleted += (sender1, e1) =>
                         {
+                            // A file the scan could not read gets the message of the catch below.
+                            if (e1.Error != null)
+                            {
+                                dp.Close();
+                                MessageBox.Show(Lanravio.Properties.Resources.Error_importing_the_file__Invalid_Format, Lanravio.Properties.Resources.Import_error, MessageBoxButton.OK, MessageBoxImage.Error);
+                                return;
+                            }
                             opt = new Lanravio.Dialogos.FileImportOptions(custom, prjFle);
                             opt.rb_ID_custom.IsEnabled = custom.Count > 0;
                             opt.Topmost = true;

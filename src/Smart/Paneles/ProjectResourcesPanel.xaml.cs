@@ -451,9 +451,6 @@ namespace Smart.Paneles
 
         private void ImportFromExcel(object sender, RoutedEventArgs e)
         {
-            // Processing is set before the licence check, and the early return there leaves it
-            // true. It is reset to false only at the end of a successful file selection.
-            Variables.Processing = true;
             if (!Variables.Permiteguardar)
             {
                 if (Variables.Status == Variables.ValidationStatus.ExpiredTrial)
@@ -477,6 +474,7 @@ namespace Smart.Paneles
             bool? flag = op.ShowDialog();
             if (flag == true)
             {
+                Variables.Processing = true;
                 Variables.IsNeededToSaveProject = true;
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
 
