@@ -470,7 +470,7 @@ namespace Smart {
             }
             if (Proyect != null && Proyect.Phases != null) {
                 var l = new List<string> { "All Phases" };
-                l.AddRange(Proyect.Departments.Where(x => x != null).Select(y => y.Name).ToList());
+                l.AddRange(Proyect.Phases.Where(x => x != null).Select(y => y.Name).ToList());
                 dlg.cb_byPhase.ItemsSource = l;
                 dlg.cb_byPhase.SelectedIndex = 0;
             }

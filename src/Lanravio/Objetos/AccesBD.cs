@@ -6,14 +6,14 @@ using System.Linq;
 namespace Lanravio.Objetos
 {
     /// <summary>
-    /// Writes to the MS Access portfolio database (PPMAccessDB) by its file path, one connection a
-    /// call. Values always go as parameters.
+    /// Writes to the MS Access portfolio database (PPMAccessDB) with the connection string the
+    /// dialog read it with (password included), one connection a call. Values always go as parameters.
     /// </summary>
     public static class AccesBD
     {
-        static OleDbConnection Open(string dbFile)
+        static OleDbConnection Open(string connectionString)
         {
-            OleDbConnection conn = new OleDbConnection(@"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + dbFile + ";");
+            OleDbConnection conn = new OleDbConnection(connectionString);
             conn.Open();
             return conn;
         }
@@ -22,11 +22,11 @@ namespace Lanravio.Objetos
         /// Appends every row to the table; the DataTable's column names are the table's columns.
         /// The rows go in one transaction, so a failing row leaves the table unchanged.
         /// </summary>
-        public static void insertOleDB(string dbFile, DataTable rows, string tableName)
+        public static void insertOleDB(string connectionString, DataTable rows, string tableName)
         {
             string[] columns = rows.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray();
             string sql = "INSERT INTO [" + tableName + "] ([" + string.Join("], [", columns) + "]) VALUES (" + string.Join(", ", columns.Select(c => "?")) + ")";
-            using (OleDbConnection conn = Open(dbFile))
+            using (OleDbConnection conn = Open(connectionString))
             using (OleDbTransaction transaction = conn.BeginTransaction())
             {
                 foreach (DataRow row in rows.Rows)
@@ -50,9 +50,9 @@ namespace Lanravio.Objetos
         /// Runs a statement that returns no rows. OleDb binds parameters by position, so the names
         /// must come in the order they appear in the SQL.
         /// </summary>
-        public static void executeOleDB_NoResults(string dbFile, string sql, string[] paramNames, object[] values)
+        public static void executeOleDB_NoResults(string connectionString, string sql, string[] paramNames, object[] values)
         {
-            using (OleDbConnection conn = Open(dbFile))
+            using (OleDbConnection conn = Open(connectionString))
             using (OleDbCommand command = new OleDbCommand(sql, conn))
             {
                 for (int i = 0; i < paramNames.Length; i++)

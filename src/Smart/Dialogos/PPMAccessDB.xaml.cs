@@ -27,6 +27,7 @@ namespace Smart.Dialogos
     {
         private string DBPath;
         private string DBFile;
+        private string connectionString;
         private bool EverythingOK;
         private DataSet dtSet;
 
@@ -141,7 +142,7 @@ namespace Smart.Dialogos
             dtSet = new DataSet();
             // The password from the box goes straight into the connection string. A wrong one
             // makes Open fail in the catch below.
-            var connectionString = @"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + DBFile + "; Jet OLEDB:Database Password=" + tb_pasword.Password + ";";
+            connectionString = @"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + DBFile + "; Jet OLEDB:Database Password=" + tb_pasword.Password + ";";
 
             conn = new OleDbConnection(connectionString);
 
@@ -163,7 +164,7 @@ namespace Smart.Dialogos
                 MessageBox.Show(exception.Message, Lanravio.Properties.Resources.Error);
             }
             // The connection is only used to read. Every later write goes through AccesBD with the
-            // file path.
+            // same connection string.
             conn.Close();
 
         }
@@ -434,7 +435,7 @@ namespace Smart.Dialogos
             }
 
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "DetailedBudget");
+            AccesBD.insertOleDB(connectionString, dtProjects, "DetailedBudget");
         }
 
 
@@ -508,7 +509,7 @@ namespace Smart.Dialogos
             }
 
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "PlannedValue");
+            AccesBD.insertOleDB(connectionString, dtProjects, "PlannedValue");
 
 
         }
@@ -541,7 +542,7 @@ namespace Smart.Dialogos
             }
 
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "RemainingValue");
+            AccesBD.insertOleDB(connectionString, dtProjects, "RemainingValue");
 
 
         }
@@ -603,7 +604,7 @@ namespace Smart.Dialogos
             }
 
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "Controls");
+            AccesBD.insertOleDB(connectionString, dtProjects, "Controls");
 
 
         }
@@ -675,7 +676,7 @@ namespace Smart.Dialogos
 
             dtProjects.Rows.Add(dr);
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "Projects");
+            AccesBD.insertOleDB(connectionString, dtProjects, "Projects");
 
 
         }
@@ -721,7 +722,7 @@ namespace Smart.Dialogos
 
             }
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "ResourcesDates");
+            AccesBD.insertOleDB(connectionString, dtProjects, "ResourcesDates");
 
 
         }
@@ -784,7 +785,7 @@ namespace Smart.Dialogos
             }
 
 
-            AccesBD.insertOleDB(DBFile, dtProjects, "Resources");
+            AccesBD.insertOleDB(connectionString, dtProjects, "Resources");
 
 
         }
@@ -844,13 +845,13 @@ namespace Smart.Dialogos
         /// </summary>
         private void Remove_Project(string ToRemove)
         {
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM DetailedBudget WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM PlannedValue WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM RemainingValue WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM Controls WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM Projects WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM Resources WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
-            AccesBD.executeOleDB_NoResults(DBFile, @"DELETE FROM ResourcesDates WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM DetailedBudget WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM PlannedValue WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM RemainingValue WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM Controls WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM Projects WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM Resources WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
+            AccesBD.executeOleDB_NoResults(connectionString, @"DELETE FROM ResourcesDates WHERE ProjectName = @ToRemove", new[] { "@ToRemove" }, new object[] { ToRemove });
 
         }
 

@@ -72,7 +72,7 @@ namespace Smart.Reports
             {
                 initialRow += 1;
                 col = initialColumn;
-                worksheet.Cell(initialRow, col++).Value = BudgetReport.ComputeNodeLevel(project.AllActivites[i] as ActivityNode) + project.AllActivites[i].Id;
+                worksheet.Cell(initialRow, col++).Value = "'" + BudgetReport.ComputeNodeLevel(project.AllActivites[i] as ActivityNode) + project.AllActivites[i].Id;
                 worksheet.Cell(initialRow, col++).Value = project.AllActivites[i].Name;
                 if (project.AllActivites[i].IsFinal)
                 {
