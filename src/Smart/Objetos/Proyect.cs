@@ -254,7 +254,7 @@ namespace Smart.Objetos
             {
                 Name = "Project Calendar",
                 Description = "Main calendar, all calendars will inerith from it",
-                RestDays = Variables.DiasLaborables
+                RestDays = (bool[])Variables.DiasLaborables.Clone()
             };
             Calendars.Add(cal);
 

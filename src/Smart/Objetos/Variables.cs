@@ -523,6 +523,76 @@ namespace Smart.Objetos
         public static Dictionary<string, string> MultiFoxEquivalences;
 
         /// <summary>
+        /// Start values of the statics that the program reads before anything assigns them.
+        /// LoadSettings and the project settings overwrite some of them later.
+        /// </summary>
+        static Variables()
+        {
+            CriptKey = "Lanravio/LocalSettings/Key-01";
+
+            // Collections
+            SelectedactivitiesNodes = new List<Activity>();
+            ChildSelectedActivities = new List<Activity>();
+            List_Res_Updated = new List<string>();
+            CurrenciesCache = new Dictionary<string, Tuple<string, DateTime>>();
+            ListaPropInPSets = new Dictionary<string, List<string>>();
+            MultiFoxEquivalences = new Dictionary<string, string>();
+            QuantitiesCache = new Dictionary<string, CPropertyItem>();
+            ActivityIndex = new Dictionary<string, Activity>();
+            ResourceIndex = new Dictionary<string, Resource>();
+            CalendarIndex = new Dictionary<string, Calendario>();
+            DepartmentIndex = new HashSet<string>();
+            ResponsibleIndex = new HashSet<string>();
+            PhaseIndex = new HashSet<string>();
+            ZoneIndex = new HashSet<string>();
+            LevelIndex = new HashSet<string>();
+            AreaIndex = new HashSet<string>();
+
+            // Colores de los mapas: una fila RGB por color y un factor de brillo por rango
+            FilasRGB = 6;
+            MatrizRGB = new int[,] { { 255, 0, 0 }, { 0, 160, 0 }, { 0, 0, 255 }, { 255, 160, 0 }, { 160, 0, 160 }, { 0, 160, 160 } };
+            rangosRGB = new List<double> { 1, 0.75, 0.5 };
+
+            // Días laborables por DayOfWeek (0 = domingo): de lunes a viernes
+            DiasLaborables = new bool[] { false, true, true, true, true, true, false };
+            Currencies = new List<string> { "BRL", "CLP", "COP", "DOP", "EUR", "PEN", "USD" };
+            ProjectCurrency = "USD";
+            CurrentLanguage = "en";
+            BCF_userName = WindowsIdentity.GetCurrent().Name;
+            BIMservercenterpath = @"C:\bim_projects";
+            IFC_ACodeSeparator = ".";
+            IFC_ACodeSchema = "";
+
+            // Layout
+            HistogramSize = 200;
+            AnchoLOB = 2;
+            DiametroRotulaLOB = 8;
+            WBS_BoxWidth = 150;
+            WBS_BoxHeigth = 60;
+            WBS_BoxMarging = 40;
+            FirstLevelColor = Brushes.LightSteelBlue;
+            SecondLevelColor = Brushes.LightBlue;
+            ThirdLevelColor = Brushes.AliceBlue;
+            PrintLOBHeigth = 750;
+            PrintHistogramHeigth = 300;
+            PrintEVMHeigth = 300;
+
+            // Video (ffmpeg)
+            VideoCodecs = new List<VideoCodec>
+            {
+                new VideoCodec { DisplayName = "MP4 (H.264)", Parameter = "-c:v libx264", Extension = ".mp4", Filter = "MP4 video (*.mp4)|*.mp4" },
+                new VideoCodec { DisplayName = "AVI (MPEG-4)", Parameter = "-c:v mpeg4 -q:v 2", Extension = ".avi", Filter = "AVI video (*.avi)|*.avi" },
+                new VideoCodec { DisplayName = "WMV (Windows Media 8)", Parameter = "-c:v wmv2 -q:v 2", Extension = ".wmv", Filter = "WMV video (*.wmv)|*.wmv" },
+                new VideoCodec { DisplayName = "WebM (VP9)", Parameter = "-c:v libvpx-vp9 -crf 31 -b:v 0", Extension = ".webm", Filter = "WebM video (*.webm)|*.webm" }
+            };
+            VideoCodecSelected = VideoCodecs[0];
+            Video_Standar = "Full HD";
+            Video_YUV = "yuv420p";
+            Video_Framerate = 25;
+            Video_Perbysecond = 0.5;
+        }
+
+        /// <summary>
         /// Reads user settings from SettingsFile. A missing file or a missing &lt;Settings&gt; root
         /// leaves every value unchanged. Any parse or IO error is swallowed, and settings already
         /// applied before the error stay applied.
@@ -580,6 +650,10 @@ namespace Smart.Objetos
                 {
                     FastRender = Convert.ToBoolean(n["FastRender"].FirstChild.Value);
                 }
+                if (n["HistogramSize"] != null && n["HistogramSize"].FirstChild != null)
+                {
+                    HistogramSize = double.Parse(n["HistogramSize"].FirstChild.Value, CultureInfo.InvariantCulture);
+                }
 
                 // The stored value is a flat comma list of key,value pairs. MultiFoxEquivalences
                 // must already exist. A duplicate key makes Add throw, and loading stops.
@@ -612,7 +686,7 @@ namespace Smart.Objetos
                 //Present Currency
 
                 AddTextNode(doc, main, "ActualCurrency", ProjectCurrency);
-                AddTextNode(doc, main, "HistogramSize", HistogramSize.ToString());
+                AddTextNode(doc, main, "HistogramSize", HistogramSize.ToString(CultureInfo.InvariantCulture));
                 AddTextNode(doc, main, "EdificarServer", EdificarServer);
                 AddTextNode(doc, main, "EdificarDatabase", EdificarDatabase);
                 AddTextNode(doc, main, "EdificarUser", EdificarUser);
