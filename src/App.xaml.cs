@@ -18,7 +18,17 @@ namespace Smart
             Variables.AppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanravio") + Path.DirectorySeparatorChar;
             Variables.recordDir = Variables.AppDataFolder + "record";
             Variables.SettingsFile = Variables.AppDataFolder + "Settings.xml";
+            Variables.CompanyLogoPath = Variables.AppDataFolder + "CompanyLogo";
             Directory.CreateDirectory(Variables.AppDataFolder);
+            Directory.CreateDirectory(Variables.recordDir);
+
+            // An error that no code catches is logged and shown, and the program stays open.
+            DispatcherUnhandledException += (sender, args) =>
+            {
+                LogException(args.Exception);
+                MessageBox.Show(args.Exception.Message, Lanravio.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                args.Handled = true;
+            };
 
             // Saving stays closed until the licence validation that ends the first load says otherwise.
             Variables.Status = Variables.ValidationStatus.LicenseError;
