@@ -268,7 +268,6 @@ namespace Smart
             }
             // The null check and ?. both guard the same clear.
             if (Proyect.SortedActivites != null) { Proyect.SortedActivites?.Clear(); }
-            Variables.Reset();
             pl_BIMObjects.Limpiar_Estado_Variables_Subactividades();
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
@@ -277,7 +276,10 @@ namespace Smart
             bool? result2 = openFileDialog.ShowDialog();
 
             if (result2 == true)
-            { Open(openFileDialog.FileName); }
+            {
+                Variables.Reset();
+                Open(openFileDialog.FileName);
+            }
         }
         private void Open(string filename)
         {

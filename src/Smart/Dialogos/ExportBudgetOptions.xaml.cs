@@ -30,7 +30,6 @@ namespace Smart.Dialogos {
 
 		public ExportBudgetOptions() {
 			this.InitializeComponent();
-			this.Validate();
 
 			this.Res = false;
 		}
@@ -120,9 +119,9 @@ namespace Smart.Dialogos {
 		}
 
 		/// <summary>
-		/// Checks whether activity snapshots are possible in the current visual context. It also
-		/// runs from the constructor and each time the window becomes visible, because the global
-		/// view flags may have changed while the dialog was hidden.
+		/// Checks whether activity snapshots are possible in the current visual context. It runs
+		/// each time the window becomes visible, because the global view flags may have changed
+		/// while the dialog was hidden.
 		/// </summary>
 		private void Validate() {
 			if (Variables.IsRotating) {

@@ -2496,7 +2496,7 @@ namespace Smart.Objetos
         /// <summary> Carga simple de proyecto </summary>
         /// <param name="Path"> Ruta del fichero de proyecto </param>
         /// <param name="Import"> Importar dentro del proyecto actual sin resetear las variables </param>
-        public Proyect LoadFromXml(string Path, DialogoProgreso dp, bool Import = false, bool AsDataBase = false)
+        public static Proyect LoadFromXml(string Path, DialogoProgreso dp, bool Import = false, bool AsDataBase = false)
         {
             double readingCount = 0;
             Proyect proyect = new Proyect();

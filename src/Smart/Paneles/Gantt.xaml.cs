@@ -243,8 +243,7 @@ namespace Smart.Paneles
             SetLastControlLine();
 
             MoveViewPort(0);
-            Date4DLine.Y2 = cv_shed.Height;
-            Date4DRec.Height = cv_shed.Height;
+            GridSize_Changed(null, null);
         }
 
         #endregion
