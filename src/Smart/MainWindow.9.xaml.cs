@@ -34,7 +34,10 @@ namespace Smart {
         private void Quality_Test(object sender, RoutedEventArgs e) {
             // The dialog is created once and reused, so every run below overwrites its grids and
             // texts instead of building a new window.
-            if (quality == null) quality = new Dialogos.QualityNetwork();
+            if (quality == null) {
+                quality = new Dialogos.QualityNetwork();
+                quality.SelectedActivityEvent += new Dialogos.QualityNetwork.SelectedActivityHandler(SelectedActivity);
+            }
             // Logic and schedule
             double p = 0, total = Proyect.SortedActivites.Count();
             // Add throws on a duplicate Id. In every dictionary below, ids must be unique among

@@ -56,6 +56,7 @@ namespace Lanravio.Properties
         public static string BC3_Error_0 => Get();
         public static string BC3_Error_1 => Get();
         public static string BC3_File => Get();
+        public static string BCF_Document_Link_Text => Get();
         public static string BIM => Get();
         public static string BIMserver_Connection => Get();
         public static string BIMserver_Link_Model => Get();
@@ -140,6 +141,7 @@ namespace Lanravio.Properties
         public static string Cannot_create_the_baseline => Get();
         public static string Cannot_create_the_control => Get();
         public static string Capture_Image => Get();
+        public static string Case_sensitive => Get();
         public static string CellPhone => Get();
         public static string Chapter => Get();
         public static string Chapter_10 => Get();
@@ -403,6 +405,7 @@ namespace Lanravio.Properties
         public static string Export_Budget_Model_Opacity => Get();
         public static string Export_Budget_Model_Opacity_Recomendation_1 => Get();
         public static string Export_Budget_Model_Opacity_Recomendation_2 => Get();
+        public static string Export_Lost_Models_Warning => Get();
         public static string Export_MS_Project => Get();
         public static string Export_Primavera => Get();
         public static string Export_to_Portfolio => Get();
@@ -415,10 +418,13 @@ namespace Lanravio.Properties
         public static string Federating_Model_ => Get();
         public static string File_path_is_invalid => Get();
         public static string Files => Get();
+        public static string Find => Get();
+        public static string Find_what => Get();
         public static string Finish_Date => Get();
         public static string Finished => Get();
         public static string Finishing_Delay => Get();
         public static string Finishing_Float => Get();
+        public static string Float => Get();
         public static string Forced_start_of_the_Sub_activity => Get();
         public static string Forced_start_of_the_activity => Get();
         public static string Fr => Get();
@@ -487,6 +493,7 @@ namespace Lanravio.Properties
         public static string IFC_Import_Options_3_3 => Get();
         public static string IFC_Import_Options_3_4 => Get();
         public static string IFC_Import_Options_3_5 => Get();
+        public static string IFC_Import_Options_4_0_Auto_Codes => Get();
         public static string IFC_Load_0 => Get();
         public static string IFC_Load_1 => Get();
         public static string IFC_Load_2 => Get();
@@ -510,6 +517,7 @@ namespace Lanravio.Properties
         public static string Import_Bridge => Get();
         public static string Import_Edificar => Get();
         public static string Import_Edificar_Web => Get();
+        public static string Import_IFC_Model => Get();
         public static string Import_Lanravio_Project => Get();
         public static string Import_Lanravio_Selection => Get();
         public static string Import_MS_Project => Get();
@@ -616,6 +624,7 @@ namespace Lanravio.Properties
         public static string Materials => Get();
         public static string May => Get();
         public static string May_short => Get();
+        public static string Measurements => Get();
         public static string Medium => Get();
         public static string MergeCuerpo => Get();
         public static string MergeTitulo => Get();
@@ -700,6 +709,7 @@ namespace Lanravio.Properties
         public static string Planned_Value_at__t_ => Get();
         public static string Play => Get();
         public static string Please_wait__this_operation_may_take_several_seconds => Get();
+        public static string Polynomial_Formula => Get();
         public static string Portfolio => Get();
         public static string Position => Get();
         public static string Position_of_the_Level => Get();
@@ -707,6 +717,7 @@ namespace Lanravio.Properties
         public static string Price_Generator => Get();
         public static string Priced_Resources_Consumption => Get();
         public static string Print => Get();
+        public static string Print_Options => Get();
         public static string Processing => Get();
         public static string Processing_IFC_File => Get();
         public static string Processing_file => Get();
@@ -769,6 +780,9 @@ namespace Lanravio.Properties
         public static string Removing_activities => Get();
         public static string Rendering_model => Get();
         public static string Reorder_levels_ => Get();
+        public static string Replace => Get();
+        public static string Replace_All => Get();
+        public static string Replace_with => Get();
         public static string Resource_Cost => Get();
         public static string Resource___Activity_Name => Get();
         public static string Resources_Capital => Get();

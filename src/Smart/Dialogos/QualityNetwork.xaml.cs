@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using Lanravio.Dialogos;
+using Smart.Objetos;
 
 namespace Smart.Dialogos
 {
@@ -22,9 +24,26 @@ namespace Smart.Dialogos
             tb_Header_Inconsistent_Control.Text = Lanravio.Properties.Resources.Quality_Inconsistent_Control_Header;
         }
 
+        public delegate void SelectedActivityHandler(Activity Activity, Resource res = null);
+        public event SelectedActivityHandler SelectedActivityEvent;
+
+        /// <summary>
+        /// Every grid lists dictionary entries keyed by the activity id. A repetition is not in the
+        /// id index, so its process is selected, as a click on it in the Gantt does.
+        /// </summary>
         private void Dg_Selected(object sender, MouseButtonEventArgs e)
         {
+            var row = ((DataGrid)sender).SelectedItem;
+            if (row == null) return;
+            var id = (string)row.GetType().GetProperty("Key").GetValue(row);
+            if (!Variables.ActivityIndex.TryGetValue(id, out Activity activity))
+                activity = MainWindow.Proyect.SortedActivites.Find(x => x.Id == id)?.ParentProcess;
+            if (activity != null) SelectedActivityEvent?.Invoke(activity);
+        }
 
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)
