@@ -1,8 +1,10 @@
 // Stand-in for the Syncfusion tree grid (Syncfusion.Windows.Controls.Grid, Syncfusion.Grid.Wpf).
 // GridTreeControl keeps a real node tree: Populate and expanding a node raise RequestTreeItems,
-// whose ChildList becomes the node's children. InternalGrid.Nodes lists the shown rows (roots, and
-// the children of expanded nodes, in order). The rows are shown in a plain ListBox; cell styles,
-// column widths and the current cell only hold what is set.
+// whose ChildList becomes the node's children; a ChildList that tells of its changes is read
+// again after each change. InternalGrid.Nodes lists the shown rows (roots, and the children of
+// expanded nodes, in order). The rows are shown in a plain ListBox whose cells are bound to the
+// items' properties; the selection holds each node once. Cell styles, column widths and the
+// current cell only hold what is set.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +13,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -157,6 +160,7 @@ namespace Syncfusion.Windows.Controls.Grid
         private const double RowHeight = 22;
         private readonly ListBox list;
         private List<GridTreeNode> rows = new List<GridTreeNode>();
+        private readonly Dictionary<INotifyCollectionChanged, GridTreeNode> watched = new Dictionary<INotifyCollectionChanged, GridTreeNode>();
         private bool syncing, refreshQueued;
         private ScrollViewer viewer;
 
@@ -171,16 +175,17 @@ namespace Syncfusion.Windows.Controls.Grid
                 if (list.SelectedItem is GridTreeNode node) node.SetExpanded(!node.Expanded, true);
             };
             list.Loaded += (s, e) => HookViewer();
+            // Changes made while the list's own selection is being copied in are shown too.
             SelectedNodes.CollectionChanged += (s, e) =>
             {
-                if (syncing) return;
+                bool wasSyncing = syncing;
                 syncing = true;
-                if (e.Action == NotifyCollectionChangedAction.Reset) list.SelectedItems.Clear();
+                if (e.Action == NotifyCollectionChangedAction.Reset && !wasSyncing) list.SelectedItems.Clear();
                 foreach (GridTreeNode node in e.OldItems?.OfType<GridTreeNode>() ?? Enumerable.Empty<GridTreeNode>())
                     list.SelectedItems.Remove(node);
                 foreach (GridTreeNode node in e.NewItems?.OfType<GridTreeNode>() ?? Enumerable.Empty<GridTreeNode>())
-                    if (rows.Contains(node)) list.SelectedItems.Add(node);
-                syncing = false;
+                    if (rows.Contains(node) && !list.SelectedItems.Contains(node)) list.SelectedItems.Add(node);
+                syncing = wasSyncing;
             };
             VScrollBar.ValueChanged += (s, e) => { if (!syncing) viewer?.ScrollToVerticalOffset(VScrollBar.Value / RowHeight); };
             Child = list;
@@ -190,7 +195,7 @@ namespace Syncfusion.Windows.Controls.Grid
         internal GridTreeNode Current;
 
         public List<GridTreeNode> RootNodes { get; } = new List<GridTreeNode>();
-        public ObservableCollection<GridTreeNode> SelectedNodes { get; } = new ObservableCollection<GridTreeNode>();
+        public ObservableCollection<GridTreeNode> SelectedNodes { get; } = new NodeSelection();
         public ObservableCollection<GridTreeColumn> Columns => Tree.Columns;
         public GridCurrentCell CurrentCell { get; } = new GridCurrentCell();
 
@@ -225,6 +230,11 @@ namespace Syncfusion.Windows.Controls.Grid
         {
             var args = new GridTreeRequestTreeItemsEventArgs(node?.Item);
             Tree.RaiseRequestTreeItems(args);
+            if (args.ChildList is INotifyCollectionChanged changing)
+            {
+                if (!watched.ContainsKey(changing)) changing.CollectionChanged += ChildList_CollectionChanged;
+                watched[changing] = node;
+            }
             List<GridTreeNode> old = node == null ? RootNodes : node.ChildNodes;
             var children = new List<GridTreeNode>();
             if (args.ChildList != null)
@@ -244,8 +254,19 @@ namespace Syncfusion.Windows.Controls.Grid
             node.HasChildNodes = children.Count > 0;
         }
 
+        /// <summary>A changed child list is read again: the roots now, a node's at the next refresh.</summary>
+        private void ChildList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            GridTreeNode node = watched[(INotifyCollectionChanged)sender];
+            if (node == null) LoadChildren(null);
+            else node.Requested = false;
+            InvalidateCells();
+        }
+
         internal void Populate()
         {
+            foreach (INotifyCollectionChanged changing in watched.Keys) changing.CollectionChanged -= ChildList_CollectionChanged;
+            watched.Clear();
             RootNodes.Clear();
             SelectedNodes.Clear();
             LoadChildren(null);
@@ -256,12 +277,13 @@ namespace Syncfusion.Windows.Controls.Grid
 
         internal void CollapseNode(GridTreeNode node) { node.SetExpanded(false, true); }
 
-        /// <summary>Expands every node, asking each for its children; raises no ExpandStateChanged.</summary>
+        /// <summary>Expands every node, asking each for its children; raises ExpandStateChanged for
+        /// each node it expands.</summary>
         public void ExpandAllNodes()
         {
             void Expand(GridTreeNode node)
             {
-                node.SetExpanded(true, false);
+                node.SetExpanded(true, true);
                 foreach (GridTreeNode child in node.ChildNodes.ToList()) Expand(child);
             }
             foreach (GridTreeNode root in RootNodes.ToList()) Expand(root);
@@ -326,14 +348,17 @@ namespace Syncfusion.Windows.Controls.Grid
         private void List_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (syncing || e.OriginalSource != list) return;
-            syncing = true;
-            foreach (GridTreeNode node in e.RemovedItems.OfType<GridTreeNode>()) SelectedNodes.Remove(node);
-            foreach (GridTreeNode node in e.AddedItems.OfType<GridTreeNode>())
+            // A plain click, or any change that drops several rows, clears the selection at once
+            // and then adds the rows the list holds, rather than removing node by node.
+            if (e.RemovedItems.Count > 1 || list.SelectedItems.Count == e.AddedItems.Count)
             {
-                SelectedNodes.Add(node);
-                Current = node;
+                syncing = true;
+                SelectedNodes.Clear();
+                syncing = false;
             }
-            syncing = false;
+            else foreach (GridTreeNode node in e.RemovedItems.OfType<GridTreeNode>()) SelectedNodes.Remove(node);
+            foreach (GridTreeNode node in e.AddedItems.OfType<GridTreeNode>()) Current = node;
+            foreach (GridTreeNode node in list.SelectedItems.OfType<GridTreeNode>().ToList()) SelectedNodes.Add(node);
         }
 
         private void List_PreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -375,34 +400,68 @@ namespace Syncfusion.Windows.Controls.Grid
             for (int c = 0; c < Columns.Count; c++)
             {
                 GridTreeColumn column = Columns[c];
-                object value = string.IsNullOrEmpty(column.MappingName) ? node.Item
-                    : node.Item?.GetType().GetProperty(column.MappingName)?.GetValue(node.Item);
+                // The cell follows the item's property as it changes; an item that tells of no
+                // changes is read once.
+                Binding value = string.IsNullOrEmpty(column.MappingName) ? new Binding() : new Binding(column.MappingName);
+                value.Source = node.Item;
+                if (!(node.Item is System.ComponentModel.INotifyPropertyChanged)) value.Mode = BindingMode.OneTime;
                 var style = new GridStyleInfo();
                 QueryCellInfo?.Invoke(this, new GridQueryCellInfoEventArgs(new RowColumnIndex(row, c + 1), style));
                 FrameworkElement cell;
                 string key = column.StyleInfo?.CellItemTemplateKey;
                 if (key != null)
                 {
-                    cell = new ContentPresenter { Content = new GridCellBoundWrapper(value), ContentTemplate = TryFindResource(key) as DataTemplate };
+                    cell = new ContentPresenter { ContentTemplate = TryFindResource(key) as DataTemplate };
+                    value.Converter = new CellConverter(v => new GridCellBoundWrapper(v));
+                    cell.SetBinding(ContentPresenter.ContentProperty, value);
                 }
                 else
                 {
                     string lead = c > 0 ? "" : new string(' ', 4 * node.Level)
                         + (node.Requested && node.ChildNodes.Count == 0 ? "  " : node.Expanded ? "\u25BE " : "\u25B8 ");
+                    value.Converter = new CellConverter(v => lead + v);
                     cell = new TextBlock
                     {
-                        Text = lead + value,
                         Foreground = style.Foreground ?? Brushes.Black,
                         Background = style.Background,
                         FontWeight = style.Font.FontWeight,
                         FontStyle = style.Font.FontStyle,
                     };
+                    cell.SetBinding(TextBlock.TextProperty, value);
                 }
                 cell.Width = column.Width;
                 cell.Tag = c + 1;
                 panel.Children.Add(cell);
             }
             return panel;
+        }
+
+        /// <summary>Holds each node once: adding a node already there changes nothing. Handlers of
+        /// CollectionChanged may change the selection themselves, as the program's do.</summary>
+        private sealed class NodeSelection : ObservableCollection<GridTreeNode>
+        {
+            public override event NotifyCollectionChangedEventHandler CollectionChanged;
+
+            protected override void InsertItem(int index, GridTreeNode item)
+            {
+                if (!Contains(item)) base.InsertItem(index, item);
+            }
+
+            protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+            {
+                CollectionChanged?.Invoke(this, e);
+            }
+        }
+
+        /// <summary>Turns a cell's value into what the cell shows.</summary>
+        private sealed class CellConverter : IValueConverter
+        {
+            private readonly Func<object, object> convert;
+
+            public CellConverter(Func<object, object> convert) { this.convert = convert; }
+
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) { return convert(value); }
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) { throw new NotSupportedException(); }
         }
 
         private sealed class RowList : ListBox

@@ -131,8 +131,11 @@ namespace Smart.Paneles
             proyect = Project;
             treeGrid.Populate();
             // Every node is expanded first so that all GridTreeNodes exist. Then the saved
-            // Expanded flag of each activity is restored.
+            // Expanded flag of each activity is restored; the lock keeps the expand handler from
+            // overwriting those flags first.
+            Lock();
             treeGrid.ExpandAllNodes();
+            Unlock();
             foreach (GridTreeNode node in treeGrid.InternalGrid.Nodes)
             {
                 node.Expanded = ((ActivityNode)node.Item).Expanded;
