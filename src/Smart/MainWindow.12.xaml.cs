@@ -451,7 +451,7 @@ namespace Smart
         /// <summary>
         /// The docking manager gets its children in this order: schedule, resources, BIM objects,
         /// locations, properties, resource assignments, relationships, BIM view. Each panel is a
-        /// direct child with no docking attributes set here.
+        /// direct child whose only docking attribute set here is its Header, the tab title.
         /// </summary>
         private void BuildDockingPanels()
         {
@@ -476,6 +476,7 @@ namespace Smart
             GanttPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             GanttPanel.RowDefinitions.Add(new RowDefinition());
             dockingManager.Children.Add(GanttPanel);
+            DockingManager.SetHeader(GanttPanel, Properties.Resources.Project);
 
             // No row or column is set, so the activity grid sits in cell 0,0 and stays above the
             // histogram splitter.
@@ -645,6 +646,7 @@ namespace Smart
             lg_resources.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             lg_resources.RowDefinitions.Add(new RowDefinition());
             dockingManager.Children.Add(lg_resources);
+            DockingManager.SetHeader(lg_resources, Properties.Resources.Project_Resources);
 
             var newResourceFields = new StackPanel();
             tb_nr_id = new TextBox();
@@ -670,6 +672,7 @@ namespace Smart
 
             pl_BIMObjects = new Paneles.BIM_Objects_Panel();
             dockingManager.Children.Add(pl_BIMObjects);
+            DockingManager.SetHeader(pl_BIMObjects, Properties.Resources.BIM);
 
             // Locations panel
             var locations = new StackPanel();
@@ -705,6 +708,7 @@ namespace Smart
             // zones, areas, levels. The whole stack scrolls as one.
             pn_locations = new ScrollViewer { Content = locations };
             dockingManager.Children.Add(pn_locations);
+            DockingManager.SetHeader(pn_locations, Properties.Resources.Locations);
 
             // Activity panels
             pn_properties = new Paneles.PropertiesPanel();
@@ -712,13 +716,17 @@ namespace Smart
             ActivityProperties = new Grid();
             ActivityProperties.Children.Add(sv_panel_properties);
             dockingManager.Children.Add(ActivityProperties);
+            DockingManager.SetHeader(ActivityProperties, Properties.Resources.Selected_Activity);
 
             pl_resources = new Paneles.ResourcesPanel();
             dockingManager.Children.Add(pl_resources);
+            DockingManager.SetHeader(pl_resources, Properties.Resources.Unit_Costs);
             pl_relationships = new Paneles.RelationshipsPanel();
             dockingManager.Children.Add(pl_relationships);
+            DockingManager.SetHeader(pl_relationships, Properties.Resources.Relationships);
             pl_bim = new Paneles.PruebaBim();
             dockingManager.Children.Add(pl_bim);
+            DockingManager.SetHeader(pl_bim, Properties.Resources.View_3D);
         }
 
         /// <summary>

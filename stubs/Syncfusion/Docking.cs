@@ -1,6 +1,7 @@
 // Stand-in for the Syncfusion DockingManager (Syncfusion.Windows.Tools.Controls, Syncfusion.Tools.Wpf).
-// A plain tab host: each child is a tab, the selected tab is the active window, and the dock state
-// (children, their state, the active one) is written as XML. No floating, docking or auto-hide.
+// A plain tab host: each child is a tab titled by its Header (else its Name or type), the selected
+// tab is the active window, and the dock state (children, their state, the active one) is written
+// as XML. No floating, docking or auto-hide.
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
@@ -15,6 +16,9 @@ namespace Syncfusion.Windows.Tools.Controls
             "ActiveWindow", typeof(object), typeof(DockingManager),
             new PropertyMetadata(null, (d, e) => ((DockingManager)d).ActiveWindowChanged?.Invoke(d, e)));
 
+        private static readonly DependencyProperty HeaderProperty = DependencyProperty.RegisterAttached(
+            "Header", typeof(object), typeof(DockingManager));
+
         public ItemCollection Children => Items;
 
         public Dock DockTabAlignment
@@ -24,6 +28,12 @@ namespace Syncfusion.Windows.Tools.Controls
         }
 
         public event PropertyChangedCallback ActiveWindowChanged;
+
+        /// <summary>The title of a child's tab.</summary>
+        public static void SetHeader(DependencyObject element, object value)
+        {
+            element.SetValue(HeaderProperty, value);
+        }
 
         /// <summary>A child is Hidden while collapsed, else docked (this host never auto-hides).</summary>
         public static DockState GetState(UIElement element)
@@ -52,7 +62,7 @@ namespace Syncfusion.Windows.Tools.Controls
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            ((TabItem)element).Header = HeaderOf(item);
+            ((TabItem)element).Header = (item as DependencyObject)?.GetValue(HeaderProperty) ?? HeaderOf(item);
         }
 
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)

@@ -718,6 +718,7 @@ namespace Lanravio.Properties
         public static string Progress_Matrix => Get();
         public static string Project => Get();
         public static string Project_Finish => Get();
+        public static string Project_Resources => Get();
         public static string Properties_FromLevel_ToolTip => Get();
         public static string QA_BIM_elements => Get();
         public static string QA_New_Elements => Get();
