@@ -1,7 +1,7 @@
 // Stand-in for the Syncfusion DockingManager (Syncfusion.Windows.Tools.Controls, Syncfusion.Tools.Wpf).
-// A plain tab host: each child is a tab titled by its Header (else its Name or type), the selected
-// tab is the active window, and the dock state (children, their state, the active one) is written
-// as XML. No floating, docking or auto-hide.
+// A plain tab host: each child is a tab titled by its Header (else its Name or type), and the dock
+// state (the selected tab, the children and their state) is written as XML. No floating, docking or
+// auto-hide.
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
@@ -12,10 +12,6 @@ namespace Syncfusion.Windows.Tools.Controls
 
     public class DockingManager : TabControl
     {
-        private static readonly DependencyProperty ActiveWindowProperty = DependencyProperty.Register(
-            "ActiveWindow", typeof(object), typeof(DockingManager),
-            new PropertyMetadata(null, (d, e) => ((DockingManager)d).ActiveWindowChanged?.Invoke(d, e)));
-
         private static readonly DependencyProperty HeaderProperty = DependencyProperty.RegisterAttached(
             "Header", typeof(object), typeof(DockingManager));
 
@@ -26,8 +22,6 @@ namespace Syncfusion.Windows.Tools.Controls
             get { return TabStripPlacement; }
             set { TabStripPlacement = value; }
         }
-
-        public event PropertyChangedCallback ActiveWindowChanged;
 
         /// <summary>The title of a child's tab.</summary>
         public static void SetHeader(DependencyObject element, object value)
@@ -63,12 +57,6 @@ namespace Syncfusion.Windows.Tools.Controls
         {
             base.PrepareContainerForItemOverride(element, item);
             ((TabItem)element).Header = (item as DependencyObject)?.GetValue(HeaderProperty) ?? HeaderOf(item);
-        }
-
-        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
-        {
-            base.OnSelectionChanged(e);
-            SetValue(ActiveWindowProperty, SelectedItem);
         }
 
         private static string HeaderOf(object child)
