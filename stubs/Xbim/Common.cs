@@ -2,6 +2,7 @@
 // Xbim.Common.Geometry (points, vectors, matrices, boxes, the geometry store contracts).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Xbim.Common
 {
@@ -14,11 +15,88 @@ namespace Xbim.Common
         IModel Model { get; }
     }
 
-    /// <summary>Common base of the stand-in entity classes; no entity is ever made by this stand-in.</summary>
+    /// <summary>
+    /// Common base of the entity classes. The store makes one object per instance of a type it has
+    /// a class for, keeps the instance's attribute values in schema order (references resolved to
+    /// entities, typed values as values) and builds the inverse relations once all are read.
+    /// </summary>
     public abstract class PersistEntity : IPersistEntity
     {
-        public int EntityLabel { get; }
-        public IModel Model { get; }
+        public int EntityLabel { get; internal set; }
+        public IModel Model { get; internal set; }
+
+        internal object[] Attributes = new object[0];
+
+        internal object Attr(int index) => index < Attributes.Length ? Attributes[index] : null;
+
+        internal string Text(int index) => Attr(index) as string;
+
+        /// <summary>The number at an attribute (a real, an integer or a typed number), or null.</summary>
+        internal double? Number(int index) => Xbim.IO.Step21.StepValue.ToDouble(Attr(index));
+
+        internal string EnumName(int index) => (Attr(index) as Xbim.IO.Step21.StepEnum)?.Name;
+
+        internal T Ref<T>(int index) where T : class => Attr(index) as T;
+
+        /// <summary>The items of a list attribute that are of type T (unread types are left out).</summary>
+        internal IEnumerable<T> Refs<T>(int index) where T : class =>
+            (Attr(index) as List<object>)?.OfType<T>() ?? Enumerable.Empty<T>();
+
+        /// <summary>Adds this entity to the inverse lists of the entities it relates; relationships override it.</summary>
+        internal virtual void Link() { }
+
+        /// <summary>The entities shown below this one in the model tree (decomposition and containment).</summary>
+        internal virtual IEnumerable<PersistEntity> TreeChildren => Enumerable.Empty<PersistEntity>();
+
+        /// <summary>True for spatial structure elements, which the model tree shows as spatial nodes.</summary>
+        internal virtual bool IsSpatial => false;
+    }
+
+    /// <summary>A unit that converts to its SI unit by a factor (the length unit gives the model factors).</summary>
+    internal interface IUnitConversion
+    {
+        double SiFactor { get; }
+    }
+
+    /// <summary>Names, symbols and factors of the IFC SI units (IfcSIUnitName with an IfcSIPrefix).</summary>
+    internal static class SiUnits
+    {
+        private static readonly Dictionary<string, (double Factor, string Symbol)> prefixes = new Dictionary<string, (double, string)>
+        {
+            ["EXA"] = (1e18, "E"), ["PETA"] = (1e15, "P"), ["TERA"] = (1e12, "T"), ["GIGA"] = (1e9, "G"),
+            ["MEGA"] = (1e6, "M"), ["KILO"] = (1e3, "k"), ["HECTO"] = (1e2, "h"), ["DECA"] = (1e1, "da"),
+            ["DECI"] = (1e-1, "d"), ["CENTI"] = (1e-2, "c"), ["MILLI"] = (1e-3, "m"), ["MICRO"] = (1e-6, "\u00b5"),
+            ["NANO"] = (1e-9, "n"), ["PICO"] = (1e-12, "p"), ["FEMTO"] = (1e-15, "f"), ["ATTO"] = (1e-18, "a"),
+        };
+
+        private static readonly Dictionary<string, string> symbols = new Dictionary<string, string>
+        {
+            ["AMPERE"] = "A", ["BECQUEREL"] = "Bq", ["CANDELA"] = "cd", ["COULOMB"] = "C", ["CUBIC_METRE"] = "m\u00b3",
+            ["DEGREE_CELSIUS"] = "\u00b0C", ["FARAD"] = "F", ["GRAM"] = "g", ["GRAY"] = "Gy", ["HENRY"] = "H", ["HERTZ"] = "Hz",
+            ["JOULE"] = "J", ["KELVIN"] = "K", ["LUMEN"] = "lm", ["LUX"] = "lx", ["METRE"] = "m", ["MOLE"] = "mol",
+            ["NEWTON"] = "N", ["OHM"] = "\u03a9", ["PASCAL"] = "Pa", ["RADIAN"] = "rad", ["SECOND"] = "s", ["SIEMENS"] = "S",
+            ["SIEVERT"] = "Sv", ["SQUARE_METRE"] = "m\u00b2", ["STERADIAN"] = "sr", ["TESLA"] = "T", ["VOLT"] = "V",
+            ["WATT"] = "W", ["WEBER"] = "Wb",
+        };
+
+        /// <summary>The factor to the unprefixed unit: MILLI METRE 0.001, MILLI SQUARE_METRE 1e-6.</summary>
+        public static double Factor(string prefix, string name)
+        {
+            double f = prefix != null && prefixes.TryGetValue(prefix, out var p) ? p.Factor : 1;
+            return name != null && name.StartsWith("SQUARE_") ? f * f : name != null && name.StartsWith("CUBIC_") ? f * f * f : f;
+        }
+
+        /// <summary>e.g. mm, m², kg.</summary>
+        public static string Symbol(string prefix, string name) =>
+            (prefix != null && prefixes.TryGetValue(prefix, out var p) ? p.Symbol : "") + (name != null && symbols.TryGetValue(name, out var s) ? s : name);
+
+        /// <summary>e.g. MILLIMETRE, SQUARE_METRE, CUBIC_CENTIMETRE.</summary>
+        public static string FullName(string prefix, string name)
+        {
+            if (name == null) return null;
+            int i = name.StartsWith("SQUARE_") || name.StartsWith("CUBIC_") ? name.IndexOf('_') + 1 : 0;
+            return name.Substring(0, i) + prefix + name.Substring(i);
+        }
     }
 
     public interface IModel

@@ -1,9 +1,11 @@
 // Stand-in for the IFC4 schema of Xbim Essentials: the Xbim.Ifc4.Interfaces contracts and the IFC4
-// entity classes and value types the program reads. The stand-in never makes an entity: these
-// types only give the program's queries their shape, over models that hold none.
+// entity classes and value types the program reads. The store makes an entity of each instance of
+// these classes in an IFC4 file (IFC4X1 too); a class reads its attributes by their position in
+// the schema, and the relationships fill the inverse members of the entities they relate.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Xbim.Common;
 
 namespace Xbim.Ifc4.Interfaces
@@ -11,13 +13,15 @@ namespace Xbim.Ifc4.Interfaces
     using Xbim.Ifc4.MeasureResource;
     using Xbim.Ifc4.UtilityResource;
 
+    /// <summary>The unit kinds of IFC (IfcUnitEnum).</summary>
     public enum IfcUnitEnum
     {
-        AREAUNIT,
-        LENGTHUNIT,
-        MASSUNIT,
-        TIMEUNIT,
-        VOLUMEUNIT,
+        ABSORBEDDOSEUNIT, AMOUNTOFSUBSTANCEUNIT, AREAUNIT, DOSEEQUIVALENTUNIT, ELECTRICCAPACITANCEUNIT,
+        ELECTRICCHARGEUNIT, ELECTRICCONDUCTANCEUNIT, ELECTRICCURRENTUNIT, ELECTRICRESISTANCEUNIT,
+        ELECTRICVOLTAGEUNIT, ENERGYUNIT, FORCEUNIT, FREQUENCYUNIT, ILLUMINANCEUNIT, INDUCTANCEUNIT,
+        LENGTHUNIT, LUMINOUSFLUXUNIT, LUMINOUSINTENSITYUNIT, MAGNETICFLUXDENSITYUNIT, MAGNETICFLUXUNIT,
+        MASSUNIT, PLANEANGLEUNIT, POWERUNIT, PRESSUREUNIT, RADIOACTIVITYUNIT, SOLIDANGLEUNIT,
+        THERMODYNAMICTEMPERATUREUNIT, TIMEUNIT, VOLUMEUNIT, USERDEFINED,
     }
 
     /// <summary>A value of a property, with the .NET type it holds.</summary>
@@ -268,15 +272,48 @@ namespace Xbim.Ifc4.MeasureResource
         public override string ToString() => Value.ToString();
     }
 
-    public abstract class IfcSIUnit : PersistEntity
+    /// <summary>A unit of a kind (IfcNamedUnit): Dimensions, UnitType.</summary>
+    public abstract class IfcNamedUnit : PersistEntity, IIfcNamedUnit, IUnitConversion
     {
-        public string Symbol { get; }
+        public IfcUnitEnum UnitType => Enum.TryParse(EnumName(1), out IfcUnitEnum t) ? t : IfcUnitEnum.USERDEFINED;
+        public abstract string Symbol { get; }
+        public abstract string FullName { get; }
+        double IUnitConversion.SiFactor => SiFactor;
+        internal abstract double SiFactor { get; }
     }
 
-    public abstract class IfcUnitAssignment : PersistEntity
+    /// <summary>IfcSIUnit: Dimensions, UnitType, Prefix, Name.</summary>
+    public class IfcSIUnit : IfcNamedUnit
     {
-        public IIfcNamedUnit LengthUnit { get; }
-        public IIfcNamedUnit VolumeUnit { get; }
+        public override string Symbol => SiUnits.Symbol(EnumName(2), EnumName(3));
+        public override string FullName => SiUnits.FullName(EnumName(2), EnumName(3));
+        internal override double SiFactor => SiUnits.Factor(EnumName(2), EnumName(3));
+    }
+
+    /// <summary>IfcConversionBasedUnit: Dimensions, UnitType, Name, ConversionFactor (a measure with unit).</summary>
+    public class IfcConversionBasedUnit : IfcNamedUnit
+    {
+        public override string Symbol => Text(2);
+        public override string FullName => Text(2);
+        internal override double SiFactor
+        {
+            get
+            {
+                var factor = Ref<IfcMeasureWithUnit>(3);
+                return (factor?.Number(0) ?? 1) * ((factor?.Attr(1) as IUnitConversion)?.SiFactor ?? 1);
+            }
+        }
+    }
+
+    /// <summary>IfcMeasureWithUnit: ValueComponent, UnitComponent.</summary>
+    public class IfcMeasureWithUnit : PersistEntity { }
+
+    /// <summary>IfcUnitAssignment: Units.</summary>
+    public class IfcUnitAssignment : PersistEntity, IIfcUnitAssignment
+    {
+        public IEnumerable<IIfcUnit> Units => Refs<IIfcUnit>(0);
+        public IIfcNamedUnit LengthUnit => Units.OfType<IIfcNamedUnit>().FirstOrDefault(u => u.UnitType == IfcUnitEnum.LENGTHUNIT);
+        public IIfcNamedUnit VolumeUnit => Units.OfType<IIfcNamedUnit>().FirstOrDefault(u => u.UnitType == IfcUnitEnum.VOLUMEUNIT);
     }
 }
 
@@ -304,63 +341,117 @@ namespace Xbim.Ifc4.Kernel
     using Xbim.Ifc4.PropertyResource;
     using Xbim.Ifc4.UtilityResource;
 
-    public abstract class IfcRoot : PersistEntity
+    /// <summary>IfcRoot: GlobalId, OwnerHistory, Name, Description.</summary>
+    public abstract class IfcRoot : PersistEntity, IIfcRoot
     {
-        public IfcGloballyUniqueId GlobalId { get; }
-        public IfcLabel? Name { get; }
+        public IfcGloballyUniqueId GlobalId => new IfcGloballyUniqueId(Text(0));
+        public IfcLabel? Name => Text(2) is string s ? new IfcLabel(s) : (IfcLabel?)null;
     }
 
-    public abstract class IfcObjectDefinition : IfcRoot
+    public abstract class IfcObjectDefinition : IfcRoot, IIfcObjectDefinition
     {
-        public IEnumerable<IfcRelAssociates> HasAssociations { get; }
-        public IEnumerable<IfcRelAggregates> IsDecomposedBy { get; }
-        /// <summary>The material, material list, layer set, layer set usage or layer associated with the object.</summary>
-        public IPersistEntity Material { get; }
+        internal readonly List<IfcRelAssociates> hasAssociations = new List<IfcRelAssociates>();
+        internal readonly List<IfcRelAggregates> isDecomposedBy = new List<IfcRelAggregates>();
+
+        public IEnumerable<IfcRelAssociates> HasAssociations => hasAssociations;
+        IEnumerable<IIfcRelAssociates> IIfcObjectDefinition.HasAssociations => hasAssociations;
+        public IEnumerable<IfcRelAggregates> IsDecomposedBy => isDecomposedBy;
+
+        /// <summary>The material, material list, layer set, layer set usage or layer associated with the object: the RelatingMaterial of its first IfcRelAssociatesMaterial.</summary>
+        public IPersistEntity Material => hasAssociations.OfType<ProductExtension.IfcRelAssociatesMaterial>().FirstOrDefault()?.RelatingMaterial;
+
+        internal override IEnumerable<PersistEntity> TreeChildren => isDecomposedBy.SelectMany(r => r.RelatedObjects);
     }
 
-    public abstract class IfcObject : IfcObjectDefinition
+    /// <summary>IfcObject: IfcRoot's four, ObjectType.</summary>
+    public abstract class IfcObject : IfcObjectDefinition, IIfcObject
     {
-        public IfcLabel? ObjectType { get; }
-        public IEnumerable<IfcRelDefinesByProperties> IsDefinedBy { get; }
-        public IEnumerable<IfcRelDefinesByType> IsTypedBy { get; }
-        public IEnumerable<IIfcPropertySet> PropertySets { get; }
+        internal readonly List<IfcRelDefinesByProperties> isDefinedBy = new List<IfcRelDefinesByProperties>();
+        internal readonly List<IfcRelDefinesByType> isTypedBy = new List<IfcRelDefinesByType>();
+
+        public IfcLabel? ObjectType => Text(4) is string s ? new IfcLabel(s) : (IfcLabel?)null;
+        public IEnumerable<IfcRelDefinesByProperties> IsDefinedBy => isDefinedBy;
+        IEnumerable<IIfcRelDefinesByProperties> IIfcObject.IsDefinedBy => isDefinedBy;
+        public IEnumerable<IfcRelDefinesByType> IsTypedBy => isTypedBy;
+        IEnumerable<IIfcRelDefinesByType> IIfcObject.IsTypedBy => isTypedBy;
+        public IEnumerable<IIfcPropertySet> PropertySets => isDefinedBy.Select(r => r.RelatingPropertyDefinition).OfType<IIfcPropertySet>();
     }
 
-    public abstract class IfcTypeObject : IfcObjectDefinition
+    /// <summary>IfcProduct: IfcObject's five, ObjectPlacement, Representation.</summary>
+    public abstract class IfcProduct : IfcObject { }
+
+    /// <summary>IfcProject (an IfcContext): IfcObject's five, LongName, Phase, RepresentationContexts, UnitsInContext.</summary>
+    public class IfcProject : IfcObjectDefinition, IIfcProject { }
+
+    public class IfcProxy : IfcProduct { }
+
+    /// <summary>IfcTypeObject: IfcRoot's four, ApplicableOccurrence, HasPropertySets.</summary>
+    public class IfcTypeObject : IfcObjectDefinition, IIfcTypeObject
     {
-        public IEnumerable<IfcPropertySetDefinition> HasPropertySets { get; }
+        public IEnumerable<IfcPropertySetDefinition> HasPropertySets => Refs<IfcPropertySetDefinition>(5);
+        IEnumerable<IIfcPropertySetDefinition> IIfcTypeObject.HasPropertySets => HasPropertySets;
     }
 
-    public abstract class IfcPropertySetDefinition : IfcRoot
+    /// <summary>IfcTypeProduct: IfcTypeObject's six, RepresentationMaps, Tag.</summary>
+    public class IfcTypeProduct : IfcTypeObject { }
+
+    public abstract class IfcPropertySetDefinition : IfcRoot, IIfcPropertySetDefinition
     {
-        public IEnumerable<IPersistEntity> PropertySetDefinitions { get; }
+        /// <summary>The definitions this select value stands for: the set itself.</summary>
+        public IEnumerable<IPersistEntity> PropertySetDefinitions => new IPersistEntity[] { this };
     }
 
-    public abstract class IfcPropertySet : IfcPropertySetDefinition
+    /// <summary>IfcPropertySet: IfcRoot's four, HasProperties.</summary>
+    public class IfcPropertySet : IfcPropertySetDefinition, IIfcPropertySet
     {
-        public IEnumerable<IfcProperty> HasProperties { get; }
+        public IEnumerable<IfcProperty> HasProperties => Refs<IfcProperty>(4);
+        IReadOnlyList<IIfcProperty> IIfcPropertySet.HasProperties => Refs<IIfcProperty>(4).ToList();
     }
 
-    public abstract class IfcRelAssociates : IfcRoot { }
-
-    public abstract class IfcRelAssociatesClassification : IfcRelAssociates
+    /// <summary>IfcRelAssociates: IfcRoot's four, RelatedObjects.</summary>
+    public abstract class IfcRelAssociates : IfcRoot, IIfcRelAssociates
     {
-        public IPersistEntity RelatingClassification { get; }
+        internal override void Link()
+        {
+            foreach (var o in Refs<IfcObjectDefinition>(4)) o.hasAssociations.Add(this);
+        }
     }
 
-    public abstract class IfcRelDefinesByType : IfcRoot
+    /// <summary>IfcRelAssociatesClassification: IfcRelAssociates' five, RelatingClassification.</summary>
+    public class IfcRelAssociatesClassification : IfcRelAssociates, IIfcRelAssociatesClassification
     {
-        public IfcTypeObject RelatingType { get; }
+        public IPersistEntity RelatingClassification => Ref<IPersistEntity>(5);
     }
 
-    public abstract class IfcRelDefinesByProperties : IfcRoot
+    /// <summary>IfcRelDefinesByType: IfcRoot's four, RelatedObjects, RelatingType.</summary>
+    public class IfcRelDefinesByType : IfcRoot, IIfcRelDefinesByType
     {
-        public IPersistEntity RelatingPropertyDefinition { get; }
+        public IfcTypeObject RelatingType => Ref<IfcTypeObject>(5);
+        IIfcTypeObject IIfcRelDefinesByType.RelatingType => RelatingType;
+
+        internal override void Link()
+        {
+            foreach (var o in Refs<IfcObject>(4)) o.isTypedBy.Add(this);
+        }
     }
 
-    public abstract class IfcRelAggregates : IfcRoot
+    /// <summary>IfcRelDefinesByProperties: IfcRoot's four, RelatedObjects, RelatingPropertyDefinition.</summary>
+    public class IfcRelDefinesByProperties : IfcRoot, IIfcRelDefinesByProperties
     {
-        public IEnumerable<IfcObjectDefinition> RelatedObjects { get; }
+        public IPersistEntity RelatingPropertyDefinition => Ref<IPersistEntity>(5);
+
+        internal override void Link()
+        {
+            foreach (var o in Refs<IfcObject>(4)) o.isDefinedBy.Add(this);
+        }
+    }
+
+    /// <summary>IfcRelAggregates: IfcRoot's four, RelatingObject, RelatedObjects.</summary>
+    public class IfcRelAggregates : IfcRoot
+    {
+        public IEnumerable<IfcObjectDefinition> RelatedObjects => Refs<IfcObjectDefinition>(5);
+
+        internal override void Link() => Ref<IfcObjectDefinition>(4)?.isDecomposedBy.Add(this);
     }
 }
 
@@ -369,88 +460,322 @@ namespace Xbim.Ifc4.PropertyResource
     using Xbim.Ifc4.Interfaces;
     using Xbim.Ifc4.MeasureResource;
 
-    public abstract class IfcProperty : PersistEntity
+    /// <summary>IfcProperty: Name, Description.</summary>
+    public abstract class IfcProperty : PersistEntity, IIfcProperty
     {
-        public IfcIdentifier Name { get; }
+        public IfcIdentifier Name => new IfcIdentifier(Text(0));
     }
 
-    public abstract class IfcPropertySingleValue : IfcProperty
+    /// <summary>IfcPropertySingleValue: Name, Description, NominalValue, Unit.</summary>
+    public class IfcPropertySingleValue : IfcProperty, IIfcPropertySingleValue
     {
-        public IIfcValue NominalValue { get; }
+        public IIfcValue NominalValue => Attr(2) as IIfcValue;
+        IIfcUnit IIfcPropertySingleValue.Unit => Ref<IIfcUnit>(3);
     }
+
+    /// <summary>IfcComplexProperty: Name, Description, UsageName, HasProperties.</summary>
+    public class IfcComplexProperty : IfcProperty, IIfcComplexProperty
+    {
+        IEnumerable<IIfcProperty> IIfcComplexProperty.HasProperties => Refs<IIfcProperty>(3);
+    }
+}
+
+namespace Xbim.Ifc4.QuantityResource
+{
+    using Xbim.Ifc4.Interfaces;
+    using Xbim.Ifc4.MeasureResource;
+
+    /// <summary>IfcPhysicalQuantity: Name, Description.</summary>
+    public abstract class IfcPhysicalQuantity : PersistEntity, IIfcPhysicalQuantity
+    {
+        public IfcLabel Name => new IfcLabel(Text(0));
+    }
+
+    /// <summary>IfcPhysicalSimpleQuantity: Name, Description, Unit, then the value and Formula.</summary>
+    public abstract class IfcPhysicalSimpleQuantity : IfcPhysicalQuantity, IIfcPhysicalSimpleQuantity
+    {
+        public IIfcNamedUnit Unit => Ref<IIfcNamedUnit>(2);
+        internal double Value => Number(3) ?? 0;
+    }
+
+    public class IfcQuantityLength : IfcPhysicalSimpleQuantity, IIfcQuantityLength { public double LengthValue => Value; }
+
+    public class IfcQuantityArea : IfcPhysicalSimpleQuantity, IIfcQuantityArea { public double AreaValue => Value; }
+
+    public class IfcQuantityVolume : IfcPhysicalSimpleQuantity, IIfcQuantityVolume { public double VolumeValue => Value; }
+
+    public class IfcQuantityCount : IfcPhysicalSimpleQuantity, IIfcQuantityCount { public double CountValue => Value; }
+
+    public class IfcQuantityWeight : IfcPhysicalSimpleQuantity, IIfcQuantityWeight { public double WeightValue => Value; }
+
+    public class IfcQuantityTime : IfcPhysicalSimpleQuantity, IIfcQuantityTime { public double TimeValue => Value; }
 }
 
 namespace Xbim.Ifc4.MaterialResource
 {
+    using Xbim.Ifc4.Interfaces;
     using Xbim.Ifc4.MeasureResource;
 
-    public abstract class IfcMaterial : PersistEntity
+    /// <summary>IfcMaterial: Name, Description, Category.</summary>
+    public class IfcMaterial : PersistEntity, IIfcMaterial
     {
-        public IfcLabel Name { get; }
+        public IfcLabel Name => new IfcLabel(Text(0));
     }
 
-    public abstract class IfcMaterialList : PersistEntity
+    /// <summary>IfcMaterialList: Materials.</summary>
+    public class IfcMaterialList : PersistEntity, IIfcMaterialList
     {
-        public IEnumerable<IfcMaterial> Materials { get; }
+        public IEnumerable<IfcMaterial> Materials => Refs<IfcMaterial>(0);
+        IEnumerable<IIfcMaterial> IIfcMaterialList.Materials => Materials;
     }
 
-    public abstract class IfcMaterialLayer : PersistEntity
+    /// <summary>IfcMaterialLayer: Material, LayerThickness, IsVentilated, Name, Description, Category, Priority.</summary>
+    public class IfcMaterialLayer : PersistEntity, IIfcMaterialLayer
     {
-        public IfcMaterial Material { get; }
-        public IfcMaterialLayerSet ToMaterialLayerSet { get; }
+        public IfcMaterial Material => Ref<IfcMaterial>(0);
+        IIfcMaterial IIfcMaterialLayer.Material => Material;
+        public IfcMaterialLayerSet ToMaterialLayerSet { get; internal set; }
     }
 
-    public abstract class IfcMaterialLayerSet : PersistEntity
+    /// <summary>IfcMaterialLayerSet: MaterialLayers, LayerSetName, Description.</summary>
+    public class IfcMaterialLayerSet : PersistEntity, IIfcMaterialLayerSet
     {
-        public IEnumerable<IfcMaterialLayer> MaterialLayers { get; }
+        public IEnumerable<IfcMaterialLayer> MaterialLayers => Refs<IfcMaterialLayer>(0);
+        IEnumerable<IIfcMaterialLayer> IIfcMaterialLayerSet.MaterialLayers => MaterialLayers;
+
+        internal override void Link()
+        {
+            foreach (var layer in MaterialLayers) layer.ToMaterialLayerSet = this;
+        }
     }
 
-    public abstract class IfcMaterialLayerSetUsage : PersistEntity
+    /// <summary>IfcMaterialLayerSetUsage: ForLayerSet, LayerSetDirection, DirectionSense, OffsetFromReferenceLine, ReferenceExtent.</summary>
+    public class IfcMaterialLayerSetUsage : PersistEntity, IIfcMaterialLayerSetUsage
     {
-        public IfcMaterialLayerSet ForLayerSet { get; }
+        public IfcMaterialLayerSet ForLayerSet => Ref<IfcMaterialLayerSet>(0);
+        IIfcMaterialLayerSet IIfcMaterialLayerSetUsage.ForLayerSet => ForLayerSet;
+    }
+
+    /// <summary>IfcMaterialConstituent: Name, Description, Material, Fraction, Category.</summary>
+    public class IfcMaterialConstituent : PersistEntity, IIfcMaterialConstituent
+    {
+        IIfcMaterial IIfcMaterialConstituent.Material => Ref<IIfcMaterial>(2);
+    }
+
+    /// <summary>IfcMaterialConstituentSet: Name, Description, MaterialConstituents.</summary>
+    public class IfcMaterialConstituentSet : PersistEntity, IIfcMaterialConstituentSet
+    {
+        IEnumerable<IIfcMaterialConstituent> IIfcMaterialConstituentSet.MaterialConstituents => Refs<IIfcMaterialConstituent>(2);
+    }
+
+    /// <summary>IfcMaterialProfile: Name, Description, Material, Profile, Priority, Category.</summary>
+    public class IfcMaterialProfile : PersistEntity, IIfcMaterialProfile
+    {
+        IIfcMaterial IIfcMaterialProfile.Material => Ref<IIfcMaterial>(2);
+    }
+
+    /// <summary>IfcMaterialProfileSet: Name, Description, MaterialProfiles, CompositeProfile.</summary>
+    public class IfcMaterialProfileSet : PersistEntity, IIfcMaterialProfileSet
+    {
+        IEnumerable<IIfcMaterialProfile> IIfcMaterialProfileSet.MaterialProfiles => Refs<IIfcMaterialProfile>(2);
     }
 }
 
 namespace Xbim.Ifc4.ExternalReferenceResource
 {
+    using Xbim.Ifc4.Interfaces;
     using Xbim.Ifc4.MeasureResource;
 
+    /// <summary>IfcExternalReference: Location, Identification, Name.</summary>
     public abstract class IfcExternalReference : PersistEntity
     {
-        public IfcIdentifier? Identification { get; }
-        public IfcLabel? Name { get; }
-        public IfcLabel? Location { get; }
+        public IfcIdentifier? Identification => Text(1) is string s ? new IfcIdentifier(s) : (IfcIdentifier?)null;
+        public IfcLabel? Name => Text(2) is string s ? new IfcLabel(s) : (IfcLabel?)null;
+        public IfcLabel? Location => Text(0) is string s ? new IfcLabel(s) : (IfcLabel?)null;
     }
 
-    public abstract class IfcClassificationReference : IfcExternalReference
+    /// <summary>IfcClassificationReference: IfcExternalReference's three, ReferencedSource, Description, Sort.</summary>
+    public class IfcClassificationReference : IfcExternalReference, IIfcClassificationReference
     {
-        public IPersistEntity ReferencedSource { get; }
-        public IfcText? Description { get; }
+        public IPersistEntity ReferencedSource => Ref<IPersistEntity>(3);
+        public IfcText? Description => Text(4) is string s ? new IfcText(s) : (IfcText?)null;
     }
 
-    public abstract class IfcClassification : PersistEntity
+    /// <summary>IfcClassification: Source, Edition, EditionDate, Name, Description, Location, ReferenceTokens.</summary>
+    public class IfcClassification : PersistEntity, IIfcClassification
     {
-        public IfcLabel Name { get; }
-        public IfcDate? EditionDate { get; }
-        public IfcLabel? Source { get; }
+        public IfcLabel Name => new IfcLabel(Text(3));
+        public IfcLabel? Edition => Text(1) is string s ? new IfcLabel(s) : (IfcLabel?)null;
+        public IfcDate? EditionDate => Text(2) is string s ? new IfcDate(s) : (IfcDate?)null;
+        public IfcLabel? Source => Text(0) is string s ? new IfcLabel(s) : (IfcLabel?)null;
     }
 }
 
 namespace Xbim.Ifc4.ProductExtension
 {
+    using Xbim.Ifc4.Interfaces;
     using Xbim.Ifc4.Kernel;
     using Xbim.Ifc4.MeasureResource;
 
-    public abstract class IfcElement : IfcObject
+    /// <summary>IfcElement: IfcProduct's seven, Tag.</summary>
+    public abstract class IfcElement : IfcProduct, IIfcElement
     {
-        public IfcIdentifier? Tag { get; }
+        public IfcIdentifier? Tag => Text(7) is string s ? new IfcIdentifier(s) : (IfcIdentifier?)null;
     }
 
-    public abstract class IfcElementAssembly : IfcElement { }
+    public abstract class IfcBuildingElement : IfcElement { }
 
-    public abstract class IfcBuildingStorey : IfcObject
+    public class IfcElementAssembly : IfcElement, IIfcElementAssembly { }
+
+    public class IfcOpeningElement : IfcElement { }
+
+    public class IfcOpeningStandardCase : IfcOpeningElement { }
+
+    public class IfcFurnishingElement : IfcElement { }
+
+    public class IfcVirtualElement : IfcElement { }
+
+    public class IfcTransportElement : IfcElement { }
+
+    public class IfcGrid : IfcProduct { }
+
+    public class IfcAnnotation : IfcProduct { }
+
+    /// <summary>IfcSpatialElement: IfcProduct's seven, LongName; contains elements through IfcRelContainedInSpatialStructure.</summary>
+    public abstract class IfcSpatialElement : IfcProduct
     {
-        public IfcLengthMeasure? Elevation { get; }
+        internal readonly List<IfcRelContainedInSpatialStructure> containsElements = new List<IfcRelContainedInSpatialStructure>();
+
+        internal override IEnumerable<PersistEntity> TreeChildren => base.TreeChildren.Concat(containsElements.SelectMany(r => r.RelatedElements));
+        internal override bool IsSpatial => true;
     }
+
+    /// <summary>IfcSpatialStructureElement: IfcSpatialElement's eight, CompositionType.</summary>
+    public abstract class IfcSpatialStructureElement : IfcSpatialElement { }
+
+    public class IfcSite : IfcSpatialStructureElement { }
+
+    public class IfcBuilding : IfcSpatialStructureElement { }
+
+    /// <summary>IfcBuildingStorey: IfcSpatialStructureElement's nine, Elevation.</summary>
+    public class IfcBuildingStorey : IfcSpatialStructureElement
+    {
+        public IfcLengthMeasure? Elevation => Number(9) is double d ? new IfcLengthMeasure(d) : (IfcLengthMeasure?)null;
+    }
+
+    public class IfcSpace : IfcSpatialStructureElement { }
+
+    /// <summary>IfcElementQuantity: IfcRoot's four, MethodOfMeasurement, Quantities.</summary>
+    public class IfcElementQuantity : IfcPropertySetDefinition, IIfcElementQuantity
+    {
+        IEnumerable<IIfcPhysicalQuantity> IIfcElementQuantity.Quantities => Refs<IIfcPhysicalQuantity>(5);
+    }
+
+    /// <summary>IfcRelContainedInSpatialStructure: IfcRoot's four, RelatedElements, RelatingStructure.</summary>
+    public class IfcRelContainedInSpatialStructure : IfcRoot
+    {
+        internal IEnumerable<IfcProduct> RelatedElements => Refs<IfcProduct>(4);
+
+        internal override void Link() => Ref<IfcSpatialElement>(5)?.containsElements.Add(this);
+    }
+
+    /// <summary>IfcRelAssociatesMaterial: IfcRelAssociates' five, RelatingMaterial.</summary>
+    public class IfcRelAssociatesMaterial : IfcRelAssociates
+    {
+        internal IPersistEntity RelatingMaterial => Ref<IPersistEntity>(5);
+    }
+
+    public abstract class IfcElementType : IfcTypeProduct { }
 }
 
+// The element and element type classes the files hold, by their IFC4 schema: only their class
+// tells them apart (the program reads their class name), their attributes are those of IfcElement.
+namespace Xbim.Ifc4.SharedBldgElements
+{
+    using Xbim.Ifc4.Interfaces;
+    using Xbim.Ifc4.ProductExtension;
+
+    public class IfcWall : IfcBuildingElement { }
+    public class IfcWallStandardCase : IfcWall { }
+    public class IfcWallElementedCase : IfcWall { }
+    public class IfcSlab : IfcBuildingElement { }
+    public class IfcSlabStandardCase : IfcSlab { }
+    public class IfcSlabElementedCase : IfcSlab { }
+    public class IfcBeam : IfcBuildingElement { }
+    public class IfcBeamStandardCase : IfcBeam { }
+    public class IfcColumn : IfcBuildingElement { }
+    public class IfcColumnStandardCase : IfcColumn { }
+    public class IfcDoor : IfcBuildingElement { }
+    public class IfcDoorStandardCase : IfcDoor { }
+    public class IfcWindow : IfcBuildingElement { }
+    public class IfcWindowStandardCase : IfcWindow { }
+    public class IfcMember : IfcBuildingElement { }
+    public class IfcMemberStandardCase : IfcMember { }
+    public class IfcPlate : IfcBuildingElement { }
+    public class IfcPlateStandardCase : IfcPlate { }
+    public class IfcRoof : IfcBuildingElement { }
+    public class IfcStair : IfcBuildingElement { }
+    public class IfcStairFlight : IfcBuildingElement { }
+    public class IfcRamp : IfcBuildingElement { }
+    public class IfcRampFlight : IfcBuildingElement { }
+    public class IfcRailing : IfcBuildingElement { }
+    public class IfcCovering : IfcBuildingElement { }
+    public class IfcCurtainWall : IfcBuildingElement { }
+    public class IfcChimney : IfcBuildingElement { }
+    public class IfcShadingDevice : IfcBuildingElement { }
+    public class IfcBuildingElementProxy : IfcBuildingElement { }
+
+    public class IfcWallType : IfcElementType { }
+    public class IfcSlabType : IfcElementType { }
+    public class IfcBeamType : IfcElementType { }
+    public class IfcColumnType : IfcElementType { }
+    public class IfcDoorType : IfcElementType { }
+    public class IfcWindowType : IfcElementType { }
+    public class IfcMemberType : IfcElementType { }
+    public class IfcPlateType : IfcElementType { }
+    public class IfcRoofType : IfcElementType { }
+    public class IfcStairType : IfcElementType { }
+    public class IfcStairFlightType : IfcElementType { }
+    public class IfcRailingType : IfcElementType { }
+    public class IfcCoveringType : IfcElementType { }
+    public class IfcCurtainWallType : IfcElementType { }
+    public class IfcBuildingElementProxyType : IfcElementType, IIfcBuildingElementProxyType { }
+}
+
+namespace Xbim.Ifc4.StructuralElementsDomain
+{
+    using Xbim.Ifc4.ProductExtension;
+
+    public class IfcFooting : IfcBuildingElement { }
+    public class IfcPile : IfcBuildingElement { }
+    public class IfcReinforcingBar : IfcElement { }
+    public class IfcReinforcingMesh : IfcElement { }
+    public class IfcTendon : IfcElement { }
+    public class IfcFootingType : IfcElementType { }
+    public class IfcPileType : IfcElementType { }
+}
+
+namespace Xbim.Ifc4.SharedFacilitiesElements
+{
+    using Xbim.Ifc4.ProductExtension;
+
+    public class IfcFurniture : IfcFurnishingElement { }
+    public class IfcFurnitureType : IfcElementType { }
+}
+
+namespace Xbim.Ifc4.SharedBldgServiceElements
+{
+    using Xbim.Ifc4.ProductExtension;
+
+    public class IfcDistributionElement : IfcElement { }
+    public class IfcDistributionFlowElement : IfcDistributionElement { }
+    public class IfcDistributionControlElement : IfcDistributionElement { }
+    public class IfcFlowSegment : IfcDistributionFlowElement { }
+    public class IfcFlowFitting : IfcDistributionFlowElement { }
+    public class IfcFlowTerminal : IfcDistributionFlowElement { }
+    public class IfcFlowController : IfcDistributionFlowElement { }
+    public class IfcFlowMovingDevice : IfcDistributionFlowElement { }
+    public class IfcFlowStorageDevice : IfcDistributionFlowElement { }
+    public class IfcFlowTreatmentDevice : IfcDistributionFlowElement { }
+    public class IfcEnergyConversionDevice : IfcDistributionFlowElement { }
+}
