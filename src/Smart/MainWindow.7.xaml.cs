@@ -260,12 +260,15 @@ namespace Smart
 
     /// <summary>
     /// Runs on its own task: once the element-area tasks of UpdateIFCLinks have ended, the
-    /// project is marked as changed so the relinked quantities and model dates are saved with it.
+    /// project is marked as changed so the relinked quantities and model dates are saved with it,
+    /// and the matching ends: the BIM view leaves its processing state.
     /// </summary>
     private void SaveOutput()
     {
       Task.WaitAll(ListtasksLink.ToArray());
       Variables.IsNeededToSaveProject = true;
+      Variables.IFC_MatchingObjectsCompleted = true;
+      pl_bim.Update_IsProcessing_Text(1);
     }
 
     /// <summary>
