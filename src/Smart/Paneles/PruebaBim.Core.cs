@@ -125,6 +125,7 @@ namespace Smart.Paneles
             set
             {
                 selectedActivity = value;
+                if (Me != null) Me.SelectedActivity = value;
                 UpdateSelectedActivity();
             }
         }

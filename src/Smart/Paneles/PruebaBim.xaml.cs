@@ -146,6 +146,7 @@ namespace Smart.Paneles
                 Me = new Measurements();
             }
 
+            Me.SelectedActivity = SelectedActivity;
             Me.Show();
         }
 
