@@ -721,7 +721,7 @@ namespace Lanravio.Dialogos
             wBCFTopic.temp_list_documents = new List<BCFDocumentReference>(TopicEdit.Markup.Topic.DocumentReferences);
             wBCFTopic.lv_Topic_DocumentReferences.ItemsSource = wBCFTopic.temp_list_documents;
             wBCFTopic.ShowDialog();
-            if (wBCFTopic.AcceptTopic == false) return;
+            if (wBCFTopic.AcceptTopic == false) { if (addTopic) bcf.Topics.Remove(TopicEdit); return; }
             TopicEdit.Markup.Topic.Title = wBCFTopic.tb_Topic_Title.Text;
             if (TopicEdit.Markup.Header?.Files != null)
                 TopicEdit.Markup.Header.Files.Clear();
