@@ -149,6 +149,7 @@ namespace Smart.Paneles
                 Me = new Measurements();
             }
 
+            Me.SelectedActivity = SelectedActivity;
             Me.Show();
         }
 
