@@ -663,7 +663,7 @@ namespace Smart
                             pl_bim.AssignedObjects.Add(Objects[j].xBimModelView.EntityLabel.ToString() + "-" + Model_UserDefinedId.ToString());
                             foreach (Xbim.Common.IPersistEntity NestedEntity in pl_bim.AddNestedEntities(pi.Entity))
                             {
-                                pl_bim.AssignedObjects.Add(pi.Entity?.ToString() + "-" + Model_UserDefinedId.ToString());
+                                pl_bim.AssignedObjects.Add(NestedEntity.EntityLabel.ToString() + "-" + Model_UserDefinedId.ToString());
                             }
                         }
                 }
