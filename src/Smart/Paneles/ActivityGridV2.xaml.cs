@@ -2392,7 +2392,7 @@ namespace Smart.Paneles
                 {
                     if (Variables.ImportFileType == "S10")
                     {
-                        DDActivity = DDActivity.OrderBy(x => x.Id).ToList();
+                        DDActivity = DDActivity.Take(1).Concat(DDActivity.Skip(1).OrderBy(x => x.Id)).ToList();
                     }
 
                     if (ImportedProjectFromMergeProject!= null)
