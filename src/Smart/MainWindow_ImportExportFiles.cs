@@ -527,7 +527,7 @@ namespace Smart
                         // LoadFromXml can change the node-only view setting, so it is saved here
                         // and put back after the load.
                         var viewNodeOption = Smart.Objetos.Variables.WBS_ShowOnlyNodes;
-                        var res = Proyect.LoadFromXml(dlg.FileName, dp);
+                        var res = Proyect.LoadFromXml(dlg.FileName, dp, true);
                         // Histogram mode is read back from the ribbon check box after the load.
                         Smart.Objetos.Variables.Histogram_ShowHistogram = this.cb_EVM_HISTOGRAM_Mode.IsChecked.Value;
                         Smart.Objetos.Variables.WBS_ShowOnlyNodes = viewNodeOption;
