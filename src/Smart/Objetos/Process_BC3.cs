@@ -126,10 +126,10 @@ namespace Smart.Objetos
                                     Unidad = registro[2],
                                     Resumen = registro[3],
                                     Precio = aux[0],
-                                    Tipo = "0"  // A ~C without its type field is FIEBDC type 0 (not classified)
+                                    Tipo = "0"  // A ~C without its type field, or with it empty, is FIEBDC type 0 (not classified)
                                 };
 
-                                if (registro.Length > 6)
+                                if (registro.Length > 6 && registro[6] != "")
                                 {
                                     con.Tipo = registro[6];
                                 }
