@@ -2990,7 +2990,7 @@ namespace Lanravio.Objetos
             string _istID;
             // TipoID "default" uses the MPXJ unique id, "wbs" uses the task name, and any other
             // value names a custom field by alias. A field whose value is not a string throws
-            // InvalidCastException, and a missing value leaves the id null.
+            // InvalidCastException, and a missing value falls back to the unique id.
             if (TipoID == "default")
             {
                 _istID = t.getUniqueID().ToString();
@@ -3001,7 +3001,7 @@ namespace Lanravio.Objetos
             }
             else
             {
-                _istID = (string)t.GetFieldByAlias(TipoID);
+                _istID = (string)t.GetFieldByAlias(TipoID) ?? t.getUniqueID().ToString();
             }
 
             string _istName;
