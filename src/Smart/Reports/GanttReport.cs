@@ -69,7 +69,7 @@ namespace Smart.Reports
             void DrawMark(Activity activity)
             {
                 // delta is the day offset from the first day column. It advances only for dates
-                // inside the range, so marks start at column + delta, where column is 7 after the
+                // inside the range, so marks start at column + delta, where column is 8 after the
                 // data cells are written. Each mark is written one cell further right in the next
                 // loop pass.
                 for (DateTime date = activity.StartDate; date < activity.FinishDate; date = date.AddDays(1))
@@ -133,7 +133,8 @@ namespace Smart.Reports
                 if (listact.Contains(node))
                 {
                     // Inicio de escritura para el nodo seleccionado
-                    worksheet.Cell(++row, column = 2).Value = BudgetReport.ComputeNodeLevel(node as ActivityNode) + node.Id;
+                    column = 2;
+                    worksheet.Cell(++row, column++).Value = BudgetReport.ComputeNodeLevel(node as ActivityNode) + node.Id;
 
                     // Hallar aquí los colores para escritura de fondo, Guardar Color de Nodo (más oscuro + r1 más claro)
                     A = node.Color.A + (int)(r1 * (255 - node.Color.A));
