@@ -287,7 +287,7 @@ namespace Smart
             }
 
             // PROCEDIMIENTO
-            lockUpdate = true;
+            LockUpdate();
 
             #region Id, Name, Description
 
@@ -296,6 +296,7 @@ namespace Smart
             {
                 if (searchText == "")
                 {
+                    UnlockUpdate();
                     System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
                     return;
                 }
