@@ -1398,8 +1398,8 @@ namespace Smart.Paneles
             }
             else if (GanttMenuOption == GanttMenu.GanttMenuOptions.ActivityOverconsuption || GanttMenuOption == default(GanttMenu.GanttMenuOptions))
             {
-                Seleccionar_actvidad(CurrentActivity);
-                dg_reasignar_actividad.Mostrar(CurrentActivity);
+                Seleccionar_actvidad(Activity);
+                dg_reasignar_actividad.Mostrar(Activity);
             }
         }
 
