@@ -353,15 +353,16 @@ namespace Smart
             IFC_Baseline.IsChecked = !Objetos.Variables.IFC_Source4D_Current;
             IFC_Current.IsChecked = Objetos.Variables.IFC_Source4D_Current;
             cb_step4D = new RibbonControls.RibbonComboBox { Label = Properties.Resources.Step };
-            // The step list lives in a RibbonGallery inside the combo box. Selection changes are
-            // observed on the gallery, so the combo box itself has no handler. Step_4D compares
-            // the shown step with these resource texts. Days is chosen before the handler is
-            // attached, so the step it stands for is set here as Step_4D would set it.
+            // The step list lives in a RibbonGallery inside the combo box. The gallery's selection
+            // change is handled on the combo box, after the combo box's own handling has updated
+            // the shown step, which Step_4D compares with these resource texts. Days is chosen
+            // before the handler is attached, so the step it stands for is set here as Step_4D
+            // would set it.
             var stepGallery = new RibbonControls.RibbonGallery();
             stepGallery.Items.Add(new RibbonControls.RibbonGalleryCategory { ItemsSource = new[] { Properties.Resources.Days, Properties.Resources.Weeks, Properties.Resources.Months } });
             stepGallery.SelectedItem = Properties.Resources.Days;
             Objetos.Variables.IFC_4D_Step = 1;
-            stepGallery.SelectionChanged += Step_4D;
+            cb_step4D.AddHandler(RibbonControls.RibbonGallery.SelectionChangedEvent, new RoutedPropertyChangedEventHandler<object>(Step_4D), true);
             cb_step4D.Items.Add(stepGallery);
             g_simulation.Items.Add(cb_step4D);
             From4D = new DatePicker();
