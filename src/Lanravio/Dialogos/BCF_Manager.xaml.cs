@@ -92,15 +92,11 @@ namespace Lanravio.Dialogos
 
         private void BCFReadFile(bool reload = false)
         {
-            bcf = new BCF();
             Topic topic = null;
             Guid guid_Topic = Guid.Empty;
 
-            InitializeLists();
-
             if (!reload)
             {
-                Sel_Index = 0;
                 var openFileDlg = new Microsoft.Win32.OpenFileDialog
                 {
                     Filter = "BCF Files (.bcfzip)|*.bcfzip"
@@ -109,6 +105,7 @@ namespace Lanravio.Dialogos
                 if (openFileDlg.FileName == "")
                     return;
 
+                Sel_Index = 0;
                 BCFFileName = Path.GetFileName(openFileDlg.FileName);
                 BCFDirectory = Path.GetDirectoryName(openFileDlg.FileName);
             }
@@ -118,6 +115,8 @@ namespace Lanravio.Dialogos
                     return;
             }
 
+            bcf = new BCF();
+            InitializeLists();
             string fileName = $"{BCFDirectory}{Path.DirectorySeparatorChar}{BCFFileName}";
             InitHashFile = GetFileHash(fileName);
             using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
@@ -1003,7 +1002,6 @@ namespace Lanravio.Dialogos
 
         private void MenuItem_Open_Click(object sender, RoutedEventArgs e)
         {
-            BCFFileName = "";
             BCFReadFile();
             this.Title = "Lanravio Project BCF Manager: " + Path.GetFileNameWithoutExtension(BCFFileName);
         }
