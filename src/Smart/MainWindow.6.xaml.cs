@@ -35,8 +35,8 @@ namespace Smart
             int conttotal = 0;
             bool HayMatch = true;
             // A model that loaded with errors still shows its objects and refreshes the panels,
-            // but skips linking, level import and the queue, so the next queued model is not
-            // opened from here.
+            // then shows its messages, but skips linking, level import and the queue, so the next
+            // queued model is not opened from here.
             if (iFCModel.Staus == IFCModel.LoadSatus.Errors)
             {
                 Variables.IsProcessing_IFC = false;
@@ -44,6 +44,7 @@ namespace Smart
                 PostLoadUpdate();
                 pl_bim.Update_Context_Selection(null);
                 pl_bim.UpdateGrid();
+                MessageBox.Show(this, iFCModel.Messages, Lanravio.Properties.Resources.IFC_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             pl_BIMObjects.SetObjects(BimObjects);

@@ -49,8 +49,8 @@ namespace Smart.Paneles
                 message += Path.GetDirectoryName(filename);
                 iFCModel.Messages = message;
 
-                // A missing file ends the work here. The refresh-list click is raised on the UI
-                // thread so the list can show the error state.
+                // A missing file ends the work here. The main window shows Messages when the load
+                // completes; the refresh-list click raised here on the UI thread has no handler.
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate
                 {
                     button_RefreshList_ifc.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
