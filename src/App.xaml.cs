@@ -16,7 +16,7 @@ namespace Smart
 
             // The code appends file names straight to AppDataFolder, so it ends with a separator.
             Variables.AppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanravio") + Path.DirectorySeparatorChar;
-            Variables.recordDir = Variables.AppDataFolder + "record";
+            Variables.recordDir = Variables.AppDataFolder + "record" + Path.DirectorySeparatorChar;
             Variables.SettingsFile = Variables.AppDataFolder + "Settings.xml";
             Variables.CompanyLogoPath = Variables.AppDataFolder + "CompanyLogo";
             Directory.CreateDirectory(Variables.AppDataFolder);

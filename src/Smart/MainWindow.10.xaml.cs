@@ -419,7 +419,7 @@ namespace Smart
                 bw.DoWork += (sender, e) =>
                 {
                     var VideoResult = Lanravio.Objetos.Video4D.VideoFromImages(
-                        Variables.recordDir + Path.DirectorySeparatorChar + "images.txt", 
+                        Variables.recordDir + "images.txt", 
                         VideoFileName, Variables.VideoCodecSelected,
                         Variables.Video_Perbysecond,
                         Variables.Video_Framerate, Variables.Video_YUV,

@@ -563,6 +563,8 @@ namespace Smart.Objetos
             BIMservercenterpath = @"C:\bim_projects";
             IFC_ACodeSeparator = ".";
             IFC_ACodeSchema = "";
+            RoundingIFC = 2;
+            ModelOpacity = 1;
 
             // Layout
             HistogramSize = 200;
