@@ -97,6 +97,18 @@ namespace Smart
             // marked as changed.
             Variables.IsNeededToSaveProject = false;
             LoadProject(poryecttmp);
+            // A file given on the command line takes the steps Open(string) runs after a load.
+            if (poryecttmp.FilePath != null)
+            {
+                Variables.ProjectCurrency = poryecttmp.tmpCurrency;
+                ActualizarCandidadesDependientes();
+                Variables.TpcFromIFC = true;
+                foreach (Activity r in poryecttmp.AllActivites.Where(x => x.IsFinal).ToList())
+                {
+                    r.Redistribute_TpcExecuted();
+                }
+                Variables.TpcFromIFC = false;
+            }
             pn_graph.SetProject(poryecttmp);
             Graph_Mode_Click(null, null);
             // The histogram panel takes the Gantt panel's LastAppend, so it must run after
@@ -248,10 +260,6 @@ namespace Smart
                 if (pl_BIMObjects.dg_QttySelectBy.IsVisible) { pl_BIMObjects.dg_QttySelectBy.Close(); }
 
             tc_central.SelectedIndex = 0;
-            ListtasksLink.Clear();
-            Variables.QuantitiesCache.Clear();
-            Variables.Create_Proyect_From_Wizard = false;
-            dg_leves.ItemsSource = null;
             if (Variables.IsNeededToSaveProject)
             {
                 var result = System.Windows.MessageBox.Show(Lanravio.Properties.Resources.Save_Changes, Lanravio.Properties.Resources.Lanravio,
@@ -266,9 +274,6 @@ namespace Smart
                     return;
                 }
             }
-            // The null check and ?. both guard the same clear.
-            if (Proyect.SortedActivites != null) { Proyect.SortedActivites?.Clear(); }
-            pl_BIMObjects.Limpiar_Estado_Variables_Subactividades();
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Filter = "Lanravio Project (.smartp)|*.smartp"
@@ -277,6 +282,13 @@ namespace Smart
 
             if (result2 == true)
             {
+                ListtasksLink.Clear();
+                Variables.QuantitiesCache.Clear();
+                Variables.Create_Proyect_From_Wizard = false;
+                dg_leves.ItemsSource = null;
+                // The null check and ?. both guard the same clear.
+                if (Proyect.SortedActivites != null) { Proyect.SortedActivites?.Clear(); }
+                pl_BIMObjects.Limpiar_Estado_Variables_Subactividades();
                 Variables.Reset();
                 Open(openFileDialog.FileName);
             }
@@ -445,6 +457,13 @@ namespace Smart
             Variables.UpdateStyles_IFC = false;
             rb_orientacion_wbs.Label = Variables.WBS_OrientationHorizontal ? Lanravio.Properties.Resources.Horizontal : Lanravio.Properties.Resources.Vertical;
             pn_WBS2.Update(true);
+            cb_Compute_Critical_activities.IsChecked = Variables.ComputeCriticalActivities;
+            cb_Compute_Overconsuption.IsChecked = Variables.ComputeOverConsumption;
+            cb_Compute_Total_float.IsChecked = Variables.ComputeTotalFloat;
+            cb_Show_Relationships.IsChecked = Variables.Gantt_Show_ShowRelationShips;
+            cb_Show_Noneworkingdays.IsChecked = Variables.Gantt_Show_NonWorkingdays;
+            cb_Show_Guidelines.IsChecked = Variables.Gantt_Show_ShowGuidLines;
+            cb_Show_Overconsuption.IsChecked = Variables.Gantt_Show_Overconsumption;
             UpdateProjectVisuals(null, null);
             cb_Show_BaseLine.IsChecked = Variables.Gantt_Show_BaseLine;
             cb_Show_Voidexecuted.IsChecked = Variables.Gantt_Show_ActivityProgres;
