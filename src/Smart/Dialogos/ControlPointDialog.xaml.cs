@@ -30,13 +30,13 @@ namespace Smart.Dialogos
 
         void Button_Click(object sender, RoutedEventArgs e)
         {
-            InputString = tb_input_text.Text;
             Date = dp_date.SelectedDate;
 
-            // Leaving either field empty keeps the dialog open with no message, so callers read
-            // InputString and Date only after it closes.
-            if (InputString != null && InputString != "" && Date.HasValue)
+            // Leaving either field empty keeps the dialog open with no message. The text is stored
+            // only when accepted, so closing the window any other way leaves InputString null.
+            if (tb_input_text.Text != null && tb_input_text.Text != "" && Date.HasValue)
             {
+                InputString = tb_input_text.Text;
                 Close();
             }
         }

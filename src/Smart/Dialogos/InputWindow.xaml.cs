@@ -28,11 +28,11 @@ namespace Smart.Dialogos
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // Empty text keeps the window open. Closing it any other way leaves InputString null,
-            // which Show then returns.
-            InputString = tb_input_text.Text;
-            if(InputString != null && InputString != "")
+            // Empty text keeps the window open. The text is stored only when accepted, so closing
+            // the window any other way leaves InputString null, which Show then returns.
+            if(tb_input_text.Text != null && tb_input_text.Text != "")
             {
+                InputString = tb_input_text.Text;
                 response = true;
                 Close();
             }

@@ -24,12 +24,11 @@ namespace Smart.Dialogos
         }
 
         /// <summary>
-        /// Stores the combo's value as is, so closing with nothing selected sets ProjectCurrency to
-        /// null.
+        /// Stores the combo's value; OK with nothing selected keeps the current ProjectCurrency.
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            Variables.ProjectCurrency = (string)cb_currency.SelectedValue;
+            Variables.ProjectCurrency = (string)cb_currency.SelectedValue ?? Variables.ProjectCurrency;
             Close();
         }
 
