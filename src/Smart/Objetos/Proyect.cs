@@ -2653,6 +2653,12 @@ namespace Smart.Objetos
             foreach (XmlNode xmlNode in models.ChildNodes)
             {
                 proyect.Responsibles.Add(Responsible.FromXml(xmlNode));
+                proyect.Responsibles.Last().Department = proyect.Departments.FirstOrDefault(x => x.ID == xmlNode.Attributes["Department"]?.Value);
+            }
+            // A department keeps its responsible by ID, so it is resolved once the responsibles are loaded.
+            for (int i = 0; i < proyect.Departments.Count; i++)
+            {
+                proyect.Departments[i].Responsible = proyect.Responsibles.FirstOrDefault(x => x.ID == root["Departments"].ChildNodes[i].Attributes["Responsible"]?.Value);
             }
             // Phases
             models = root["Phases"];
@@ -2665,6 +2671,7 @@ namespace Smart.Objetos
             foreach (XmlNode xmlNode in models.ChildNodes)
             {
                 proyect.Areas.Add(Area.FromXml(xmlNode));
+                proyect.Areas.Last().Responsible = proyect.Responsibles.FirstOrDefault(x => x.ID == xmlNode.Attributes["Responsible"]?.Value);
             }
             // Levels
             models = root["Levels"];
@@ -2678,6 +2685,7 @@ namespace Smart.Objetos
             foreach (XmlNode xmlNode in models.ChildNodes)
             {
                 proyect.Zones.Add(Zone.FromXml(xmlNode));
+                proyect.Zones.Last().Responsible = proyect.Responsibles.FirstOrDefault(x => x.ID == xmlNode.Attributes["Responsible"]?.Value);
             }
             // Polynomial_Formula
             models = root["Polynomial_Formula"];

@@ -82,10 +82,10 @@ namespace Smart.Objetos
 			{
 				RecoveredDepartment.ID = Node.Attributes["ID"].Value;
 			}
-			// A missing Name attribute throws here. Responsible and Description are saved but not
-			// read back.
-			RecoveredDepartment.Name = Node.Attributes["Name"].Value;
+			// The Responsible, saved by its ID, is resolved by Proyect.LoadFromXml.
+			if (Node.Attributes["Name"] != null) RecoveredDepartment.Name = Node.Attributes["Name"].Value;
 			if (Node.Attributes["Organization"] != null) RecoveredDepartment.Organization = Node.Attributes["Organization"].Value;
+			if (Node.Attributes["Description"] != null) RecoveredDepartment.Description = Node.Attributes["Description"].Value;
 			return RecoveredDepartment;
 		}
 	}
@@ -198,7 +198,7 @@ namespace Smart.Objetos
 
 		public static Responsible FromXml(XmlNode Node)
 		{
-			// Department is saved but not read back here.
+			// The Department, saved by its ID, is resolved by Proyect.LoadFromXml.
 			Responsible RecoveredResponsible = new Responsible();
 			XmlAttribute Attribute = Node.Attributes["ID"];
 			if (Attribute != null && RecoveredResponsible.ID != Attribute.Value)
