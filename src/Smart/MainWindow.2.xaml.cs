@@ -178,10 +178,12 @@ namespace Smart
         }
 
         /// <summary>
-        /// Saves a backup copy in the background without blocking the UI.
+        /// Saves a backup copy in the background without blocking the UI, only while saving is
+        /// allowed (Variables.Permiteguardar), as every other save.
         /// </summary>
         private void DelayedSaveAsync()
         {
+            if (!Variables.Permiteguardar) { return; }
             try
             {
                 Task bg_qsave = new Task(() =>
@@ -201,6 +203,7 @@ namespace Smart
                     // AppDataFolder\Smart, so each backup gets its own folder holding main.smart.
                     // CheckForTemporalFiles looks for these folders.
                     string main_dir = Path.Combine(Path.Combine(Variables.AppDataFolder, "Smart" + Path.DirectorySeparatorChar.ToString() + Path.GetFileName(rest_dir)), "main.smart");
+                    Directory.CreateDirectory(Path.GetDirectoryName(main_dir));
                     Proyect.Save(main_dir, false);
                 });
                 //Ejecuta el backup

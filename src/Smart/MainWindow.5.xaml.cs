@@ -489,6 +489,7 @@ namespace Smart
                 }
                 else
                 {
+                    Proyect.IFCModel = null;
                     return;
                 }
             }
@@ -511,7 +512,7 @@ namespace Smart
                     Proyect.IFCModel.File = op.FileName;
                     Proyect.IFCModel.Name = Path.GetFileNameWithoutExtension(op.FileName);
                 }
-                else return;
+                else { Proyect.IFCModel = null; return; }
 
             }
 
@@ -530,7 +531,10 @@ namespace Smart
             }
             /// #9793 Cambio de orden en codigos
             if (!IFC_IndexingOptions())
+            {
+                Proyect.IFCModel = null;
                 return;
+            }
 
             #region Limpieza
             // New-wizard mode resets the global settings, then loads a fresh demo project that
