@@ -506,6 +506,7 @@ namespace Smart
                     if (Proyect.IFCModels.Any(x => x.Name == pruebanew) && !Variables.NewWizard)
                     {
                         MessageBox.Show(Lanravio.Properties.Resources.IFC_Error_Duplicated_Name + ":\n\t• [" + pruebanew + "]", Lanravio.Properties.Resources.IFC_Error, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        Proyect.IFCModel = null;
                         return;
                     }
                     //#12414 se agrego el reemplazo de la propiedad Files, se agrego porque en caso de que traiga nulo este petaria. 

@@ -165,17 +165,15 @@ namespace Smart.Reports
 
                     // Escritura de mariquitas en Fechas de las actividades
                     delta = (int)(node.StartDate - Gantt_Ini).TotalDays;
-                    // delta is clamped at 0 for activities that start before the range, but
-                    // DrawMark is only called when delta > 0. So a final activity starting on or
-                    // before Gantt_Ini gets no bars.
+                    // delta is clamped at 0 for activities that start before the range, so
+                    // DrawMark draws only their days inside it.
                     if (delta < 0) delta = 0;
 
                     if (node.IsFinal)
                     {
                         if (node.Repeats == 1)
                         {
-                            if (delta > 0)
-                                DrawMark(node);
+                            DrawMark(node);
                         }
                         else
                         {
@@ -184,7 +182,7 @@ namespace Smart.Reports
                             foreach (Activity act in node.SubActivities)
                             {
                                 delta = (int)(act.StartDate - Gantt_Ini).TotalDays;
-                                if (delta > 0)
+                                if (delta >= 0)
                                     DrawMark(act);
                             }
                         }
