@@ -24,7 +24,7 @@ namespace Lanravio.Dialogos
 
         /// <summary>
         /// Keyed by file name for loaded images and by a new GUID plus ".png" for pasted ones;
-        /// loading two files with the same name throws on Add.
+        /// a loaded file whose name is already taken is keyed by a new GUID plus its extension.
         /// </summary>
         public Dictionary<string, BitmapImage> Limages = new Dictionary<string, BitmapImage>();
         public List<BCFDocumentReference> temp_list_documents = new List<BCFDocumentReference>();
@@ -125,7 +125,9 @@ namespace Lanravio.Dialogos
             if (result == true)
             {
                 string imagename = Path.GetFileName(dlg.FileName);
-                // Dictionary.Add throws if an image with this file name is already in the list.
+                // An image with this file name may already be in the list, so a fresh name is used.
+                if (this.Limages.ContainsKey(imagename))
+                    imagename = Guid.NewGuid().ToString() + Path.GetExtension(dlg.FileName);
                 this.Limages.Add(imagename, new BitmapImage(new Uri(dlg.FileName)));
                 Fill_Images();
             }
