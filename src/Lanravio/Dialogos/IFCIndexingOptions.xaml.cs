@@ -61,10 +61,10 @@ namespace Lanravio.Dialogos
 
                 // Every set name gets an entry first, so the lookup in the next loop always finds
                 // its key.
-                foreach (var prop in proyect.IFCStore.Instances.OfType<Xbim.Ifc2x3.Interfaces.IIfcPropertySet>().Select(x => x.Name).Distinct())
+                foreach (var prop in proyect.IFCStore.Instances.OfType<Xbim.Ifc2x3.Interfaces.IIfcPropertySet>().Where(x => x.Name != null).Select(x => x.Name).Distinct())
                     if (!Variables.ListaPropInPSets.ContainsKey(prop.Value)) Variables.ListaPropInPSets.Add(prop.Value, new List<string>());
 
-                foreach (var item in proyect.IFCStore.Instances.OfType<Xbim.Ifc2x3.Interfaces.IIfcPropertySet>())
+                foreach (var item in proyect.IFCStore.Instances.OfType<Xbim.Ifc2x3.Interfaces.IIfcPropertySet>().Where(x => x.Name != null))
                     foreach (var subitem in item.HasProperties.OfType<IIfcPropertySingleValue>())
                         if (!Variables.ListaPropInPSets[item.Name].Contains(subitem.Name))
                             Variables.ListaPropInPSets[item.Name].Add(subitem.Name);
@@ -74,10 +74,10 @@ namespace Lanravio.Dialogos
             {
                 tb_ifc_alert.Visibility = Visibility.Hidden;
 
-                foreach (var prop in proyect.IFCStore.Instances.OfType<IIfcPropertySet>().Select(x => x.Name).Distinct())
+                foreach (var prop in proyect.IFCStore.Instances.OfType<IIfcPropertySet>().Where(x => x.Name != null).Select(x => x.Name).Distinct())
                     if (!Variables.ListaPropInPSets.ContainsKey(prop.Value)) Variables.ListaPropInPSets.Add(prop.Value, new List<string>());
 
-                foreach (var item in proyect.IFCStore.Instances.OfType<IIfcPropertySet>())
+                foreach (var item in proyect.IFCStore.Instances.OfType<IIfcPropertySet>().Where(x => x.Name != null))
                     foreach (var subitem in item.HasProperties)
                         if (!Variables.ListaPropInPSets[item.Name].Contains(subitem.Name))
                             Variables.ListaPropInPSets[item.Name].Add(subitem.Name);
@@ -198,7 +198,7 @@ namespace Lanravio.Dialogos
                 TreeViewItem Item = new TreeViewItem();
                 // Several references may share an identification; the first one supplies the
                 // label. A non-empty description is preferred over the name.
-                var ClassifReference = proyect.IFCModel.IFC_ReferencesForSelectedSystem.FirstOrDefault(x => x.Identification == item);
+                var ClassifReference = proyect.IFCModel.IFC_ReferencesForSelectedSystem.FirstOrDefault(x => x.Identification.ToString() == item);
                 string ClassifReferenceItemName = "";
 
                 if (ClassifReference.Description != null && ClassifReference.Description != "") ClassifReferenceItemName = ClassifReference.Description.ToString();
@@ -208,7 +208,7 @@ namespace Lanravio.Dialogos
                 {
                     // Counts are looked up by identification in the table built by the count
                     // button.
-                    int count = IFC_Count_All_References[ClassifReference.Identification];
+                    int count = IFC_Count_All_References[ClassifReference.Identification.ToString()];
                     Item.Header = Node_complete + " (" + count.ToString("N0") + " items)" + "\t - " + ClassifReferenceItemName;
                     Total_Items += count;
                 }
@@ -303,8 +303,8 @@ namespace Lanravio.Dialogos
         private void KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Escape) Close();
-            // Space and Return confirm exactly like the Next button.
-            if (e.Key == Key.Space || e.Key == Key.Return) Next(null, null);
+            // Return, and Space outside a text box, confirm exactly like the Next button.
+            if ((e.Key == Key.Space && !(e.OriginalSource is TextBox)) || e.Key == Key.Return) Next(null, null);
         }
 
         private void bt_help_Click(object sender, RoutedEventArgs e)
