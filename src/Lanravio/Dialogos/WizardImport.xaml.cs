@@ -83,7 +83,7 @@ namespace Lanravio.Dialogos
                         // Each file must have System on its root, Edition on the root's first
                         // child and Language on its third child; a missing node or attribute
                         // throws and stops the scan.
-                        System.Xml.XmlNode xmlNode = doc.ChildNodes[0];
+                        System.Xml.XmlNode xmlNode = doc.DocumentElement;
                         Smart.Objetos.Variables.ListaDeClasificacionesDisponibles.Add(new Smart.Objetos.Variables.Classification
                         {
                             Name = System.IO.Path.GetFileNameWithoutExtension(Files[zxc]),
