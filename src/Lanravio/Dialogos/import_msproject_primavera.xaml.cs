@@ -62,7 +62,7 @@ namespace Lanravio.Dialogos
             if (rb_Name_default.IsChecked.Value)
                 field_Name = "default";
             else
-                field_Name = cb_Name_custom.SelectedValue.ToString();
+                field_Name = cb_Name_custom.SelectedValue != null ? cb_Name_custom.SelectedValue.ToString() : "default";
 
             Close();
         }
