@@ -25,8 +25,11 @@ namespace Lanravio.Dialogos
 
         private void YoutubePlayer_Closing(object sender, CancelEventArgs e)
         {
-            wv2_YouTube.CoreWebView2.IsMuted = true;
-            wv2_YouTube.CoreWebView2.Stop();
+            if (wv2_YouTube.CoreWebView2 != null)
+            {
+                wv2_YouTube.CoreWebView2.IsMuted = true;
+                wv2_YouTube.CoreWebView2.Stop();
+            }
             wv2_YouTube.Dispose();
         }
 
