@@ -2675,8 +2675,8 @@ namespace Lanravio.Objetos
             return prj;
 
             // Writes one Task and leaves newItem and subItem pointing at it, which the link
-            // writing relies on. UID and ID are both the number from IndexNodos. A null Name or
-            // Description throws on Substring.
+            // writing relies on. UID and ID are both the number from IndexNodos. A null Name is
+            // written as empty text.
             void WriteTask(Activity act)
             {
                 newItem = doc.CreateElement("Task");
@@ -2700,7 +2700,7 @@ namespace Lanravio.Objetos
                 newItem.AppendChild(subItem);
                 subItem.InnerText = act.Id;
                 // Names and descriptions are cut to 250 characters before being stored.
-                string alias1 = act.Name.Substring(0, Math.Min(act.Name.Length, 250));
+                string alias1 = (act.Name ?? "").Substring(0, Math.Min((act.Name ?? "").Length, 250));
 
                 subItem = doc.CreateElement("ShortDescription");
                 newItem.AppendChild(subItem);
