@@ -140,7 +140,7 @@ namespace Lanravio.Objetos
                            .Select(obj => new JObject
                            {
                                ["cod_frente"] = obj,
-                               ["nom_frente"] = obj_capitulos.FirstOrDefault(x => x["cod_frente"].ToString() == obj)["nom_frente"]
+                               ["nom_frente"] = obj_capitulos.FirstOrDefault(x => (string)x["cod_frente"] == obj)["nom_frente"]
                            });
                 // Count() runs the lazy query once, and the foreach below runs it again. Each pass
                 // rescans obj_capitulos.
@@ -153,11 +153,17 @@ namespace Lanravio.Objetos
                     nom_frente = SafeGetString(json_frentes, "nom_frente");
                     // Fronts are unique here, so this guards against a front code that matches the
                     // project id.
-                    if (!nodes_by_id.ContainsKey(cod_frente) == true)
+                    if (cod_frente != project_node.TempId)
                     {
+                        string frente_id = cod_frente;
+                        int indice_frt = 1;
+                        while (nodes_by_id.ContainsKey(frente_id) == true)
+                        {
+                            frente_id = cod_frente + "@[" + indice_frt++ + "]";
+                        }
                         frente_node = new ActivityNode
                         {
-                            TempId = cod_frente,
+                            TempId = frente_id,
                             Name = nom_frente,
                             Description = nom_frente
                         };
@@ -219,7 +225,7 @@ namespace Lanravio.Objetos
                                 {
                                     cont_act++;
                                     string id_actividad = SafeGetString(json_act, "id_actividad");
-                                    cod_act = SafeGetString(json_act, "cod_alterno");
+                                    cod_act = SafeGetString(json_act, "cod_alterno") ?? "";
                                     string activity_id = cod_act;
                                     // The lookup runs against every id already in nodes_by_id,
                                     // including front ids and "front.chapter" ids. So an activity
@@ -251,7 +257,7 @@ namespace Lanravio.Objetos
                                         Name = SafeGetString(json_act, "nom_actividad"),
                                         Unit = SafeGetString(json_act, "und_actividad"),
                                         Description = SafeGetString(json_act, "nom_actividad"),
-                                        Actualcost = (double)json_act["costo_ejecutado"]?.Value<double>()
+                                        Actualcost = json_act["costo_ejecutado"]?.Value<double?>() ?? 0
                                     };
                                     Act_node = activity_node;
                                     CPropertyItem cantidad_total = new CPropertyItem
@@ -259,7 +265,7 @@ namespace Lanravio.Objetos
                                         Name = "Cantidad Total",
                                         Units = Act_node.Unit,
                                         ItemRepeats = 1,
-                                        Length = (double)json_act["cantidad_ppto"]?.Value<double>(),
+                                        Length = json_act["cantidad_ppto"]?.Value<double?>() ?? 0,
                                         Width = 0,
                                         Wide = 0,
                                         IsEnabled = true
@@ -283,8 +289,9 @@ namespace Lanravio.Objetos
                                     capitulo_node.AddChildren(Act_node);
                                     // Activity names are cut to 45 characters in the progress log,
                                     // with " ..." added when they are cut.
-                                    Application.Current.Dispatcher.Invoke(() => dp.agragar_linea("\tActividad: " + cont_act.ToString() + "/" + total_act.ToString() + ":\t" + cod_act + ": " + Act_node.Name.Substring(0, Math.Min(Act_node.Name.Length, 45)) +
-                                        ((Act_node.Name.Length > 45) ? " ..." : "")),
+                                    string nombre_act = Act_node.Name ?? "";
+                                    Application.Current.Dispatcher.Invoke(() => dp.agragar_linea("\tActividad: " + cont_act.ToString() + "/" + total_act.ToString() + ":\t" + cod_act + ": " + nombre_act.Substring(0, Math.Min(nombre_act.Length, 45)) +
+                                        ((nombre_act.Length > 45) ? " ..." : "")),
                                         System.Windows.Threading.DispatcherPriority.Render);
                                     JArray json_recursos = null;
 
