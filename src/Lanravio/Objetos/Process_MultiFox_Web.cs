@@ -163,13 +163,13 @@ namespace Lanravio.Objetos
                         Variables.MultiFoxEquivalences.Add(gr.Value.Codigo, "0");
                     }
                     // The chapter id is parsed as an index into project.Chapters. Ids that are not
-                    // numeric or are out of range throw here, and that is not caught as a
-                    // SqlException.
+                    // numeric or are out of range throw here and end the import through the
+                    // catch below.
                     gr.Value.LanravioChapter_Name = gr.Value.LanravioChapter_Id != "" ? project.Chapters[int.Parse(gr.Value.LanravioChapter_Id)].Name : "";
                 }
 
             }
-            catch (SqlException e)
+            catch (Exception e)
             {
 
                 dp.Close();
@@ -433,7 +433,7 @@ namespace Lanravio.Objetos
                         Thread.Sleep(50);
                     }), DispatcherPriority.Input);
 
-                    capitulos = new Dictionary<string, Capitulo>(Read_Capitulos(Capitulos_SQL, con));
+                    capitulos = new Dictionary<string, Capitulo>(Read_Capitulos(Capitulos_SQL, con).Where(x => x.Value.IdPresupuesto == p.presupuesto.IdPresupuesto).ToDictionary(x => x.Key, x => x.Value));
 
 
                     Application.Current.Dispatcher.Invoke(new Action(() =>
