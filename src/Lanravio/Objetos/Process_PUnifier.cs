@@ -333,7 +333,7 @@ namespace Lanravio.Objetos
                                     Acts.Add(act.TempId, act);
                                     pnode.AddChildren(act);
 
-                                    JArray resources = ((JArray)o["_bp_lineitems"]);
+                                    JArray resources = ((JArray)o["_bp_lineitems"]) ?? new JArray();
 
                                 foreach (JObject li in resources)
 
