@@ -1,6 +1,7 @@
 using Smart.Objetos;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Windows;
@@ -250,7 +251,7 @@ namespace Smart.Dialogos
                     {
                         // The rate is To over From, both quoted against the same base: 2.0 / 0.5
                         // gives 4.
-                        double fromrate = double.Parse(responseString.Substring(pos, separator - pos));
+                        double fromrate = double.Parse(responseString.Substring(pos, separator - pos), CultureInfo.InvariantCulture);
                         pos = responseString.IndexOf(To + "\":")+5;
                         separator = responseString.IndexOf(",", pos);
                         // The -2 trims the trailing characters before the closing brace when To is
@@ -258,7 +259,7 @@ namespace Smart.Dialogos
                         if (separator < 0) separator = responseString.IndexOf("}", pos)-2;
                         if (separator >= 0)
                         {
-                            Result = ((double.Parse(responseString.Substring(pos, separator - pos)) / fromrate)).ToString();
+                            Result = ((double.Parse(responseString.Substring(pos, separator - pos), CultureInfo.InvariantCulture) / fromrate)).ToString();
                         }
                     }
                     // Failed parses cache an empty result for 12 hours too; network errors cache
