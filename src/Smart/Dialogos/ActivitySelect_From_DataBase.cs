@@ -301,7 +301,6 @@ namespace Smart.Dialogos
         /// <param name="e"></param>
         private void Bt_Import_Resource(object sender, RoutedEventArgs e)
         {
-            ActSelList.Clear();
             Dictionary<string, Resource> ResDict = [];
             // Only the resource currently selected in the grid is sent. With no selection, nothing
             // is raised.
@@ -310,6 +309,7 @@ namespace Smart.Dialogos
             {
                 return;
             }
+            ActSelList.Clear();
             ResDict.Add(res.ID, res);
 
             // The activity list is null, which tells the handler that only resources are being
@@ -526,8 +526,6 @@ namespace Smart.Dialogos
 
         private void Bt_Only_Resources(object sender, RoutedEventArgs e)
         {
-            ActSelList.Clear();
-
             // Resources are passed in the database currency. The user must confirm when it differs
             // from the project currency.
             if (Variables.DDBB_Currency != Variables.ProjectCurrency)
@@ -548,6 +546,7 @@ namespace Smart.Dialogos
                 }
             }
 
+            ActSelList.Clear();
             Dictionary<string, Resource> ResDict = [];
             // The dictionary is built from the grid's current items, which is every resource in
             // Res. The IsResopurceInSelection flag does not narrow them. Add throws if two items
