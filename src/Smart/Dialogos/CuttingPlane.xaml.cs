@@ -77,6 +77,7 @@ namespace Smart.Dialogos
             // so some fields can still be null here.
             if (pXX == null || pYY == null || pZZ == null || slider == null) return;
             if (LockUpdate) return;
+            if (e.NewValue == null) return;
 
             // Only the position boxes move the plane here; a normal box just falls through to the
             // redraw, and Actualizar reads the angles itself.
@@ -131,8 +132,9 @@ namespace Smart.Dialogos
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
 
             // Returns before the lock is taken and before the wait cursor is reset when the normal
-            // boxes are not built yet.
+            // boxes are not built yet or are empty.
             if (nmXX == null || nmYY == null || nmZZ == null) return;
+            if (nmXX.Value == null || nmYY.Value == null || nmZZ.Value == null) return;
             // Writing the position boxes below raises ValueChanged; the lock makes those calls
             // return without recursing.
             LockUpdate = true;
