@@ -71,6 +71,7 @@ namespace Smart.Dialogos
       // Setting ItemsSource to null first forces the grid to reload rows whose properties changed
       // underneath it.
       dg_Resources.ItemsSource = null;
+      if (aux < 0) return;
       dg_Resources.ItemsSource = Project.Chapters[aux].Resources;
     }
 
@@ -78,6 +79,7 @@ namespace Smart.Dialogos
     {
       Sel_Chapter = (Resource)dg_Chapters.SelectedItem;
       int sel_capitulo = dg_Chapters.SelectedIndex;
+      if (sel_capitulo < 0 || cb_Chapter_To_Resource.SelectedItem == null) return;
       string mon_Id = cb_Chapter_To_Resource.SelectedItem.ToString();
 
       // The chosen category is applied to every resource of the selected chapter at once.
@@ -133,7 +135,9 @@ namespace Smart.Dialogos
         }
 
         dataGridSenderElement = sender as DataGrid;
-        Mon_Id = ((Polynomial_Monomial)dataGridSenderElement.SelectedItem).Id;
+        var selMon = dataGridSenderElement.SelectedItem as Polynomial_Monomial;
+        if (selMon == null) return;
+        Mon_Id = selMon.Id;
 
         // Before a category is removed, the resources that point to it are unassigned. Compute
         // then reports them as missing a category.
@@ -147,7 +151,7 @@ namespace Smart.Dialogos
 
         aux = dg_Chapters.SelectedIndex;
         dg_Resources.ItemsSource = null;
-        dg_Resources.ItemsSource = Project.Chapters[aux].Resources;
+        if (aux >= 0) dg_Resources.ItemsSource = Project.Chapters[aux].Resources;
 
         P_Formula.Remove(P_Formula.FirstOrDefault(x => x.Id == Mon_Id));
 
