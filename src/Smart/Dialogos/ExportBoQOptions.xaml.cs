@@ -34,8 +34,8 @@ namespace Smart.Dialogos
             InitializeComponent();
                         
             // Owner can only be set to a window that has already been shown, so it is assigned
-            // only once the main window is initialised.
-            if (Application.Current.MainWindow.IsInitialized)
+            // only once the main window has been loaded.
+            if (Application.Current.MainWindow.IsLoaded)
                 Owner = Application.Current.MainWindow;
         }
 
