@@ -140,6 +140,9 @@ namespace Smart.Dialogos {
 			this.ImagesEnabled = Variables.IFC_HiddeNoRealtedObjects || Variables.IFC_HighlightSelectedActivity;
 			this.lb_warning.Visibility = this.ImagesEnabled ? Visibility.Hidden : Visibility.Visible;
 			this.cb_ActivityImage.IsEnabled = this.ImagesEnabled && this.ValidProjectName;
+			if (!this.ValidProjectName) {
+				this.cb_ActivityImage.IsChecked = false;
+			}
 			if (!this.ImagesEnabled) {
 				// The message names the display options that are currently on.
 				var msg = Lanravio.Properties.Resources.Budget_Not_Valid_Visual_Context_Text_1 + '\n';
