@@ -24,6 +24,7 @@ namespace Smart.Dialogos
         private readonly IFCModel IFCModel;
         private readonly Proyect Project;
         private string NuevoArchivoIFC = "";
+        private bool FederacionPendiente = false;
 
         /// <summary>
         /// Fills the fields from the model as it stands; nothing is written back to it until Save.
@@ -86,29 +87,9 @@ namespace Smart.Dialogos
             this.RequireReload = false;
             Variables.Assign_BIM_Elements_By_Id = false;
 
-            // One progress dialog is shared by both background federation updates below, and each
+            // One progress dialog is shown for the background federation update below, and the
             // worker closes it when it finishes.
             DialogoProgreso dp = new DialogoProgreso(Lanravio.Properties.Resources.Federating_Model_ + " " + this.IFCModel.Name, Lanravio.Properties.Resources.Updating_Federated_model, false);
-            // The != binds tighter than ==, so this reads (InFederattion != IsChecked) == true and
-            // is true when the checkbox disagrees with the model.
-            if (this.IFCModel.InFederattion != rb_inFederation.IsChecked == true)
-            {
-                this.IFCModel.InFederattion = (bool)rb_inFederation.IsChecked;               
-                // The federation rebuild runs off the UI thread, and the dialog goes on without
-                // waiting for it.
-                var worker2 = new BackgroundWorker();
-                worker2.DoWork += (sender4, e4) =>
-                {
-                    this.Project.UpdateFederation(true);
-                };
-                worker2.RunWorkerCompleted += (sender4, e4) =>
-                {
-                    dp.Close();
-                };
-                dp.Show();
-                worker2.RunWorkerAsync();                
-            }
-
             // Linked to embedded: the path box must name an existing file, or nothing further is
             // saved and the dialog stays open.
             if (!this.IFCModel.Embedded && rb_embedded.IsChecked == true)
@@ -188,6 +169,16 @@ namespace Smart.Dialogos
                 }                
             }
 
+            // The != binds tighter than ==, so this reads (InFederattion != IsChecked) == true and
+            // is true when the checkbox disagrees with the model.
+            if (this.IFCModel.InFederattion != rb_inFederation.IsChecked == true)
+            {
+                this.IFCModel.InFederattion = (bool)rb_inFederation.IsChecked;               
+                // Set only once the file changes above went through, so a save that returns early
+                // leaves the flag as it was; the rebuild runs once at the end of save.
+                this.FederacionPendiente = true;
+            }
+
             bool hasChanges = false;
             // A file was picked with "...", and its bare name differs from the model's File.
             if (this.NuevoArchivoIFC != "" && this.IFCModel.File != this.NuevoArchivoIFC)
@@ -207,19 +198,9 @@ namespace Smart.Dialogos
                     }
                 }
 
-                var worker2 = new BackgroundWorker();
-                worker2.DoWork += (sender4, e4) =>
-                {
-                    this.Project.UpdateFederation(true);
-                };
-                worker2.RunWorkerCompleted += (sender4, e4) =>
-                {
-                    dp.Close();
-                };
-                dp.Show();
-                // This worker may start while the federation worker above is still running, and
-                // both call UpdateFederation.
-                worker2.RunWorkerAsync();
+                // The federation rebuild is started once at the end of save, after File and Name
+                // are updated below.
+                this.FederacionPendiente = true;
 
                 if (hasChanges)
                 {
@@ -236,10 +217,30 @@ namespace Smart.Dialogos
                             this.IFCModel.Name = Path.GetFileName(this.tb_file_path.Text);
                             this.RequireReload = true; // update the visual 3d 
                         }
-                        else this.IFCModel.File= this.tb_file_path.Text;                        
+                        else
+                        {
+                            this.IFCModel.File = this.tb_file_path.Text;
+                            this.IFCModel.Name = Path.GetFileName(this.tb_file_path.Text);
+                        }
                     }
 
                 }
+            }
+
+            if (this.FederacionPendiente)
+            {
+                this.FederacionPendiente = false;
+                var worker2 = new BackgroundWorker();
+                worker2.DoWork += (sender4, e4) =>
+                {
+                    this.Project.UpdateFederation(true);
+                };
+                worker2.RunWorkerCompleted += (sender4, e4) =>
+                {
+                    dp.Close();
+                };
+                dp.Show();
+                worker2.RunWorkerAsync();
             }
 
             this.Close();
