@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -35,6 +36,7 @@ namespace Smart.Dialogos
         {
             public static readonly Dictionary<string, decimal> ExchangeRateToEuro = new Dictionary<string, decimal>();
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public static void LoadRates()
             {
                 // Rates are loaded once per process and never refreshed; a later call refills the
@@ -52,7 +54,7 @@ namespace Smart.Dialogos
                 foreach (XmlNode currencyData in doc.DocumentElement.ChildNodes[2].ChildNodes[0].ChildNodes)
                 {
                     string currency = currencyData.Attributes["currency"].Value;
-                    decimal rateToEuro = decimal.Parse(currencyData.Attributes["rate"].Value);
+                    decimal rateToEuro = decimal.Parse(currencyData.Attributes["rate"].Value, CultureInfo.InvariantCulture);
 
                     // 1 EUR = X USD; 1 EUR = Y GBP; ... ; 1 EUR = K CURRENCY
                     // where X, Y, K = rateToEuro
@@ -66,6 +68,7 @@ namespace Smart.Dialogos
         {
             public static readonly Dictionary<string, decimal> ExchangeRateToDollar = new Dictionary<string, decimal>();
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public static void LoadRates()
             {
                 if (ExchangeRateToDollar.Count != 0) return;
@@ -85,7 +88,7 @@ namespace Smart.Dialogos
                         // against the dollar. This relies on the feed's element order, not on
                         // element names.
                         string currency = rates.ChildNodes[6].InnerText;
-                        decimal rateToDollar = decimal.Parse(rates.ChildNodes[8].InnerText);
+                        decimal rateToDollar = decimal.Parse(rates.ChildNodes[8].InnerText, CultureInfo.InvariantCulture);
 
                         // 1 USD = X EUR; 1 USD = Y GBP; ... ; 1 USD = K CURRENCY
                         // where X, Y, K = rateToDollar
@@ -478,6 +481,7 @@ namespace Smart.Dialogos
             // what to do when worker completes its task (notify the user)
             bw.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
+                if (From != tb_currency.Text || To != (string)cb_currency.SelectedItem) return;
                 // Empty text means every source failed. The red border tells the user to type a
                 // rate by hand.
                 if (currencyValue == "")
@@ -593,7 +597,7 @@ namespace Smart.Dialogos
 
                     if (iEnd >= 0)
                     {
-                        double fromRate = double.Parse(responseString.Substring(iIni, iEnd - iIni));
+                        double fromRate = double.Parse(responseString.Substring(iIni, iEnd - iIni), CultureInfo.InvariantCulture);
 
                         iIni = responseString.IndexOf(To + "\":") + 5;
                         iEnd = responseString.IndexOf(",", iIni);
@@ -604,7 +608,7 @@ namespace Smart.Dialogos
 
                         if (iEnd >= 0)
                         {
-                            double toRate = double.Parse(responseString.Substring(iIni, iEnd - iIni));
+                            double toRate = double.Parse(responseString.Substring(iIni, iEnd - iIni), CultureInfo.InvariantCulture);
                             ret = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0000}", (toRate / fromRate));
                         }
                     }
