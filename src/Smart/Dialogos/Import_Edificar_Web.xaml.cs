@@ -249,7 +249,7 @@ namespace Smart.Dialogos
 
         private void Open_Project(object sender, RoutedEventArgs e)
         {
-            this.Sel_Obra = ((Obra)this.dg_Obras.SelectedItem).cod_obra;
+            this.Sel_Obra = (this.dg_Obras.SelectedItem as Obra)?.cod_obra;
             if (this.Sel_Obra == null) { return; }
 
             DialogResult = true;
