@@ -130,8 +130,8 @@ namespace Smart.Dialogos
 		private void bt_accept_Click(object sender, RoutedEventArgs e)
 		{
 			// Presupuesto is only assigned by dg_presupuestos_SelectionChanged on page 4, so on
-			// page 3 this check blocks acceptance only when a budget was never chosen earlier.
-			if (fase == 3)
+			// page 4 this check blocks acceptance in company mode while no budget is selected.
+			if (fase == 4)
 			{
 				if (rb_empresa.IsChecked.Value && presupuesto == null)
 				{
@@ -229,6 +229,7 @@ namespace Smart.Dialogos
 			if (dg_presupuestos.SelectedValue == null)
 			{
 				this.SelectedBudget.Text = "Origen de Datos Seleccionado: None";
+				presupuesto = null;
 				return;
 			}
 			presupuesto = (Presupuesto)dg_presupuestos.SelectedValue;
