@@ -181,6 +181,8 @@ namespace Smart.Dialogos
         /// </summary>
         private void Save_Fields(object sender, RoutedEventArgs e)
         {
+            bproccess = cb_bproccess.Text;
+
             ResId = cb_ResId.Text;
             ResUnit = cb_ResUnit.Text;
             ResName = cb_ResName.Text;
