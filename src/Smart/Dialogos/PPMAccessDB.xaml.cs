@@ -367,6 +367,8 @@ namespace Smart.Dialogos
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
             IsEnabled = false;
 
+            try
+            {
             // The project's old rows are deleted first, so that the inserts below replace them
             // instead of adding duplicates.
             Remove_Project(PName);
@@ -384,6 +386,13 @@ namespace Smart.Dialogos
 
             // The grid is reloaded from the database so it shows the row just written.
             Leemos_proyectos();
+            }
+            catch
+            {
+                System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
+                IsEnabled = true;
+                throw;
+            }
 
 
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
@@ -584,8 +593,8 @@ namespace Smart.Dialogos
                 var ev = .0;
                 foreach (var act in control.Activities)
                 {
-                    // Every activity in the control has to exist in the current baseline, or the
-                    // indexer throws.
+                    // Activities missing from the current baseline add nothing.
+                    if (!Project.CurrentBaseLine.Activities.ContainsKey(act.Key)) continue;
                     var unitcost = Project.CurrentBaseLine.Activities[act.Key].UnitCost;
                     // TPCExecuted is a percentage, so 50 percent of 200 units at a unit cost of 3
                     // earns 50 * 200 * 3 / 100 = 300.
@@ -793,9 +802,13 @@ namespace Smart.Dialogos
 
         private void Remove_Project(object sender, RoutedEventArgs e)
         {
-            // This relies on a row being selected. With no selection the cast result is null and
-            // reading ProjectName throws.
-            var ToRemove = ((PPMDB_ProjectClassificacion)dg_Projects.SelectedItem).ProjectName;
+            // With no row selected there is nothing to delete.
+            var selected = dg_Projects.SelectedItem as PPMDB_ProjectClassificacion;
+            if (selected == null)
+            {
+                return;
+            }
+            var ToRemove = selected.ProjectName;
 
             if (MessageBox.Show(Lanravio.Properties.Resources.Project + " [" + ToRemove + "] " + Lanravio.Properties.Resources.will_be_deleted__Do_you_want_to_continue_, Lanravio.Properties.Resources.Delete_Confirmation, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             {
