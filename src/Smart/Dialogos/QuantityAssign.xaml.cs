@@ -176,6 +176,7 @@ namespace Smart.Dialogos
 
             if (AuxilarQuantities.Count == 0)
             {
+                QuantityOptions = new List<RadioButton>();
                 bt_assign.Background = Brushes.LightGray;
                 m = "No quantities were found with the criterion: [";
                 tb_message.Text = m + z + "]";
@@ -416,6 +417,7 @@ namespace Smart.Dialogos
                 return true;
             if (QuantityOptions == null)
                 return false;
+            SelectedQuantity = null;
             for (int i = 0; i < QuantityOptions.Count; i++)
             {
                 if (((bool)QuantityOptions[i].IsChecked))
@@ -424,8 +426,8 @@ namespace Smart.Dialogos
                     break;
                 }
             }
-            // SelectedQuantity keeps a value from an earlier call if no option is now checked, so
-            // a previous pick can still make this return true after a refill.
+            // SelectedQuantity is cleared first, so only an option checked now makes this return
+            // true.
             return SelectedQuantity != null;
         }
     }
