@@ -332,6 +332,7 @@ namespace Smart.Dialogos
             // grid is rebound only after both calls.
             PreviewFilter(this, objects, null);
             Preview("Preview");
+            dg_selected_objects.ItemsSource = null;
             dg_selected_objects.ItemsSource = objects;
         }
 
