@@ -143,11 +143,11 @@ namespace Smart.Dialogos
                 AuxilarQuantities = this.NonCommonQuantities;
             // Populate grid of options
             this.gr_common_quantities.Children.Clear();
-            // With no candidate properties the grid stays empty and QuantityOptions keeps the
-            // previous list's buttons. Those buttons are no longer shown, and set_formats and
-            // CheckSelection still read them.
+            // With no candidate properties the grid stays empty and QuantityOptions is emptied
+            // too, so set_formats and CheckSelection see no options.
             if (AuxilarQuantities.Count == 0)
             {
+                this.QuantityOptions = new List<RadioButton>();
                 this.bt_assign.Background = Brushes.LightGray;
                 this.set_formats();
                 return;
@@ -360,6 +360,8 @@ namespace Smart.Dialogos
             if ((this.cb_units.IsChecked.Value) || (this.cb_zero.IsChecked.Value))
                 return true;
 
+            this.SelectedQuantity = null;
+
             if (this.QuantityOptions == null)
                 return false;
 
@@ -367,8 +369,8 @@ namespace Smart.Dialogos
                 {
                     if (this.QuantityOptions[i].IsChecked.GetValueOrDefault())
                     {
-                        // The first checked option wins. SelectedQuantity is never reset to null
-                        // here, so a value from an earlier list can still make this return true.
+                        // The first checked option wins. SelectedQuantity is reset above, so only
+                        // a currently checked option can make this return true.
                         this.SelectedQuantity = (string)this.QuantityOptions[i].Content; 
                         break;
                     }
