@@ -258,6 +258,8 @@ namespace Smart.Dialogos {
                     result = needs / (double)avaliabilityRes;
                 // Stretch factor from needs over availability. For example, needs 12 and
                 // availability 4 give 3, so a 5-day duration becomes 15 days.
+                if (result == null)
+                    return;
                 double yi = (double)result;
                 int resultduration = (int)Math.Ceiling(yi * activity.Duration);
                 if (resultduration != activity.Duration) {
@@ -294,6 +296,8 @@ namespace Smart.Dialogos {
                 foreach (Activity act in activity.SubActivities) {
                     double needs = act.ResourcesNeeds[selectedResource.ID];
                     double? avaliabilityRes = selectedResource.MaximunAvalability;
+                    if (avaliabilityRes == null)
+                        return;
                     double yi = needs / (double)avaliabilityRes;
                     int resultduration = (int)Math.Ceiling(yi * act.Duration);
                     // All new durations are computed before the user is asked, so answering No
