@@ -142,7 +142,7 @@ namespace Smart.Dialogos
         // Units exected Changed ************************
         private void Units_Exected_Changed(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (selectedActivity == null || Dup_Qtty.Value == null) return;
+            if (selectedActivity == null || Dup_Qtty.Value == null || selectedActivity.Quantity == 0) return;
 
 
             double? 
@@ -163,10 +163,10 @@ namespace Smart.Dialogos
         /// </summary>
         private void Tpc_Partial_Changed(object sender, DataGridCellEditEndingEventArgs e)
         {
-            // Suppresses SelectedActivity refreshes while the new value is applied.
-            IsEditing = true;
             int SelectedIndex = dg_Tpc_activities.SelectedIndex;
             if (SelectedIndex == -1) return;
+            // Suppresses SelectedActivity refreshes while the new value is applied.
+            IsEditing = true;
             double Partial;
             // Text that does not parse counts as 0%.
             double.TryParse(((TextBox)e.EditingElement).Text, out Partial);
