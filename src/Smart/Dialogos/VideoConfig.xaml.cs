@@ -186,7 +186,7 @@ namespace Smart.Dialogos {
 			} else {
 				Variables.Video_Hor = (int)(Variables.Video_Ver * source_w / source_h);
 			}
-			Variables.Video_aspect = Variables.Video_Hor / Variables.Video_Ver;
+			Variables.Video_aspect = (double)Variables.Video_Hor / Variables.Video_Ver;
 		}
 
 		/// <summary>
