@@ -432,6 +432,11 @@ namespace Smart
                 bw.RunWorkerCompleted += (sender, e) =>
                 {
                     dp.Close();
+                    if (e.Error != null)
+                    {
+                        MessageBox.Show(e.Error.Message, Lanravio.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Stop);
+                        return;
+                    }
                     if (e.Result is Lanravio.Objetos.Video4D.Video4DResult videoresult)
                     {
                         MessageBox.Show(videoresult.Succes ? Lanravio.Properties.Resources.Video_successfully_processed_ : videoresult.ErrorMessage,
