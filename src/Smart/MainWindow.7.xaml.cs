@@ -216,8 +216,9 @@ namespace Smart
           }
           , DispatcherPriority.Render);
       // On Yes, the element areas are added to the matching "Info"/"EndUse" output totals of this
-      // model, one task per surviving element. The tasks run concurrently on shared output items
-      // and are tracked in ListtasksLink.
+      // model, one task per surviving element. The tasks share the output items, so each adds
+      // under outputLock, and they are tracked in ListtasksLink.
+      var outputLock = new object();
       if (result == MessageBoxResult.Yes && BimObjects != null && GlobalIdBimObject != null)
       {
         foreach (var kvp in ElementQuantities)
@@ -227,6 +228,8 @@ namespace Smart
 
             var task = new Task(() =>
             {
+              lock (outputLock)
+              {
               BimObject obj = GlobalIdBimObject[kvp.Key];
               // Unlike the two lookups below, this one does not require an empty AssemblyCode.
               if (Proyect.Output.Any(x => x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Boundary elements" && x.PropertyItem.ModelId == iFCModel.Id))
@@ -237,6 +240,7 @@ namespace Smart
               if (Proyect.Output.Any(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id))
               { PropertyItemAssignment pia = Proyect.Output.FirstOrDefault(x => x.PropertyItem.AssemblyCode == "" && x.PropertyItem.PropertySetName == "Info" && x.PropertyItem.Name == "EndUse" && x.PropertyItem.Value.ToString() == "Non structural elements" && x.PropertyItem.ModelId == iFCModel.Id); pia.PropertyItem.DoubleValue = (IfcMonetaryMeasure)pia.PropertyItem.DoubleValue + (IfcMonetaryMeasure)obj.Area; }
 
+              }
             });
             ListtasksLink.Add(task);
             task.Start();
