@@ -121,6 +121,7 @@ namespace Smart
             // machine.
             CultureInfo ci = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
             ci.NumberFormat.NumberDecimalSeparator = ".";
+            ci.NumberFormat.NumberGroupSeparator = ",";
             ci.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy";
             // "hh" is a 12-hour clock, so times show as 03:15:00 p.m. rather than 15:15:00.
             ci.DateTimeFormat.ShortTimePattern = "hh:mm:ss tt";
