@@ -3109,8 +3109,8 @@ namespace Smart.Objetos
                 if (auxDT != sba.start_date)
                 {
                     sba.start_date = auxDT;
-                    sba.finish_date = start_date.AddDays(duration);
                 }
+                sba.finish_date = sba.start_date.AddDays(duration);
                 index++;
             }
         }
@@ -3284,7 +3284,8 @@ namespace Smart.Objetos
         {
             for (int i = 0; i < Resources.Count; i++)
             {
-                Resources[i].PropertyChanged -= ResourcePropertyChanged;
+                Resources[i].Resource.PropertyChanged -= ResourcePropertyChanged;
+                Resources[i].PropertyChanged -= ActivityResource_PropertyChanged;
                 Resources[i].Resource.RemoveActivity(this);
             }
             Resources.Clear();
