@@ -178,7 +178,8 @@ public sealed class IFCModel
                 
                 // The relative result is unescaped so spaces and other characters are stored as
                 // plain text, not as %20.
-                Att.Value = Uri.UnescapeDataString(filePath.MakeRelativeUri(fileUri).ToString());
+                System.Uri relUri = filePath.MakeRelativeUri(fileUri);
+                Att.Value = relUri.IsAbsoluteUri ? this.File : Uri.UnescapeDataString(relUri.ToString());
             }
             
 
@@ -326,7 +327,9 @@ public sealed class IFCModel
                     // The "../" step means relative paths are resolved from the folder that
                     // contains filePath. For example, filePath C:\p\proj.x and file m.ifc give
                     // C:\p\proj.x\../m.ifc, which is C:\p\m.ifc.
-                    model.File = System.IO.Path.Combine(filePath, "../" + model.File);
+                    model.File = System.IO.Path.IsPathRooted(model.File)
+                        ? model.File
+                        : System.IO.Path.Combine(filePath, "../" + model.File);
                 }
             }
             // Marks the model as already persisted.
