@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using Lanravio.Dialogos;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -178,7 +179,7 @@ namespace Smart.Objetos
                         Name = activityNode.Attributes["unitdesc"].Value.Trim(),
                         TempId = activityNode.Attributes["actividad"].Value,
                         Unit = activityNode.Attributes["unitunid"].Value.Trim(),
-                        Quantity = double.Parse(activityNode.Attributes["cantcant"].Value.Trim())
+                        Quantity = double.Parse(activityNode.Attributes["cantcant"].Value.Trim(), CultureInfo.InvariantCulture)
                     };
                     activity.Quantities.Add(new PropertyItemAssignment() { DoubleValue = activity.Quantity.GetValueOrDefault(), IsImportedQuantity = true, Units = "Quantity" });
                     Chapter.AddChildren(activity);
@@ -203,7 +204,7 @@ namespace Smart.Objetos
                                 ID = resourceId,
                                 Name = resourceNode.Attributes["insudesc"].Value.Trim(),
                                 Unit = resourceNode.Attributes["insuunid"].Value.Trim(),
-                                CostByConsuption = double.Parse(resourceNode.Attributes["precvalo"].Value.Trim()),
+                                CostByConsuption = double.Parse(resourceNode.Attributes["precvalo"].Value.Trim(), CultureInfo.InvariantCulture),
                                 MaximunAvalability = 1,
                                 WorkByDay = Variables.JornadaRecursos
                             };
@@ -214,7 +215,7 @@ namespace Smart.Objetos
                         {
                             recurso = resources[resourceId];
                         }
-                        activity.AddResource(recurso, double.Parse(resourceNode.Attributes["detacant"].Value.Trim()), false);
+                        activity.AddResource(recurso, double.Parse(resourceNode.Attributes["detacant"].Value.Trim(), CultureInfo.InvariantCulture), false);
                     }
                 }
             }
