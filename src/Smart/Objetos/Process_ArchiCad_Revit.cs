@@ -189,6 +189,10 @@ namespace Smart.Objetos
             {
                 throw new Exception("Something has gone wrong in line " + counter + " / " + lasted.TempId + "\n" + ex.Message);
             }
+            finally
+            {
+                file.Dispose();
+            }
 
             ArchiCadRevitLoadResult res = new ArchiCadRevitLoadResult
             {
