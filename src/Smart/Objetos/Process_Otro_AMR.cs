@@ -160,8 +160,8 @@ namespace Smart.Objetos
                     Activities.Add(act);
                     ActivitiesHash.Add(act.TempId, act);
                 }
-                // An ID with no dot leaves ID_aux_Chapter empty, so this lookup throws.
-                ChapterTemp = ActivitiesHash[ID_aux_Chapter];
+                // An ID with no dot leaves ID_aux_Chapter empty, so the activity hangs from the project.
+                ChapterTemp = ID_aux_Chapter == "" ? Proy : ActivitiesHash[ID_aux_Chapter];
                 ChapterTemp.AddChildren(act);
             
                 //En este apartado es donde se le añaden los recursos a cada actividad
