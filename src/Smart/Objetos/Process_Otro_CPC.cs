@@ -229,6 +229,10 @@ namespace Smart.Objetos
                 if (cellContent.Contains("."))
                 {
                     ActID = cellContent;
+                    if (ActID.EndsWith(".0"))
+                    {
+                        ActID = ActID.Substring(0, ActID.LastIndexOf("."));
+                    }
                 }
                 else if (cellContent.Trim() != "")
                 {
@@ -242,7 +246,7 @@ namespace Smart.Objetos
                         quantity = 0;
                     }
 
-                    if (Resources.ContainsKey(ItemID))
+                    if (Resources.ContainsKey(ItemID) && ActivitiesHash.ContainsKey(ActID))
                     {
                         bool iterado = false;
                         int numRes = -1;
