@@ -119,6 +119,7 @@ namespace Smart.Objetos
                             i = 0;
                             res_cod = wb.Worksheet(1).Cell(j, 2).GetString();
                             double n = wb.Worksheet(1).Cell(j, 13).GetDouble();
+                            string cap = res_cap;
 
                             // Percentage units are scaled from percent to a fraction and get a
                             // fixed code, "01%" or "02%", so the baseline applies them to
@@ -126,7 +127,7 @@ namespace Smart.Objetos
                             if (res_uni.Contains("%"))
                             {
                                 n /= 100;
-                                res_cap = "0";
+                                cap = "0";
                                 if (res_uni == "%mo")
                                     res_cod = "01%";
                                 if (res_uni == "%mt")
@@ -140,8 +141,8 @@ namespace Smart.Objetos
                             {
                                 // Resources in a chapter listed in CapitulosJornadaTipo work the
                                 // standard day; others get 1.
-                                double? jornada = ((Array.IndexOf(Variables.CapitulosJornadaTipo, res_cap) >= 0) ? Variables.JornadaRecursos : 1);
-                                resource = new Resource { ID = res_cod, Unit = res_uni, Name = res_nom, Chapter = res_cap, WorkByDay = jornada, CostByConsuption = res_cost, MaximunAvalability = 1 };
+                                double? jornada = ((Array.IndexOf(Variables.CapitulosJornadaTipo, cap) >= 0) ? Variables.JornadaRecursos : 1);
+                                resource = new Resource { ID = res_cod, Unit = res_uni, Name = res_nom, Chapter = cap, WorkByDay = jornada, CostByConsuption = res_cost, MaximunAvalability = 1 };
                                 resources.Add(res_cod, resource);
                             }
 
