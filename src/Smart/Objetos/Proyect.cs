@@ -1237,7 +1237,7 @@ namespace Smart.Objetos
                                         }
                                         activityCost += dayCost;
                                     }
-                                    if (firstDay == DateTime.MinValue)
+                                    if (firstDay == DateTime.MinValue && RBudget.ContainsKey(day))
                                     {
                                         firstDay = day;
                                     }
@@ -1333,7 +1333,7 @@ namespace Smart.Objetos
                                     RBilling.Add(day, dayQuantity * act.Billingprice);
                                 }
                             }
-                            if (firstDay == DateTime.MinValue)
+                            if (firstDay == DateTime.MinValue && RBudget.ContainsKey(day))
                             {
                                 firstDay = day;
                             }
@@ -1684,7 +1684,15 @@ namespace Smart.Objetos
                     // Save main file
                     doc.Save(MainFilePath);
                     SaveProjectSettings();
-                    SavePackage(fileWithPath);
+                    try
+                    {
+                        SavePackage(fileWithPath);
+                    }
+                    catch
+                    {
+                        Variables.IsSaving = false;
+                        throw;
+                    }
                     // Actualiza la ruta todavia no hay.
                     if (update_project_path)
                     {
@@ -1793,6 +1801,10 @@ namespace Smart.Objetos
                     double num3 = 0.0;
                     foreach (KeyValuePair<int, ActivityControl> keyValuePair in control1.Activities)
                     {
+                        if (!CurrentBaseLine.Activities.ContainsKey(keyValuePair.Key))
+                        {
+                            continue;
+                        }
                         double unitCost = CurrentBaseLine.Activities[keyValuePair.Key].UnitCost;
                         double num4 = keyValuePair.Value.TPCExecuted * keyValuePair.Value.Quantity * unitCost / 100.0;
                         num3 = num3 + num4;
@@ -2473,7 +2485,7 @@ namespace Smart.Objetos
                         var tmpSelReference = this.IFCModel.IFC_ReferencesForSelectedSystem.FirstOrDefault(x => x == tmpReference);
                         if (tmpSelReference != null)
                         {
-                            Variables.IFC_Count_References[tmpReference.Identification.HasValue ? (string)tmpReference.Identification.Value : null] += 1;
+                            Variables.IFC_Count_References[tmpReference.Identification.ToString()] += 1;
                         }
                     }
                     else if (tmpSchema.ToString() == "Ifc4")
@@ -2482,7 +2494,7 @@ namespace Smart.Objetos
                         var tmpSelReference = this.IFCModel.IFC_ReferencesForSelectedSystem.FirstOrDefault(x => x == tmpReference);
                         if (tmpSelReference != null)
                         {
-                            Variables.IFC_Count_References[tmpReference.Identification.HasValue ? (string)tmpReference.Identification.Value : null] += 1;
+                            Variables.IFC_Count_References[tmpReference.Identification.ToString()] += 1;
                         }
                     }
                 }
@@ -2780,6 +2792,7 @@ namespace Smart.Objetos
             readingCount = 0;
             foreach (XmlNode xmlNode in models.ChildNodes)
             {
+                auxStr = "";
                 if (Import && xmlNode.Attributes["identificador"] != null)
                 {
                     auxStr = xmlNode.Attributes["identificador"].Value;
@@ -3125,7 +3138,7 @@ namespace Smart.Objetos
             root.RemoveChildren(root.Childrens.First.Value);
             XmlDocument doc = new XmlDocument();
             doc.Load(path);
-            XmlNode nodes = doc.ChildNodes[0].ChildNodes[1];
+            XmlNode nodes = doc.DocumentElement.ChildNodes[1];
             for (int i = nodes.ChildNodes.Count - 1; i >= 0; i--)
             {
                 ReadClassificationNodes(nodes.ChildNodes[i], root, proyect.DefaultCalendar);
@@ -3307,6 +3320,7 @@ namespace Smart.Objetos
             catch (Exception ex)
             {
                 Console.WriteLine($"Exception during processing {ex}");
+                throw;
             }
         }
 
