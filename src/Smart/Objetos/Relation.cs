@@ -326,6 +326,7 @@ namespace Smart.Objetos
                 // gives (0.5 / 0.1)^1 = 5 days.
                 double step = FromActivity.GetAlphaLearinig() / FromActivity.Duration;
                 double Learning = -Math.Log10(step) / Math.Log10(FromActivity.Duration);
+                if (!(Learning > 0)) Learning = 1;
                 // Rounding to 4 decimals first keeps floating noise such as 5.00000001 from being
                 // raised to 6.
                 int Minimo = (int)Math.Ceiling(Math.Round(Math.Pow((ProgressFromActivity / 100) / step, 1f / Learning), 4));
@@ -351,6 +352,7 @@ namespace Smart.Objetos
             {
                 double step = ToActivity.GetAlphaLearinig() / ToActivity.Duration;
                 double Learning = -Math.Log10(step) / Math.Log10(ToActivity.Duration);
+                if (!(Learning > 0)) Learning = 1;
                 // Counted back from the finish. Example: Duration 10, step 0.1, progress 50 give
                 // 10 − 5 = 5.
                 int Minimo = (int)Math.Ceiling(Math.Round(ToActivity.Duration - Math.Pow((1 - ProgressToActivity / 100) / step, 1f / Learning), 4));
@@ -361,11 +363,12 @@ namespace Smart.Objetos
                 {
                     if (ToActivity.Gaps[j] == i)
                     {
+                        j++;
                         // Gaps are counted only for a continuous activity, or when they lie past
                         // the continuous gap window.
                         if (ToActivity.Continuous || i > ToActivity.ContinuousGapStartingIndex + ToActivity.ContinuousGap)
                         {
-                            j++; Offset++;
+                            Offset++;
                         }
                     }
                 }
