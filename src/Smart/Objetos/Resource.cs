@@ -50,6 +50,8 @@ namespace Smart.Objetos
                 if (id == value) return;
                 // A chapter keeps the first ID it was given; on a later change only the index
                 // entry is moved to the new key.
+                if (id != null && Variables.ResourceIndex.ContainsKey(id))
+                    Variables.ResourceIndex.Remove(id);
                 if (id == null || !IsChapter) id = value;
                 if (id != null && Variables.ResourceIndex.ContainsKey(id))
                     Variables.ResourceIndex.Remove(id);
@@ -540,7 +542,7 @@ namespace Smart.Objetos
                 if (calendarIndex > -1)
                     Resource.calendar = Calendars[calendarIndex];
                 else
-                    Resource.calendar = Calendars[1];
+                    Resource.calendar = Calendars.Count > 1 ? Calendars[1] : Calendars[0];
             }
 
             xmlAttribute = Node.Attributes["costByConsuption"];
@@ -554,7 +556,7 @@ namespace Smart.Objetos
             xmlAttribute = Node.Attributes["workByDay"];
             // Goes through the setter, so the 0–24 range and the chapter rule both apply.
             if (xmlAttribute != null)
-                Resource.WorkByDay = int.Parse(xmlAttribute.Value);
+                Resource.WorkByDay = double.Parse(xmlAttribute.Value);
 
             xmlAttribute = Node.Attributes["color"];
             if (xmlAttribute != null)
