@@ -207,8 +207,8 @@ namespace Smart.Objetos
                 }
 
                 sUnit = wb.Worksheet(hojaActual).Cell(i, 3).GetString();
-                // sName here holds the last budget-sheet name, because the activity's own name is
-                // read only when the node is new.
+                // sName here holds the activity's own name from column 2.
+                sName = wb.Worksheet(hojaActual).Cell(i, 2).GetString();
                 if (sUnit.Trim() == "" && sName.Trim() == "")
                 {
                     break;
