@@ -364,8 +364,8 @@ namespace Smart.Paneles
                 // Progress code 1 means "draw this activity". The handler sets LoadDone, and only
                 // then does the next activity go out, so the Gantt never sees two half-added
                 // nodes.
-                worker.ReportProgress(1, node);//Agrego Actividades
                 LoadDone = false;
+                worker.ReportProgress(1, node);//Agrego Actividades
                 while (!LoadDone)
                 {
                     Thread.Sleep(15);
@@ -1331,7 +1331,7 @@ namespace Smart.Paneles
             tn.ParentNode.ChildNodes.Remove(tn);
             // Removing tn from the grid and from Patern comes before GetExpandStatus, so the
             // snapshot does not include the moved node.
-            tn.ParentNode.HasChildNodes = tn.ParentNode.ChildNodes.Count == 0;
+            tn.ParentNode.HasChildNodes = tn.ParentNode.ChildNodes.Count > 0;
             GetExpandStatus();
             // newparent is never null here, because of the early return above.
             if (newparent == null)
@@ -3610,8 +3610,8 @@ namespace Smart.Paneles
             int kwait = 100;
             foreach (GridTreeNode gr in CopiedActivities)
             {
-                worker.ReportProgress((int)porcentaje, gr.Item);
                 PasteDone = false;
+                worker.ReportProgress((int)porcentaje, gr.Item);
                 porcentaje += factor;
                 while (PasteDone == false)
                 {
