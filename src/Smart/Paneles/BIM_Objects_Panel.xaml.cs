@@ -567,7 +567,7 @@ namespace Smart.Paneles
                         if (Done()) return;
                     }
 
-                    foreach (var pSet in eTOp.PropertySets)
+                    foreach (var pSet in eTOp.PropertySets.Where(p => p.Name.HasValue))
                     {
                         AddPropertySet_ifc2x3(pSet, properties, entity, objectName, modelId, modelname, assemblycode);
                         
@@ -604,7 +604,7 @@ namespace Smart.Paneles
                     }
 
                     var eTOp = (Xbim.Ifc4.Kernel.IfcObject)typedObject;
-                    foreach (var pSet in eTOp.PropertySets)
+                    foreach (var pSet in eTOp.PropertySets.Where(p => p.Name.HasValue))
                     {
                         AddPropertySet_ifc4(pSet, properties, entity, objectName, modelId, modelname, assemblycode);
                         if (Done()) return;
@@ -632,7 +632,7 @@ namespace Smart.Paneles
 
                     foreach (var typeProp in typedObject.IsTypedBy.Select(r => r.RelatingType).OfType<Xbim.Ifc4.Interfaces.IIfcBuildingElementProxyType>())
                     {
-                        foreach (var prop in typeProp.HasPropertySets.OfType<IIfcPropertySet>())
+                        foreach (var prop in typeProp.HasPropertySets.OfType<IIfcPropertySet>().Where(p => p.Name.HasValue))
                         {
                             foreach (var item in prop.HasProperties.OfType<IIfcPropertySingleValue>().Where(i => i.NominalValue != null))
                             {
@@ -838,8 +838,8 @@ namespace Smart.Paneles
                 dpi = new CPropertyItem{ PropertySetName = groupName, IfcLabel = item.EntityLabel, Name = item.Name, Value = val.ToString(), Entity = entity, IsEnabled = false, EntityName = objectName, AssemblyCode = assemblycode, ModelId = modelId, FromModel = modelname };
                 dpi.TipoValor = ((Xbim.Ifc4.PropertyResource.IfcPropertySingleValue)item).NominalValue.UnderlyingSystemType.Name;
                 // Units are set only when the unit is an IFC4 SI unit. For any other unit kind
-                // this cast throws rather than returning null.
-                dpi.Units = ((Xbim.Ifc4.MeasureResource.IfcSIUnit)item.Unit)?.Symbol;
+                // they are left null.
+                dpi.Units = (item.Unit as Xbim.Ifc4.MeasureResource.IfcSIUnit)?.Symbol;
 
                 lock (Variables.QuantitiesCache) Variables.QuantitiesCache.Add(id, dpi);
             }
@@ -1019,8 +1019,9 @@ namespace Smart.Paneles
 
         private static string GetUnit_ifc2x3(Xbim.Ifc2x3.Interfaces.IIfcUnitAssignment units, Xbim.Ifc4.Interfaces.IfcUnitEnum type)
         {
-            return units?.Units.OfType<Xbim.Ifc2x3.Interfaces.IIfcNamedUnit>()
-                .FirstOrDefault(u => u.UnitType.ToString() == type.ToString())?.UnitType.ToString();
+            var unit = units?.Units.OfType<Xbim.Ifc2x3.Interfaces.IIfcNamedUnit>()
+                .FirstOrDefault(u => u.UnitType.ToString() == type.ToString());
+            return (unit as Xbim.Ifc4.Interfaces.IIfcNamedUnit)?.Symbol;
         }
 
         private static string GetUnit_ifc4(Xbim.Ifc4.Interfaces.IIfcUnitAssignment units, Xbim.Ifc4.Interfaces.IfcUnitEnum type)
