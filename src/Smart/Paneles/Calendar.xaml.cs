@@ -155,9 +155,9 @@ namespace Smart.Paneles
             {
                 YearlyMarks[cm.ID] = new List<CalendarMark>();
             }
-            // Duplicates are judged by ID alone, so the day-level meaning depends on how
-            // CalendarMark builds the ID for month/day marks.
-            if (!YearlyMarks[cm.ID].Any(x => x.ID == cm.ID))
+            // Every mark in this list shares the same month ID, so only the day comparison
+            // tells entries apart.
+            if (!YearlyMarks[cm.ID].Any(x => x.ID == cm.ID && x.Day == cm.Day))
             {
                 YearlyMarks[cm.ID].Add(cm);
                 CalendarUpdated.Invoke("AddAnualMark");
@@ -820,6 +820,7 @@ namespace Smart.Paneles
                     // following month's days from 1.
                     if (d > mont_end)
                     {
+                        day.Year = 0;
                         day.Text = (d++ - mont_end).ToString();
                         day.Foreground = Brushes.LightGray;
                     }
@@ -832,6 +833,7 @@ namespace Smart.Paneles
                     {
                         // Leading padding counts back from the first of the month; when
                         // month_start is 0 this branch is never reached.
+                        day.Year = 0;
                         day.Text = bod.AddDays(n - month_start - 1).Day.ToString();
                         day.Foreground = Brushes.LightGray;
                     }
