@@ -426,7 +426,7 @@ namespace Smart.Paneles
                     if (!BaseLine.Activities.ContainsKey(At.GetSubActivity(i).GlobalId))
                     {
                         At.TpcExpected = double.NaN;
-                        return;
+                        continue;
                     }
 
                     DateTime d = BaseLine.Activities[At.GetSubActivity(i).GlobalId].StartDate;
@@ -1510,7 +1510,7 @@ namespace Smart.Paneles
 
                         if (!Activity.IsFinal)
                         {
-                            actualCost = earnedValue = plannedValue = 0;
+                            actualCost = earnedValue = plannedValue = PlannedValueControl = 0;
 
                             foreach (ActivityNode actControl in Activity.Childrens)
                             {
@@ -1520,6 +1520,7 @@ namespace Smart.Paneles
                                 plannedValue = plannedValue + (controlStrucutre.PlannedValue ?? 0);
                                 earnedValue = earnedValue + (controlStrucutre.EarnedValue ?? 0);
                                 actualCost = actualCost + (controlStrucutre.ActualCost ?? 0);
+                                PlannedValueControl = PlannedValueControl + (controlStrucutre.PlannedValueControl ?? 0);
                             }
                         }
                         else
