@@ -420,7 +420,7 @@ namespace Smart.Paneles
                             if (child.Successors[i].ToActivity.ParentProcess !=
                                 child.Successors[i].FromActivity.ParentProcess)
                             {
-                                DeleteRelation(child.Successors[i], null, false);
+                                DeleteRelation(child.Successors[i], null, true);
                                 // DeleteRelation removes the relation from this same Successors
                                 // list, so i is stepped back to stay on the next entry.
                                 i--;
@@ -432,7 +432,7 @@ namespace Smart.Paneles
                             if (child.Predeccessors[i].ToActivity.ParentProcess !=
                                 child.Predeccessors[i].FromActivity.ParentProcess)
                             {
-                                DeleteRelation(child.Predeccessors[i], null, false);
+                                DeleteRelation(child.Predeccessors[i], null, true);
                                 i--;
                             }
                         }
