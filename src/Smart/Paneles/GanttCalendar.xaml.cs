@@ -233,7 +233,7 @@ public partial class GanttCalendar
                 Grid.SetColumn(item5, w2);
                 Grid.SetRow(item5, 1);
             }
-            else if ((d1.Month - 1) % 3 == 2 || i == rows - 1)
+            if ((d1.Month - 1) % 3 == 2 || i == rows - 1)
             {
                 item5.Text = item5.Text + " - " + ShortMonthName(d1.Month);
                 Grid.SetColumnSpan(item5, wq);
@@ -256,7 +256,7 @@ public partial class GanttCalendar
                 Grid.SetColumn(item4, w2);
                 Grid.SetRow(item4, 0);
             }
-            else if (d5.Month == 12 || i == rows - 1)
+            if (d5.Month == 12 || i == rows - 1)
             {
                 Grid.SetColumnSpan(item4, wy);
                 YearList.Add(item4);
@@ -417,8 +417,16 @@ public partial class GanttCalendar
                 g_daily_calendar.Children.Add(DayList[i]);
                 g_daily_calendar.Children.Add(DayNameList[i]);
             }
+            for (var i = 0; i < YearList.Count; i++)
+                g_daily_calendar.Children.Remove(YearList[i]);
+            for (var i = 0; i < QuarterList.Count; i++)
+                g_daily_calendar.Children.Remove(QuarterList[i]);
             for (var i = 0; i < MonthList.Count; i++)
+            {
                 MonthList[i].Level = 1;
+                MonthList[i].Text = MonthList[i].Text1;
+                Grid.SetRow(MonthList[i], 0);
+            }
             ZoomLevel = 1;
         }
     }
