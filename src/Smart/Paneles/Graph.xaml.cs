@@ -614,6 +614,8 @@ namespace Smart.Paneles
             if (Project == null || Project.SortedActivites == null || LockUpdate)
                 return;
 
+            LockUpdate = true;
+
             // Positions_XY is an occupancy grid indexed [column][row]. True means a box already
             // sits in that cell. Columns can have different lengths unless the "Cuadrada" resize
             // is used.
@@ -942,8 +944,8 @@ namespace Smart.Paneles
                                     }
                                 }
                                 // An activity is re-placed only if it moved or has not been placed
-                                // yet. An unmoved placed box keeps its cell, which is still marked
-                                // free at this point.
+                                // yet. An unmoved placed box keeps its cell, which is marked
+                                // again below.
                                 if (O_PosX != PosX || O_PosY != PosY || !Plegables.Contains(Acti))
                                 {
                                     UpdateMatrixSize_Cuadrada(PosX, PosY);
@@ -959,6 +961,8 @@ namespace Smart.Paneles
                                         AdjustPosition_XY(Acti, PosX, PosY);
                                     }
                                 }
+                                else
+                                    Positions_XY[PosX][PosY] = true;
 
                                 if (!Plegables.Contains(Acti))
                                     Plegables.Add(Acti);
