@@ -611,10 +611,11 @@ namespace Smart.Paneles
         /// </summary>
         public void UpdatePanel()
         {
-            // This skips the call while a pass is running, but the flag is only raised inside
-            // DoWork, so two calls made close together can both start a worker.
+            // This skips the call while a pass is running; the flag is raised here on the UI
+            // thread before the worker starts.
             if (Project == null || IsProcessingPanel)
                 return;
+            IsProcessingPanel = true;
             BackgroundWorker bw = new BackgroundWorker
             {
                 WorkerReportsProgress = true
