@@ -388,9 +388,9 @@ namespace Smart.Paneles
                 Activity.UpdateProcessLevels();
                 UpdateLine(Lines[Activity]);
                 UpdateSelectionBackground(Lines[Activity]);
-                // Reads the color of the selected activity, not the updated one, so it fails if
-                // nothing is selected.
-                SelColor = SelectedActivity.Color;
+                // Reads the color of the selected activity, not the updated one, when one is
+                // selected.
+                if (SelectedActivity != null) SelColor = SelectedActivity.Color;
             }
         }
         public void UpdateSelectionBackground(LOBLine Line, bool Selection = false)
@@ -629,9 +629,6 @@ namespace Smart.Paneles
             LOBExpander.Visibility = prevExpanderVisibility;
             if (SelectedActivity != null && Lines.ContainsKey(SelectedActivity))
                 Lines[SelectedActivity].SelectLine(true);
-            // This overrides the visibility restored two lines above, so the expander is always
-            // shown after printing.
-            LOBExpander.Visibility = Visibility.Visible;
             LOBLevels.Visibility = Visibility.Visible;
         }
         public void AbrirImagen()
