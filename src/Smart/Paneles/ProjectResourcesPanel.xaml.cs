@@ -369,10 +369,15 @@ namespace Smart.Paneles
                 // Nested chapter nodes are not deleted and only trigger a sound, but they are
                 // still added to the list passed with Finish. The tree is rebuilt only on the last
                 // item to avoid repopulating once per resource. If the last item is a chapter,
-                // that rebuild is skipped.
+                // the tree is rebuilt there instead.
                 if (list[i].ParentNode != null && ((Resource)list[i].Item).IsChapter)
                 {
                     SystemSounds.Asterisk.Play();
+                    if (i == list.Count - 1)
+                    {
+                        treeGrid.Populate();
+                        treeGrid.ExpandAllNodes();
+                    }
                 }
                 else if (i == list.Count - 1)
                 {
@@ -612,13 +617,14 @@ namespace Smart.Paneles
 
                                 // In Update mode a resource that is not found is skipped rather
                                 // than created. Only Import adds new resources, and those always
-                                // get availability 1 and project.Calendars[1].
+                                // get availability 1 and project.Calendars[1], or Calendars[0]
+                                // when the project has only one.
                                 if (fnd == false && comm == "Import")
                                 {
                                     cpcr++;
                                     rtmp.MaximunAvalability = 1;
                                     rtmp.Chapter = row.ToString();
-                                    rtmp.Calendar = project.Calendars[1];
+                                    rtmp.Calendar = project.Calendars.Count > 1 ? project.Calendars[1] : project.Calendars[0];
                                     if (Array.IndexOf(Variables.CapitulosJornadaTipo, rtmp.Chapter) >= 0)
                                     {
                                         rtmp.WorkByDay = Variables.JornadaRecursos;
