@@ -342,7 +342,7 @@ namespace Smart.Paneles
             subActivities_edit.SelectedActivity = this.SelectedActivity;
             // The sub-activity list is rebuilt only for final activities that actually have
             // sub-activities.
-            if (selectedActivity.IsFinal && selectedActivity.SubActivities.Count > 0)
+            if (selectedActivity != null && selectedActivity.IsFinal && selectedActivity.SubActivities.Count > 0)
             {
                 this.subActivities_edit.ActualizarLista();
             }
