@@ -58,7 +58,10 @@ namespace Smart.Paneles
 
             //Actualizar propiedades de ElementSelection Model
             if (!Variables.UpdateStyles_IFC)
+            {
+                Updating3D = false;
                 return;
+            }
 
             // No work is done while another IFC process is running, the model is missing, or the
             // panel is auto-hidden and therefore not visible.
