@@ -137,7 +137,7 @@ namespace Smart.Paneles
 			if (LockUpDown) return;
 			LockUpDown = true;
 
-			SelectedSub = ud_subAct.Value.Value;
+			SelectedSub = ud_subAct.Value ?? SelectedSub;
 
 			// The spinner wraps around across 1..Count. With 4 sub-activities, a value of 5
 			// becomes 1 and a value of 0 becomes 4. Index 0, the catch-all entry, cannot be
