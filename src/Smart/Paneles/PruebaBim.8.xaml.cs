@@ -307,6 +307,7 @@ namespace Smart.Paneles
                         var Directory = Path.GetDirectoryName(filePathName) + Path.DirectorySeparatorChar;
                         var Name_File = Path.GetFileName(filePathName);
 
+                        SavingProcessfError = false;
                         SaveVideoFrame(Directory, Name_File, MainFrame, true);
 
                         // A failed capture sets SavingProcessfError instead of throwing. The
