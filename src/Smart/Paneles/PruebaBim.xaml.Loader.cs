@@ -273,10 +273,10 @@ namespace Smart.Paneles
 
                                     var element = "";
 
-                                    // After the first failed cast to IfcElement, tag reading stops
-                                    // for the rest of the load, and later elements get an empty
-                                    // Tag. Spatial and grid entities are excluded because they are
-                                    // not IfcElement.
+                                    // An entity that is not an IfcElement gets an empty Tag. After
+                                    // any other failure, tag reading stops for the rest of the
+                                    // load, and later elements get an empty Tag. Spatial and grid
+                                    // entities are excluded because they are not IfcElement.
                                     if (!error && Clase.Name != "IfcGrid" && Clase.Name != "IfcSite" && Clase.Name != "IfcBuilding" && Clase.Name != "IfcBuildingStorey" && Clase.Name != "IfcSpace")
                                     {
                                         try
@@ -291,6 +291,10 @@ namespace Smart.Paneles
                                                 var tag4 = ((Xbim.Ifc4.ProductExtension.IfcElement)item.Entity).Tag;
                                                 element = tag4.HasValue ? (string)tag4.Value : null;
                                             }
+                                        }
+                                        catch (InvalidCastException)
+                                        {
+                                            element = "";
                                         }
                                         catch
                                         {
