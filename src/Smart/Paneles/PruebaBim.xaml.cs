@@ -764,7 +764,7 @@ namespace Smart.Paneles
 
             bool IdValido = true;
 
-            var qtty = SelectedActivity.Quantities[dg_activity_quantities.SelectedIndex];
+            var qtty = SelectedActivity.Quantities[index == -1 ? SelectedActivity.Quantities.Count - 1 : index];
             // A name holding "@[Id]" links this quantity to another activity's total. Example:
             // "Wall @[A10]" has '@' at 5, so from is 7 and ']' at 10 gives a length of 3, reading
             // "A10". Empty brackets give to < 1 and the link is rejected.
