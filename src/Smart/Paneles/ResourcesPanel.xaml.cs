@@ -783,9 +783,15 @@ namespace Smart.Paneles
 				columna = indexcolumna;
 				fila++;
 				while (sheet.Cell(fila, columna).Value.ToString().Trim() == "") fila++;
-				SelectedActivity.Description = sheet.Cell(fila, columna).Value.ToString().Trim();
-				fila++;
-				while (sheet.Cell(fila, columna).Value.ToString().Trim() == "") fila++;
+				// The description is a merged range, so only its first cell holds text. A filled
+				// second cell means this is already the header row and the description is empty.
+				if (sheet.Cell(fila, columna + 1).Value.ToString().Trim() == "")
+				{
+					SelectedActivity.Description = sheet.Cell(fila, columna).Value.ToString().Trim();
+					fila++;
+					while (sheet.Cell(fila, columna).Value.ToString().Trim() == "") fila++;
+				}
+				else SelectedActivity.Description = "";
 
 				//Pongo el cursor en la línea de encabezado.
 				//Esta será la reverencia para saber para empezar a cargar los recursos
@@ -921,9 +927,9 @@ namespace Smart.Paneles
 							resource.MaximunAvalability = 1;
 
 							// Percentage resources get no calendar. The others get Calendars[1],
-							// so the project needs at least two calendars.
+							// or Calendars[0] when the project has only one.
 							if (resource.ID.Contains("%") == false)
-								resource.Calendar = Project.Calendars[1];
+								resource.Calendar = Project.Calendars.Count > 1 ? Project.Calendars[1] : Project.Calendars[0];
 
 							Project.Chapters[capitulo].AddResource(resource);
 							SelectedActivity.AddResource(resource, consumption, true);
