@@ -49,12 +49,13 @@ namespace Smart.Paneles
                             IfcRelAssociatesClassification iFCAssociation = Association as IfcRelAssociatesClassification;
                             if (iFCAssociation != null)
                             {
-                                // The cast assumes every classification association points at an
-                                // external reference. Any other kind of RelatingClassification
-                                // makes the cast throw an InvalidCastException. With several
-                                // associations, each one overwrites AC_Identificaction, so the
-                                // last match wins for BimClassificationReference.
-                                AC_Identificaction = ((IfcExternalReference)iFCAssociation.RelatingClassification).ItemReference.ToString();
+                                // Associations that do not point at an external reference are
+                                // skipped. With several associations, each one overwrites
+                                // AC_Identificaction, so the last match wins for
+                                // BimClassificationReference.
+                                var externalReference = iFCAssociation.RelatingClassification as IfcExternalReference;
+                                if (externalReference == null) continue;
+                                AC_Identificaction = externalReference.ItemReference.ToString();
 
                                 if (iFCModel.IFC_ReferencesForSelectedSystem != null)
                                 {
@@ -99,9 +100,12 @@ namespace Smart.Paneles
                             if (iFCAssociation != null)
                             {
                                 // In IFC4 the code is read from Identification rather than
-                                // ItemReference. Otherwise this follows the same rules as the
-                                // Ifc2X3 branch above.
-                                AC_Identificaction = ((Xbim.Ifc4.ExternalReferenceResource.IfcExternalReference)iFCAssociation.RelatingClassification).Identification.ToString();
+                                // ItemReference. Associations that do not point at an external
+                                // reference are skipped. Otherwise this follows the same rules as
+                                // the Ifc2X3 branch above.
+                                var externalReference = iFCAssociation.RelatingClassification as Xbim.Ifc4.ExternalReferenceResource.IfcExternalReference;
+                                if (externalReference == null) continue;
+                                AC_Identificaction = externalReference.Identification.ToString();
 
                                 if (iFCModel.IFC_ReferencesForSelectedSystem != null)
                                 {
