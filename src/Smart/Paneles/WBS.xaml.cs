@@ -8,6 +8,7 @@ namespace Smart.Paneles
 
         public WBS()
         {
+            InitializeComponent();
         }
         #endregion
     }
