@@ -63,6 +63,7 @@ namespace Microsoft.Office.Interop.Word
         ParagraphFormat Format { get; }
         Range Range { get; }
         float CharacterUnitLeftIndent { get; set; }
+        Paragraph Next(ref object Count);
     }
 
     public interface ParagraphFormat

@@ -109,10 +109,10 @@ namespace Smart.Reports
             // The new paragraph inherits para1's format, so its borders are cleared right after to
             // keep them off the following paragraph.
             para1.Range.InsertParagraphAfter();
-            para1.Format.Borders[Word.WdBorderType.wdBorderBottom].LineStyle = Word.WdLineStyle.wdLineStyleNone;
-            para1.Format.Borders[Word.WdBorderType.wdBorderLeft].LineStyle = Word.WdLineStyle.wdLineStyleNone;
-            para1.Format.Borders[Word.WdBorderType.wdBorderRight].LineStyle = Word.WdLineStyle.wdLineStyleNone;
-            para1.Format.Borders[Word.WdBorderType.wdBorderTop].LineStyle = Word.WdLineStyle.wdLineStyleNone;
+            para1.Next(ref missing).Format.Borders[Word.WdBorderType.wdBorderBottom].LineStyle = Word.WdLineStyle.wdLineStyleNone;
+            para1.Next(ref missing).Format.Borders[Word.WdBorderType.wdBorderLeft].LineStyle = Word.WdLineStyle.wdLineStyleNone;
+            para1.Next(ref missing).Format.Borders[Word.WdBorderType.wdBorderRight].LineStyle = Word.WdLineStyle.wdLineStyleNone;
+            para1.Next(ref missing).Format.Borders[Word.WdBorderType.wdBorderTop].LineStyle = Word.WdLineStyle.wdLineStyleNone;
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace Smart.Reports
 
             //Add bulleted items
 
-            for (int i = 0; i < bulletItems.Length; ++i)
+            for (int i = bulletItems.Length - 1; i >= 0; --i)
             {
 
                 string item = bulletItems[i];
@@ -146,8 +146,8 @@ namespace Smart.Reports
                 {
                     item += "\n";
                 }
-                // InsertBefore puts each item at the start of the range, so the items end up in
-                // reverse order, last item first.
+                // InsertBefore puts each item at the start of the range, so the items are inserted
+                // from last to first to keep their order.
                 para1.Range.InsertBefore(item);
             }
         }
