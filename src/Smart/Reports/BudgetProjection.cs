@@ -52,9 +52,9 @@ namespace Smart.Reports
             Columna = 2;
             FilaAux = Fila;
             ColumnaAux = Columna;
-            // The month count is approximated from days. For example, 400 days gives 400 / 365.2 ×
-            // 12 ≈ 13.14, which rounds up to 14 month columns.
-            int numMeses = (int)(Math.Ceiling((double)(((project.ProjectFinish.Subtract(project.ProjectStart)).Days) / 365.2 * 12))); //numero de meses calculado en anyos
+            // The month count is the number of calendar months from the start month to the finish
+            // month, both included. For example, late January to early March gives 3 month columns.
+            int numMeses = (project.ProjectFinish.Year - project.ProjectStart.Year) * 12 + project.ProjectFinish.Month - project.ProjectStart.Month + 1; //numero de meses del calendario
             worksheet.Column(ColumnaAux).Width = 15;
             worksheet.Cell(FilaAux, ColumnaAux++).Value = "ID";
             worksheet.Column(ColumnaAux).Width = 8;
