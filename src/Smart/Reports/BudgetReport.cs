@@ -1763,7 +1763,7 @@ namespace Smart.Reports
                     Application.Current.Dispatcher.Invoke(SheetParametricTableZone, DispatcherPriority.Render);
                     FillActivities(a);
                 }
-                AddParametricTable("Zone", zn.ID, zn.Name, zn.Qtty, true);
+                AddParametricTable("Zone", zn.ID.Replace(" ", "_"), zn.Name, zn.Qtty, true);
             }
             foreach (Area ar in project.Areas)
             {
@@ -1776,7 +1776,7 @@ namespace Smart.Reports
                     Application.Current.Dispatcher.Invoke(SheetParametricTableArea, DispatcherPriority.Render);
                     FillActivities(a);
                 }
-                AddParametricTable("Area", ar.ID, ar.Name, ar.Qtty, true);
+                AddParametricTable("Area", ar.ID.Replace(" ", "_"), ar.Name, ar.Qtty, true);
             }
             worksheet.Outline.SummaryVLocation = XLOutlineSummaryVLocation.Top;
             worksheet.SheetView.FreezeRows(2);
