@@ -237,11 +237,11 @@ namespace Smart.Reports
                     // Children with no row on this sheet are left out of the list.
                     if (rowAct.ContainsKey(cc.Value.GlobalId))
                     {
-                        sumCol += "#" + rowAct[cc.Value.GlobalId];
-                        if (cc.Next != null)
+                        if (sumCol != "")
                         {
                             sumCol += ",";
                         }
+                        sumCol += "#" + rowAct[cc.Value.GlobalId];
                     }
                 }
                 // Column E takes the MIN of the child starts and column F the MAX of the child
@@ -353,7 +353,7 @@ namespace Smart.Reports
 
             // The year totals go one row below the month totals and start again from the first day
             // column.
-            rowTotalMonth = columnInit + 6;
+            rowTotalMonth = column = columnInit + 6;
             range = baseLineSheet.Range(row + 3, columnInit, row + 3, columnInit + 5);
             range.Merge();
             range.Value = Properties.Resources.Total_by_Year;
@@ -362,7 +362,7 @@ namespace Smart.Reports
             range.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
             range.Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
 
-            // This loop resumes from the column where the month loop stopped.
+            // This loop walks the day header again from the first day column.
             for (; baseLineSheet.Cell(rowInit, column + 1).Value.ToString() != ""; column++)
             {
                 var divMonth1 = baseLineSheet.Cell(rowInit, column).GetDateTime();
