@@ -237,7 +237,7 @@ namespace Smart.Reports
                                     }
                                 if (actual.Repeats > 1)
                                 {
-                                    var cont = 0;
+                                    var cont = row - ordenActual;
                                     //a qty formula
                                     double SQTIQ = 0; // Sum of all Quantities Items
                                     double Sub = 0;
@@ -685,8 +685,8 @@ namespace Smart.Reports
             worksheet1.Cell(row, col + 1).Value = Project.ProjectStart.ToShortDateString();
             row++;
             worksheet1.Cell(row, col).Value = Properties.Resources.BOQ_Report_Current_Date;
-            // Uses the latest control date, and Max throws if the project has no controls.
-            worksheet1.Cell(row, col + 1).Value = Project.Controls.Select(x => x.Date).Max().ToShortDateString();
+            // Uses the latest control date, or the project start if the project has no controls.
+            worksheet1.Cell(row, col + 1).Value = Project.Controls.Select(x => x.Date).DefaultIfEmpty(Project.ProjectStart).Max().ToShortDateString();
             worksheet1.Range(startRow, col, row, col + 1).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
             worksheet1.Range(startRow, col, row, col + 1).Style.Border.InsideBorder = XLBorderStyleValues.Thin;
             worksheet1.Range(startRow, col, row, col).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -702,7 +702,7 @@ namespace Smart.Reports
             worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Coefficient + "\nCoef";
             worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Monomial_Name;
             worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Index_Base + " (X0)\n(" + Project.ProjectStart.ToShortDateString() + ")";
-            worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Index_Current + " (Xr)\n(" + Project.Controls.Select(x => x.Date).Max().ToShortDateString() + ")";
+            worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Index_Current + " (Xr)\n(" + Project.Controls.Select(x => x.Date).DefaultIfEmpty(Project.ProjectStart).Max().ToShortDateString() + ")";
             worksheet1.Cell(row, col++).Value = Properties.Resources.BOQ_Report_Table_Relation + "\nXr ÷ X0";
             worksheet1.Cell(row, col++).Value = "Coef × Xr ÷ X0";
             row++;
