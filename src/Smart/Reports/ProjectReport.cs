@@ -42,7 +42,7 @@ namespace Smart.Reports
 
             // CREATE WORKSHEET
             XLWorkbook workbook = new XLWorkbook();
-            IXLWorksheet oSheet = workbook.Worksheets.Add(project.Name);
+            IXLWorksheet oSheet = workbook.Worksheets.Add(project.Name.Substring(0, Math.Min(31, project.Name.Length)));
             oSheet.ShowGridLines = false;
 
             IXLRange currentrange;
@@ -367,11 +367,11 @@ namespace Smart.Reports
                             oSheet.Cell(j, comment++).Value = rs[ky].WorkFromActivity;
                             oSheet.Cell(j, comment++).Value = rs[ky].WorkToActivity;
                             oSheet.Cell(j, comment).Style.NumberFormat.Format = "0.00%";
-                            // From-progress is divided by 100 for the percent format, while
-                            // to-progress is written as is.
+                            // From-progress and to-progress are divided by 100 for the percent
+                            // format.
                             oSheet.Cell(j, comment++).Value = rs[ky].ProgressFromActivity / 100.0f;
                             oSheet.Cell(j, comment).Style.NumberFormat.Format = "0.00%";
-                            oSheet.Cell(j, comment++).Value = rs[ky].ProgressToActivity;
+                            oSheet.Cell(j, comment++).Value = rs[ky].ProgressToActivity / 100.0f;
                             oSheet.Cell(j, comment++).Value = rs[ky].Delay;
                         }
                         // Relationship rows are grouped and collapsed under their header, so links
