@@ -28,8 +28,8 @@ namespace Smart.UI
             this.Stroke = Brushes.Black;
             this.StrokeThickness = 0.5;
             // Width is days × 22 minus 8, inset 4 on the left, so a 3-day baseline is 58 wide; a
-            // baseline shorter than 8/22 of a day gives a negative width.
-            this.geometry = new RectangleGeometry(new Rect() { Height = 7, Width = (baseLineActivity.FinishDate - baseLineActivity.StartDate).TotalDays * 22 - 8, X = 4, Y = 14 });
+            // baseline shorter than 8/22 of a day gets zero width.
+            this.geometry = new RectangleGeometry(new Rect() { Height = 7, Width = Math.Max(0, (baseLineActivity.FinishDate - baseLineActivity.StartDate).TotalDays * 22 - 8), X = 4, Y = 14 });
             UpdateRectangle(calendarStart);
             // Negative Z-index keeps the baseline under the task bars and arrows.
             Canvas.SetZIndex(this, -5);
