@@ -186,8 +186,11 @@ namespace Smart
             if (!Variables.Permiteguardar) { return; }
             try
             {
+                // The backup is written with this thread's culture, as a normal save is.
+                var uiCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
                 Task bg_qsave = new Task(() =>
                 {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = uiCulture;
                     // Polls every 200 ms until no other save is running, so the backup never
                     // overlaps a normal save.
                     while (true)
