@@ -444,6 +444,7 @@ namespace Smart
             // The decimal separator is forced to "." in every language, so typed and displayed
             // numbers keep one format.
             customCulture.NumberFormat.NumberDecimalSeparator = ".";
+            customCulture.NumberFormat.NumberGroupSeparator = ",";
             customCulture.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy"; //Cuidado con mm y MM si son diferentes
             // hh with tt gives a 12-hour clock with the a.m./p.m. designators set below.
             customCulture.DateTimeFormat.ShortTimePattern = "hh:mm:ss tt";
