@@ -27,7 +27,7 @@ namespace Smart.Reports
                                                                           Replace("\\", "_").
                                                                           Replace("?", "_").
                                                                           Replace("?", "_").
-                                                                          Replace(":", "_"));
+                                                                          Replace(":", "_").Substring(0, Math.Min(31, project.Name.Length)));
 
             string formula;
 
