@@ -186,8 +186,11 @@ namespace Smart
             if (!Variables.Permiteguardar) { return; }
             try
             {
+                // The backup is written with this thread's culture, as a normal save is.
+                var uiCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
                 Task bg_qsave = new Task(() =>
                 {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = uiCulture;
                     // Polls every 200 ms until no other save is running, so the backup never
                     // overlaps a normal save.
                     while (true)
@@ -441,6 +444,7 @@ namespace Smart
             // The decimal separator is forced to "." in every language, so typed and displayed
             // numbers keep one format.
             customCulture.NumberFormat.NumberDecimalSeparator = ".";
+            customCulture.NumberFormat.NumberGroupSeparator = ",";
             customCulture.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy"; //Cuidado con mm y MM si son diferentes
             // hh with tt gives a 12-hour clock with the a.m./p.m. designators set below.
             customCulture.DateTimeFormat.ShortTimePattern = "hh:mm:ss tt";
