@@ -225,20 +225,20 @@ namespace Smart
             tg_show_Control.IsChecked = false;
             tg_show_Actual.IsChecked = false;
 
-            string hola;
+            string mode;
             // Cb_PhaseChanged calls this handler with the string "Phase" as sender instead of a
             // button, so that value is taken directly rather than read from a CommandParameter.
             if(sender != null && sender.ToString() == "Phase")
             {
-                hola = sender.ToString();
+                mode = sender.ToString();
             }
             else
             {
-                hola = ((ButtonBase)sender)?.CommandParameter.ToString();
+                mode = ((ButtonBase)sender)?.CommandParameter.ToString();
             }
             
 
-            switch (hola)
+            switch (mode)
             {
                 case "Highlight": rb_highlight_selected_activity.IsChecked = true; break;
                 case "NoRelated": rb_hidde_no_realated_objects.IsChecked = true; break;

@@ -76,18 +76,18 @@ namespace Lanravio.Dialogos
 
                     // Throws if the folder is missing; an empty folder gives an empty grid.
                     string[] Files = System.IO.Directory.GetFiles(file, "*.xml");
-                    for (int zxc = 0; zxc < Files.Length; zxc++)
+                    for (int fileIndex = 0; fileIndex < Files.Length; fileIndex++)
                     {
                         System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-                        doc.Load(Files[zxc]);
+                        doc.Load(Files[fileIndex]);
                         // Each file must have System on its root, Edition on the root's first
                         // child and Language on its third child; a missing node or attribute
                         // throws and stops the scan.
                         System.Xml.XmlNode xmlNode = doc.DocumentElement;
                         Smart.Objetos.Variables.ListaDeClasificacionesDisponibles.Add(new Smart.Objetos.Variables.Classification
                         {
-                            Name = System.IO.Path.GetFileNameWithoutExtension(Files[zxc]),
-                            Path = Files[zxc],
+                            Name = System.IO.Path.GetFileNameWithoutExtension(Files[fileIndex]),
+                            Path = Files[fileIndex],
                             System = xmlNode.Attributes["System"].Value,
                             Version = xmlNode.ChildNodes[0].Attributes["Edition"].Value,
                             Language = xmlNode.ChildNodes[2].Attributes["Language"].Value

@@ -822,17 +822,17 @@ namespace Smart.Objetos
                         }),
                     DispatcherPriority.Render);
                 }
-                foreach (var vva in Mediciones.Where(x => x.Key == act.TempId))
+                foreach (var actividadMediciones in Mediciones.Where(x => x.Key == act.TempId))
                 {
-                    for (int i = 0; i < vva.Value.Count; i++)
+                    for (int i = 0; i < actividadMediciones.Value.Count; i++)
                     {
                         act.Quantities.Add(new PropertyItemAssignment
                         {
-                            ItemRepeats = vva.Value[i].Partes,
-                            Length = vva.Value[i].Largo,
-                            Width = vva.Value[i].Ancho,
-                            Wide = vva.Value[i].Alto,
-                            Name = vva.Value[i].Comentario,
+                            ItemRepeats = actividadMediciones.Value[i].Partes,
+                            Length = actividadMediciones.Value[i].Largo,
+                            Width = actividadMediciones.Value[i].Ancho,
+                            Wide = actividadMediciones.Value[i].Alto,
+                            Name = actividadMediciones.Value[i].Comentario,
                             IsImportedQuantity = true,
                             Units = act.Unit
                         });

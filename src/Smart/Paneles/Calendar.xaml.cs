@@ -32,7 +32,7 @@ namespace Smart.Paneles
         public Dictionary<int, List<CalendarMark>> CustomMarks;
         public delegate void CalendarUpdatedHandler(string Event);
         public event CalendarUpdatedHandler CalendarUpdated;
-        readonly MouseButtonEventHandler meh;
+        readonly MouseButtonEventHandler showMenuHandler;
         private const int calendar_rows = 2;
         private const int calendar_columns = 3;
         /// <summary>
@@ -74,14 +74,14 @@ namespace Smart.Paneles
             }
             // The same handler instance is attached to every day cell of every month, so all
             // right-clicks reach ShowMenu.
-            meh = ShowMenu;
+            showMenuHandler = ShowMenu;
             for (int r = 0; r < calendar_rows; r++)
             {
                 for (int c = 0; c < calendar_columns; c++)
                 {
                     // Month number for this cell: with period 1, r 0, c 2 this gives 1*6 + 0 + 2 +
                     // 1 = 9.
-                    MonthCalendar calendar = new MonthCalendar(period * 6 + r * 3 + c + 1, year, meh);
+                    MonthCalendar calendar = new MonthCalendar(period * 6 + r * 3 + c + 1, year, showMenuHandler);
                     Grid.SetRow(calendar, r);
                     Grid.SetColumn(calendar, c);
                     g_calendar.Children.Add(calendar);
@@ -721,7 +721,7 @@ namespace Smart.Paneles
         /// <summary>
         /// Month outside 1..12 falls back to January; Year is used as given.
         /// </summary>
-        public MonthCalendar(int Month, int Year, MouseButtonEventHandler meh) : base()
+        public MonthCalendar(int Month, int Year, MouseButtonEventHandler showMenuHandler) : base()
         {
             days = new CalendarDay[6, 7];
             grid = new Grid();
@@ -782,7 +782,7 @@ namespace Smart.Paneles
                         {
                             ((CalendarDay)sender).ShowBorder(false);
                         };
-                        day.MouseRightButtonDown += meh;
+                        day.MouseRightButtonDown += showMenuHandler;
                         days[r - 2, c] = day;
                     }
                     grid.Children.Add(day);

@@ -43,11 +43,11 @@ namespace Smart.Paneles
         private GanttConectorV2 starter;
         private readonly List<GanttBackground> Selected_Background_Rectangles = new List<GanttBackground>();
 
-        private readonly MouseEventHandler meh1;
-        private readonly MouseEventHandler meh2;
-        private readonly MouseButtonEventHandler meh5;
-        private readonly MouseButtonEventHandler meh6;
-        private readonly MouseButtonEventHandler meh7;
+        private readonly MouseEventHandler mostrarSEHandler;
+        private readonly MouseEventHandler ocultarSEHandler;
+        private readonly MouseButtonEventHandler iniciarRelacionHandler;
+        private readonly MouseButtonEventHandler crearRelacionHandler;
+        private readonly MouseButtonEventHandler recMouseHandler;
         private readonly GanttRectangleV2.SelectedArrowHandler sah;
 
         public bool ShowContextMenu = true;
@@ -140,11 +140,11 @@ namespace Smart.Paneles
             cv_shed.MouseUp += Detener_relacion;
             cv_shed.MouseLeave += Cv_shed_MouseLeave;
             starter = null;
-            meh1 = Mostrar_SE;
-            meh2 = Ocultar_SE;
-            meh5 = Iniciar_relacion;
-            meh6 = Crear_relacion;
-            meh7 = Rec_Mouse;
+            mostrarSEHandler = Mostrar_SE;
+            ocultarSEHandler = Ocultar_SE;
+            iniciarRelacionHandler = Iniciar_relacion;
+            crearRelacionHandler = Crear_relacion;
+            recMouseHandler = Rec_Mouse;
             sah = Seleccionar_relacion;
 
             // Inicializadores de seleccion
@@ -172,7 +172,7 @@ namespace Smart.Paneles
 
             // Eventos del seleccionador de actividades
             cv_shed.MouseMove += Cv_shed_MouseMove;
-            cv_shed.MouseUp += meh7;
+            cv_shed.MouseUp += recMouseHandler;
             Arrows = new List<GanttArrow>();
 
             ScrollTimer = new DispatcherTimer();
@@ -590,13 +590,13 @@ namespace Smart.Paneles
                 cv_shed.Children.Add(rec);
                 
                 rec.GanttMenu.SelectedOption += GanttMenu_SelectedOption;
-                rec.MouseEnter += meh1;
-                rec.MouseLeave += meh2;
-                rec.RecF.MouseDown += meh5;
-                rec.RecF.MouseUp += meh6;
-                rec.RecS.MouseDown += meh5;
-                rec.RecS.MouseUp += meh6;
-                rec.MouseDown += meh7;
+                rec.MouseEnter += mostrarSEHandler;
+                rec.MouseLeave += ocultarSEHandler;
+                rec.RecF.MouseDown += iniciarRelacionHandler;
+                rec.RecF.MouseUp += crearRelacionHandler;
+                rec.RecS.MouseDown += iniciarRelacionHandler;
+                rec.RecS.MouseUp += crearRelacionHandler;
+                rec.MouseDown += recMouseHandler;
                 rec.SelectedArrow += sah;
                 // Configurar escala del rectangulo de la tarjeta gantt. 
                 rec.ScaleTransform = scaleTransform;

@@ -605,19 +605,19 @@ namespace Smart.Paneles
             // an IIfcObject compares against null.
             void FindBIMObject(BimObject bo)
             {
-                foreach (BimObject boji in bo.Childrens)
+                foreach (BimObject child in bo.Childrens)
                 {
                     if (bobuscado != null)
                     {
                         break;
                     }
-                    if (boji.GlobalId == (entity as IIfcObject)?.GlobalId.ToString())
+                    if (child.GlobalId == (entity as IIfcObject)?.GlobalId.ToString())
                     {
-                        bobuscado = boji;
+                        bobuscado = child;
                     }
                     else if (bobuscado == null)
                     {
-                        FindBIMObject(boji);
+                        FindBIMObject(child);
                     }
                 }
             }
@@ -626,9 +626,9 @@ namespace Smart.Paneles
                 // Adds only descendants of the matched object, never the matched object itself,
                 // because the loop below starts at its children.
                 auxes.Add(bo.xBimModelView.Entity);
-                foreach (BimObject boji in bo.Childrens)
+                foreach (BimObject child in bo.Childrens)
                 {
-                    AddBIMObject(boji);
+                    AddBIMObject(child);
                 }
             }
             #endregion
@@ -643,9 +643,9 @@ namespace Smart.Paneles
                 {
                     if (bobuscado.Childrens.Count() > 0)
                     {
-                        foreach (BimObject boji in bobuscado.Childrens)
+                        foreach (BimObject child in bobuscado.Childrens)
                         {
-                            AddBIMObject(boji);
+                            AddBIMObject(child);
                         }
                     }
                 }

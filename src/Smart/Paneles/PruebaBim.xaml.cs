@@ -703,17 +703,17 @@ namespace Smart.Paneles
             if (dg_activity_quantities.SelectedValue == null)
                 return;
 
-            PropertyItemAssignment aaa = (PropertyItemAssignment)dg_activity_quantities.SelectedItem;
+            PropertyItemAssignment quantity = (PropertyItemAssignment)dg_activity_quantities.SelectedItem;
 
             // Column 6 is not editable on rows without a DisplayActivity.
-            if (aaa.DisplayActivity == null && e.Column.DisplayIndex == 6)
+            if (quantity.DisplayActivity == null && e.Column.DisplayIndex == 6)
             {
                 e.Cancel = true;
                 return;
             }
 
             // Rows with a GlobalId accept edits only in combo-box columns and in columns 4 and 5.
-            if (aaa.GlobalId != null && e.Column is DataGridComboBoxColumn == false && e.Column.DisplayIndex != 4 && e.Column.DisplayIndex != 5)
+            if (quantity.GlobalId != null && e.Column is DataGridComboBoxColumn == false && e.Column.DisplayIndex != 4 && e.Column.DisplayIndex != 5)
             {
                 e.Cancel = true;
             }

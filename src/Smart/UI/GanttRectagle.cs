@@ -24,7 +24,7 @@ namespace Smart.UI
         public System.Collections.Generic.List<GanttArrow> OutConnectors;
         public System.Collections.Generic.List<GanttArrow> InConnectors;
         
-        readonly MouseButtonEventHandler meh;
+        readonly MouseButtonEventHandler selectedArrowHandler;
         readonly MouseEventHandler connector_meh;
         
         public GanttBlank GanttBlank;
@@ -143,7 +143,7 @@ namespace Smart.UI
 
             // Handlers are kept in fields so the same delegate instances can be detached in
             // ClearConnectors.
-            meh = RaiseSelectedArrow;
+            selectedArrowHandler = RaiseSelectedArrow;
             connector_meh = ConnectorMouseEvent;
             GanttBlank = new GanttBlank(Activity);
             GanttGray = new GanttGray(Activity);
@@ -157,7 +157,7 @@ namespace Smart.UI
             // adding with Update true.
             if (Update)
                 SelectedArrow(Connector, this);
-            Connector.MouseRightButtonDown += meh;
+            Connector.MouseRightButtonDown += selectedArrowHandler;
             Connector.MouseEnter += connector_meh ;
             Connector.MouseLeave += connector_meh ;
         }
@@ -166,7 +166,7 @@ namespace Smart.UI
             // Only outgoing arrows carry this bar's handlers; incoming ones are simply forgotten.
             for (int i = 0; i < OutConnectors.Count; i++)
             {
-                OutConnectors[i].MouseRightButtonDown -= meh;
+                OutConnectors[i].MouseRightButtonDown -= selectedArrowHandler;
                 OutConnectors[i].MouseEnter -= connector_meh;
                 OutConnectors[i].MouseLeave -= connector_meh;
             }
