@@ -624,7 +624,7 @@ namespace Smart.Paneles
                                     cpcr++;
                                     rtmp.MaximunAvalability = 1;
                                     rtmp.Chapter = row.ToString();
-                                    rtmp.Calendar = project.Calendars.Count > 1 ? project.Calendars[1] : project.Calendars[0];
+                                    rtmp.Calendar = project.NaturalCalendar ?? project.Calendars[0];
                                     if (Array.IndexOf(Variables.CapitulosJornadaTipo, rtmp.Chapter) >= 0)
                                     {
                                         rtmp.WorkByDay = Variables.JornadaRecursos;

@@ -929,7 +929,7 @@ namespace Smart.Paneles
 							// Percentage resources get no calendar. The others get Calendars[1],
 							// or Calendars[0] when the project has only one.
 							if (resource.ID.Contains("%") == false)
-								resource.Calendar = Project.Calendars.Count > 1 ? Project.Calendars[1] : Project.Calendars[0];
+								resource.Calendar = Project.NaturalCalendar ?? Project.Calendars[0];
 
 							Project.Chapters[capitulo].AddResource(resource);
 							SelectedActivity.AddResource(resource, consumption, true);
