@@ -241,6 +241,8 @@ namespace Lanravio.Dialogos
 			}
 			catch (Exception ex)
 			{
+				gr_connection.Visibility = Visibility.Visible;
+				gr_loading.Visibility = Visibility.Hidden;
 				MessageBox.Show(ex.Message,
 							"Error",
 							MessageBoxButton.OK,
