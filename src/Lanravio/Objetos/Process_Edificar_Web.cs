@@ -105,6 +105,7 @@ namespace Lanravio.Objetos
                 // The project TempId joins company and work code. It becomes activities[0] and the
                 // ProjectName returned at the end.
                 string project_id = dialogo.Sel_Empresa + " / " + dialogo.Sel_Obra;
+                currency = obras.FirstOrDefault(x => x.cod_empresa == dialogo.Sel_Empresa && x.cod_obra == dialogo.Sel_Obra).moneda;
                 project_node = new ActivityNode
                 {
                     TempId = project_id,
@@ -433,8 +434,6 @@ namespace Lanravio.Objetos
                     mensaje += "\n" + new string('-', 70);
                     System.Windows.MessageBox.Show(mensaje, "Ids Duplicados", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                 }
-                // Currency is always "COP" here. The per-work moneda is not carried into the
-                // result.
                 return new Edificar_Web_Result { Activities = activities, Resources = resources, ProjectName = activities[0].TempId, Currency = currency };
             }
             catch (Exception ex)
