@@ -475,9 +475,9 @@ namespace Smart
                     FindActivity.rctb_Find2.Document.Blocks.Clear();
                     FindActivity.Text_To_Find = "";
                     FindActivity.Text_For_Replace = "";
-                    // The search starts from the row before the selected activity, with no earlier
-                    // match.
-                    First_Act_Index = ActivitySelected.DisplayIndex - 1;
+                    // The search starts from the row before the selected activity, or from the
+                    // first row when none is selected, with no earlier match.
+                    First_Act_Index = (ActivitySelected?.DisplayIndex ?? 0) - 1;
                     Prev_Act_Index_Match = -1;
                     Current_Act_Index_Match = -1;
                     FindActivity.Height = 350;
