@@ -85,17 +85,17 @@ namespace Smart
         /// <summary>
         /// LockUpdate remembers the previous lock state before forcing the lock on, and
         /// UnlockUpdate restores that saved state instead of clearing it. A lock taken while
-        /// already locked therefore stays locked after its own unlock. Only one level is
-        /// remembered, so nested Lock calls deeper than two lose the outer state.
+        /// already locked therefore stays locked after its own unlock, and the outer unlock
+        /// restores the state from before the outer lock.
         /// </summary>
         public void LockUpdate()
         {
-            _lockUpdate = lockUpdate;
+            _lockUpdate.Push(lockUpdate);
             lockUpdate = true;
         }
         public void UnlockUpdate()
         {
-            lockUpdate = _lockUpdate;
+            lockUpdate = _lockUpdate.Pop();
         }
 
         /// <summary>

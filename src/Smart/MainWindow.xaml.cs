@@ -50,7 +50,7 @@ namespace Smart
         readonly HashSet<Resource> SelectedResources = new HashSet<Resource>();
         readonly Queue<IFCModel> IFCLoadQueue = new Queue<IFCModel>();
         string lastproperty;
-        bool _lockUpdate;
+        readonly Stack<bool> _lockUpdate = new Stack<bool>();
         bool lockUpdate;
         bool BIMServerResult;
         bool IsFromPanel;
