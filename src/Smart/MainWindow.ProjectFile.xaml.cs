@@ -314,9 +314,9 @@ namespace Smart
              DispatcherPriority.Render);
             bw.RunWorkerCompleted += (sender3, e3) =>
             {
-                // A null or non-Proyect result means the file could not be read; the progress
+                // An error or a null result means the file could not be read; the progress
                 // dialog is closed and Variables.Processing reset before the message.
-                if (!(e3.Result is Proyect res))
+                if (e3.Error != null || !(e3.Result is Proyect res))
                 {
                     dp.Close();
                     Variables.Processing = false;
