@@ -74,17 +74,15 @@ namespace Smart
                     System.Windows.Forms.Cursor.Current = Cursors.WaitCursor;
                     string projectName = "";
                     // The connect dialog opens only when the current project path query reports an
-                    // error. The path read after the dialog becomes the folder prefix of the model
-                    // file.
+                    // error. The path read after it becomes the folder prefix of the model file.
                     if (BIMserverAPIWrapper.getAbsoluteCurrentProjectPath().type==BIMserverAPIResponseType.ERROR)
                     {
                         BIMServerCenter BimServerCenter = new BIMServerCenter(BIMServerCenter.Option.Connect, Proyect);
                         BimServerCenter.ShowDialog();
-                        projectName= BIMserverAPIWrapper.getAbsoluteCurrentProjectPath().responseText;
                     }                        
+                    projectName= BIMserverAPIWrapper.getAbsoluteCurrentProjectPath().responseText;
                     // The stored File is relative to the server project folder here, so this
-                    // prepends that folder. When no dialog was shown, projectName stays empty and
-                    // only the separator is added.
+                    // prepends that folder.
                     Proyect.IFCModel.File = projectName + "\\" + Proyect.IFCModel.File;
                     System.Windows.Forms.Cursor.Current = Cursors.Default;
                 }
