@@ -358,16 +358,13 @@ namespace Smart
                 // .ifc and .ifczip are accepted.
                 if (Path.GetExtension(dialogo.SelectedFile.ToLower()) == ".ifc" || Path.GetExtension(dialogo.SelectedFile.ToLower()) == ".IFC" || Path.GetExtension(dialogo.SelectedFile.ToLower()) == ".ifczip" || Path.GetExtension(dialogo.SelectedFile.ToLower()) == ".IFCZIP")
                 {
-                    // The model is assigned before the duplicate check, so on a duplicate
-                    // Proyect.IFCModel still points at this new model.
-                    Proyect.IFCModel = new IFCModel { File = dialogo.SelectedFile, LinkType = IFCModel.LinkTypes.BimServerRest, InFederattion = true, ServerUpdateDate = dialogo.UpdatedDateTime, LinkId=dialogo.LinkId };
-
                     if (Proyect.IFCModels.Any(x => x.Name == Path.GetFileNameWithoutExtension(dialogo.SelectedFile)))
                     {
                         MessageBox.Show(Lanravio.Properties.Resources.IFC_Error_Duplicated_Name + "\n\t• [" + Path.GetFileNameWithoutExtension(dialogo.SelectedFile) + "]", Lanravio.Properties.Resources.IFC_Error, MessageBoxButton.OK, MessageBoxImage.Warning);
                         BIMServerResult = false;
                         return;
                     }
+                    Proyect.IFCModel = new IFCModel { File = dialogo.SelectedFile, LinkType = IFCModel.LinkTypes.BimServerRest, InFederattion = true, ServerUpdateDate = dialogo.UpdatedDateTime, LinkId=dialogo.LinkId };
 
                     if (!IFC_IndexingOptions())
                     {
