@@ -214,7 +214,7 @@ namespace Smart {
                         // inicio sucesora
                         var xExe = x.Duration * x.Tpcexecuted / 100;
                         var predAlpha = z.GetAlphaLearinig();
-                        double predA = 1;
+                        double predA = 1d / z.Duration;
                         double predB = 1;
                         // With a learning factor below 1, progress follows a power curve rather
                         // than a straight line. For a predecessor with Duration 10 and alpha 0.5:
@@ -228,7 +228,7 @@ namespace Smart {
                         }
                         // inicio sucesora
                         var sucAlpha = x.GetAlphaLearinig();
-                        double sucA = 1;
+                        double sucA = 1d / x.Duration;
                         double sucB = 1;
                         // Same curve for the successor. Duration must be above 1, because log10(1)
                         // = 0 would divide by zero.
@@ -239,7 +239,8 @@ namespace Smart {
                         }
                         // Turns the relation's progress lag on the predecessor into whole days
                         // through the inverse of the same power curve. With no learning effect (A
-                        // = B = 1) this is floor(progress / 100), so a 50 % lag gives 0 days.
+                        // = 1 / Duration, B = 1) this is floor(progress * Duration / 100), so a
+                        // 50 % lag on 10 days gives 5 days.
                         // Rounding to 4 places first keeps values like 2.99999 from flooring to 2.
                         int daysP = (int)Math.Floor(Math.Round(Math.Pow((y.progressFromActivity / 100f) / predA, 1 / predB), 4));
                         // With IsMax the work lag and the progress lag overlap, and only the
