@@ -180,15 +180,15 @@ namespace Smart.Objetos
                                     var descomp = regitrocompleto[2].Split('\\');
                                     // Inline ~D form: children come in triples code\factor\yield,
                                     // and the trailing '\' leaves one extra empty element, hence
-                                    // Length - 1. Here the yield is taken from i + 1, unlike the
-                                    // work-code branch below which uses i + 2.
+                                    // Length - 1. The yield is taken from i + 2, as in the
+                                    // work-code branch below.
                                     for (var i = 0; i < descomp.Length - 1; i += 3)
                                     {
                                         var Desc_BC3 = new Descomposición
                                         {
                                             Codigo_Padre = cabe,
                                             Codigo_Hijo = descomp[i],
-                                            Rendimiento = descomp[i + 1]
+                                            Rendimiento = descomp[i + 2]
                                         };
                                         Descomposiciones.Add(Desc_BC3);
                                     }
