@@ -174,6 +174,8 @@ namespace Smart.Objetos
                                             Descomposiciones.Add(Desc_BC3);
                                         }
                                     }
+                                    // A record line that ends the children is the next record.
+                                    if (currentLine.StartsWith("~")) continue;
                                 }
                                 else
                                 {
@@ -204,9 +206,8 @@ namespace Smart.Objetos
 
                                     currentLine = sr.ReadLine();
                                     // After a short ~D header the next line either holds children
-                                    // or is another record; a line starting with '~' or containing
-                                    // "||" is left unconsumed here, but the ReadLine at the bottom
-                                    // of the loop will still skip it.
+                                    // or is another record; a record line, read here or after the
+                                    // children, is processed as the next record.
                                     if (!currentLine.StartsWith("~") && !currentLine.Contains("||"))
                                     {
                                         registro = currentLine.Split('\\');
@@ -245,6 +246,7 @@ namespace Smart.Objetos
                                             }
                                         }
                                     }
+                                    if (currentLine.StartsWith("~")) continue;
 
                                 }
                                 else
