@@ -1581,9 +1581,10 @@ namespace Smart.Paneles
         {
             // Creamos el BackgroundWorker y establecemos sus manejadores DoWork y RunWorkerCompleted.
             BackgroundWorker bg = new BackgroundWorker();
-            // The control update and the three calculations run on a worker thread. A missing
-            // baseline argument reuses the current one.
-            bg.DoWork += new DoWorkEventHandler((object sender, DoWorkEventArgs e) => {
+            // The control update and the three calculations run on the UI thread through
+            // Dispatcher.Invoke, so the mouse and resize handlers never read the data half-filled.
+            // A missing baseline argument reuses the current one.
+            bg.DoWork += new DoWorkEventHandler((object sender, DoWorkEventArgs e) => Dispatcher.Invoke(() => {
                 if (control != null)
                 {
                     control.UpdateControl();
@@ -1592,7 +1593,7 @@ namespace Smart.Paneles
                 ComputeBaseLine(baseLine != null ? baseLine : BaseLine, false);
                 ComputeActualCost(false);
                 ComputeEarnValue(false);
-            });
+            }));
             // Lo que se ha de ejecutar cuando RunWorkerAsync completa su trabajo.
             bg.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object sender, RunWorkerCompletedEventArgs e) => {
                 // RunWorkerCompleted is raised on the thread that started the worker, so the
