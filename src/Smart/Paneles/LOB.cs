@@ -1096,6 +1096,14 @@ namespace Smart.Paneles
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
+                // The predecessors copied onto the preview dummy are removed again, also from the
+                // project activities they start from, so no later drag or save keeps them.
+                foreach (Activity act in DummyAct.SubActivities.Append(DummyAct))
+                    foreach (Relation copy in act.Predeccessors.Where(x => x.FromActivity.ParentProcess != DummyAct).ToList())
+                    {
+                        copy.FromActivity.RemoveSuccesor(copy);
+                        act.RemovePredeccessor(copy);
+                    }
                 // The selection color is put back before the new duration is applied.
                 SelectedActivity.Color = SelColor;
 
