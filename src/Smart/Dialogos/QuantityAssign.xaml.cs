@@ -98,17 +98,20 @@ namespace Smart.Dialogos
             }
 
             //Contar las propiedades cuantitativas y su total para objetos selecionados.
+            var counted = new HashSet<Tuple<string, Xbim.Common.IPersistEntity>>();
             for (int i = 0; i < Xproperties.Count; i++)
             {
+                // An object carrying the name in two property sets is counted once.
+                bool newObject = counted.Add(Tuple.Create(Xproperties[i].Name, Xproperties[i].Entity));
                 if (!propertyCount.ContainsKey(Xproperties[i].Name))
                 {
-                    // First counts occurrences of the name, Second sums their numeric values; the
-                    // total shown for a name is Second.
+                    // First counts the objects carrying the name, Second sums their numeric
+                    // values; the total shown for a name is Second.
                     propertyCount.Add(Xproperties[i].Name, new Pair<int, double>() { First = 1, Second = Xproperties[i].DoubleValue });
                 }
                 else
                 {
-                    propertyCount[Xproperties[i].Name].First++;
+                    if (newObject) propertyCount[Xproperties[i].Name].First++;
                     propertyCount[Xproperties[i].Name].Second += Xproperties[i].DoubleValue;
                 }
             }
@@ -123,9 +126,7 @@ namespace Smart.Dialogos
                     // the same name are skipped by the two Contains checks, so each name lands in
                     // exactly one of Common or NonCommon.
                     AllQuantities.Add(Xproperties[i].Name);
-                    // Common means the name appears as many times as there are selected objects.
-                    // The count is per property occurrence, not per distinct object, so an object
-                    // carrying the same name in two property sets adds two to First.
+                    // Common means the name appears on as many objects as are selected.
                     if (propertyCount[Xproperties[i].Name].First == totalobjects)
                     {
                         CommonQuantities.Add(Xproperties[i].Name);
@@ -235,9 +236,8 @@ namespace Smart.Dialogos
                     txt_units.ToolTip = tt;
 
                     // Coverage as a percentage of selected objects. Example: 3 matches over 4
-                    // objects gives 75.00%. With duplicate names per object First can exceed
-                    // totalobjects and show more than 100%; with no objects this divides by zero
-                    // and yields infinity or NaN.
+                    // objects gives 75.00%. With no objects this divides by zero and yields
+                    // infinity or NaN.
                     double cantidad = 100.0 * propertyCount[AuxilarQuantities[i]].First / totalobjects;
                     TextBlock tb_cantidad = new TextBlock()
                     {
