@@ -352,6 +352,8 @@ namespace Smart.Dialogos
             rb_Noncommon.FontWeight = rb_Noncommon.IsChecked.Value && !as_option ? FontWeights.DemiBold : FontWeights.Normal;
 
             bt_assign.Background = CheckSelection() ? Brushes.White : Brushes.LightGray;
+            // Only the Assign button's own check leaves a chosen quantity for the caller.
+            this.SelectedQuantity = null;
         }
 
         private bool CheckSelection()
