@@ -97,15 +97,21 @@ namespace Smart.Dialogos
 
 
             //  Check total count for each property
+            var counted = new HashSet<Tuple<string, Xbim.Common.IPersistEntity>>();
             for (int i = 0; i < this.Xproperties.Count; i++)
                 if (!this.propertyCount.ContainsKey(this.Xproperties[i].Name))
+                {
+                    counted.Add(Tuple.Create(this.Xproperties[i].Name, this.Xproperties[i].Entity));
                     this.propertyCount.Add(this.Xproperties[i].Name, new Pair<int, double>() { First = 1, Second = this.Xproperties[i].DoubleValue });
+                }
                 else
                 {
                     // Pair is a reference type, so incrementing through the indexer updates the
-                    // stored entry in place. First counts occurrences and Second sums DoubleValue.
-                    // For example, values 2.5 and 4.0 give First = 2 and Second = 6.5.
-                    this.propertyCount[this.Xproperties[i].Name].First += 1;
+                    // stored entry in place. First counts the objects carrying the name, once
+                    // even when it is in two property sets, and Second sums DoubleValue. For
+                    // example, values 2.5 and 4.0 on two objects give First = 2 and Second = 6.5.
+                    if (counted.Add(Tuple.Create(this.Xproperties[i].Name, this.Xproperties[i].Entity)))
+                        this.propertyCount[this.Xproperties[i].Name].First += 1;
                     this.propertyCount[this.Xproperties[i].Name].Second += this.Xproperties[i].DoubleValue;
                 }
 
