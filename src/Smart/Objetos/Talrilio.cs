@@ -56,11 +56,11 @@ namespace Smart.Objetos
                     {
                         pCost = wb.Worksheet(hojaActual).Cell(i, 4).GetDouble();
                         // Base cost in column 4 is raised by the rates in columns 5, 6 and 8 in
-                        // turn, e.g. 100 × 1.1 × 1.05 × 1.2 = 138.6. Any unreadable cell makes the
-                        // cost 0.
-                        pCost = pCost * (1 + wb.Worksheet(hojaActual).Cell(i, 5).GetDouble());
-                        pCost = pCost * (1 + wb.Worksheet(hojaActual).Cell(i, 6).GetDouble());
-                        pCost = pCost * (1 + wb.Worksheet(hojaActual).Cell(i, 8).GetDouble());
+                        // turn, e.g. 100 × 1.1 × 1.05 × 1.2 = 138.6. A blank or non-numeric rate
+                        // adds nothing; an unreadable base cost makes the cost 0.
+                        pCost = pCost * (1 + (wb.Worksheet(hojaActual).Cell(i, 5).TryGetValue(out double rate5) ? rate5 : 0));
+                        pCost = pCost * (1 + (wb.Worksheet(hojaActual).Cell(i, 6).TryGetValue(out double rate6) ? rate6 : 0));
+                        pCost = pCost * (1 + (wb.Worksheet(hojaActual).Cell(i, 8).TryGetValue(out double rate8) ? rate8 : 0));
                     }
                     catch
                     {
