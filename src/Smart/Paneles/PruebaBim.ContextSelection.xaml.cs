@@ -88,18 +88,18 @@ namespace Smart.Paneles
             baseline = null;
             control = null;
 
-            // The whole selection pass runs on a worker thread, so the UI is not blocked while
-            // every activity's quantities are walked. Anything that must touch the UI from inside
-            // it, such as the message boxes, is marshalled through Dispatcher.Invoke. A return
-            // inside this lambda only ends the lambda; the code after the await still runs.
-            await Task.Run(() =>
+            // The whole selection pass runs as one dispatcher operation on the UI thread, so two
+            // quick refreshes fill the shared styler one after the other and no render reads it
+            // half-filled. A return inside this lambda only ends the lambda; the code after the
+            // await still runs.
+            await Dispatcher.InvokeAsync(() =>
             {
                 // The styler state is rebuilt from scratch on every refresh, so nothing from the
                 // previous criteria carries over.
                 iFCStyler.SelectedObjects.Clear();
                 IPersistEntity pe;
-                // A copy is taken so that the worker-thread loop is not enumerating the shared
-                // list while it may be changed elsewhere.
+                // A copy is taken so that the loop is not enumerating the shared list while it
+                // may be changed elsewhere.
                 List<Activity> sel_acts = new List<Activity>(Variables.ChildSelectedActivities);
 
                 if (Variables.IFC_ExportPricedBillOfQuantities)
