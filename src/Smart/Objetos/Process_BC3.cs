@@ -531,7 +531,7 @@ namespace Smart.Objetos
                             ID = item.Key,
                             Unit = item.Value.Unidad,
                             Name = item.Value.Resumen,
-                            CostByConsuption = double.Parse(item.Value.Precio),
+                            CostByConsuption = item.Value.Precio != "" ? double.Parse(item.Value.Precio) : 0,
                             MaximunAvalability = 1,
                             Chapter = Conceptos[item.Key].Tipo == "%" ? "0" : Conceptos[item.Key].Tipo
                         };
