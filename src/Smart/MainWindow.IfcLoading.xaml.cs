@@ -437,14 +437,14 @@ namespace Smart
             if (!dialogo.Result)
                 return;
             // The save prompt applies only to the "new" option, and only when there are unsaved
-            // changes. Cancel aborts the whole wizard.
+            // changes. Cancel, or a save that does not happen, aborts the whole wizard.
             if ((bool)dialogo.rb_New.IsChecked)
                 if (Variables.IsNeededToSaveProject)
                 {
                     MessageBoxResult result = MessageBox.Show(Lanravio.Properties.Resources.Save_Changes, Lanravio.Properties.Resources.Lanravio, MessageBoxButton.YesNoCancel);
                     if (result == MessageBoxResult.Yes)
                         SaveAs(null, null);
-                    else if (result == MessageBoxResult.Cancel)
+                    if (result == MessageBoxResult.Cancel || result == MessageBoxResult.Yes && Variables.IsNeededToSaveProject)
                     {
                         System.Windows.Forms.Cursor.Current = Cursors.Default;
                         return;

@@ -67,11 +67,11 @@ namespace Smart
                                           MessageBoxButton.YesNoCancel);
                     if (result == System.Windows.MessageBoxResult.Yes)
                     {
-                        // Choosing Yes saves via SaveAs; if that dialog is cancelled, the new
-                        // project still replaces the current one.
+                        // Choosing Yes saves via SaveAs; if that save does not happen, the current
+                        // project stays.
                         SaveAs(null, null);
                     }
-                    else if (result == System.Windows.MessageBoxResult.Cancel)
+                    if (result == System.Windows.MessageBoxResult.Cancel || result == System.Windows.MessageBoxResult.Yes && Variables.IsNeededToSaveProject)
                     {
                         System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
                         return;
@@ -268,7 +268,7 @@ namespace Smart
                 {
                     SaveAs(null, null);
                 }
-                else if (result == System.Windows.MessageBoxResult.Cancel)
+                if (result == System.Windows.MessageBoxResult.Cancel || result == System.Windows.MessageBoxResult.Yes && Variables.IsNeededToSaveProject)
                 {
                     System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
                     return;
