@@ -659,7 +659,7 @@ namespace Smart
 
                                 EntityName = Objects[j].Level,
                                 AssemblyCode = Objects[j].AssemblyCode_Con_Marca,
-                                ModelId = Proyect.IFCModel.Id,
+                                ModelId = Objects[j].ModelId,
                                 FromModel = FromModel_name
                             };
                             activity.AddQuantity(pi, AsTotal, AsZeros);
